@@ -12,7 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixtelin.GameManagerServiceLib.Egid;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using log4net;
 using Unity;
 using EgidApi = Ixtelin.GameManagerServiceLib.Egid.EgidApi;
@@ -21,9 +21,9 @@ namespace Ixtelin.GameManagerServiceLib
 {
     public class EgidProxyApi : IEgidProxyApi
     {
-        private static readonly string iv = "AES_IV_BASE64_PLACEHOLDER";
+        private static readonly string iv = "k1f8Nyb7TIGPYPx+SM8CFg==";
 
-        private static readonly string key = "AES_KEY_BASE64_PLACEHOLDER";
+        private static readonly string key = "GcF/QhYmUFp807k/pCiwZ9Ab7c9DRQexFvOdh/BXer4=";
 
         private const int Timeout = 60000;
 
@@ -95,7 +95,7 @@ namespace Ixtelin.GameManagerServiceLib
         public async Task<EgidUploadStatus> AddGameInfoAsync(string username, string password,
             GameSignature gameInfo, EgidAccountType accountType)
         {
-            var result = EgidUploadStatus.Error;
+            var result = EgidUploadStatus.UploadFailed;
             bool addGameInfoInProgress;
             lock (gameInfoLock)
             {
@@ -134,28 +134,28 @@ namespace Ixtelin.GameManagerServiceLib
 
                                 if (updateEntryGuidResponse.StatusCode == HttpStatusCode.NoContent)
                                 {
-                                    result = EgidUploadStatus.Success;
+                                    result = EgidUploadStatus.UploadSucceeded;
                                 }
                                 else
                                 {
-                                    result = EgidUploadStatus.Error;
+                                    result = EgidUploadStatus.UploadFailed;
                                     var warning = $"Request to edit EntryGuid after add game info failed with response status: {response.StatusCode}\r{response.ResponseData}";
                                     logger.Debug(warning);
                                 }
                             }
                             else
                             {
-                                result = EgidUploadStatus.Success;
+                                result = EgidUploadStatus.UploadSucceeded;
                             }
                         }
                         else
                         {
-                            result = EgidUploadStatus.Success;
+                            result = EgidUploadStatus.UploadSucceeded;
                         }
                     }
                     else
                     {
-                        result = EgidUploadStatus.Error;
+                        result = EgidUploadStatus.UploadFailed;
                         var warning = $"Request to add game info failed with response status: {response.StatusCode}\r{response.ResponseData}";
                         logger.Debug(warning);
                     }
@@ -164,7 +164,7 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     logger.Error("There was an exception thrown when requesting to add ExtendedGameInfo to the service, message: " + ex.Message,
                         ex);
-                    result = EgidUploadStatus.Error;
+                    result = EgidUploadStatus.UploadFailed;
                 }
 
                 lock (gameInfoLock)
@@ -174,7 +174,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                result = EgidUploadStatus.AlreadyInProgress;
+                result = EgidUploadStatus.UploadInProgress;
             }
 
             return result;
@@ -228,13 +228,13 @@ namespace Ixtelin.GameManagerServiceLib
                             {
                             }
 
-                           getAllProductionGameInfoStatus = EgidDownloadStatus.Success;
+                           getAllProductionGameInfoStatus = EgidDownloadStatus.DownloadSucceeded;
 
                             logger.Info("Request for all production game infos with succeeded");
                         }
                         else
                         {
-                            getAllProductionGameInfoStatus = EgidDownloadStatus.InProgress;
+                            getAllProductionGameInfoStatus = EgidDownloadStatus.UpdateNotAvailable;
                             warning = "Response from GetAllProductionGameInfos was empty";
                             
                             logger.Info(warning);
@@ -242,7 +242,7 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                     else
                     {
-                        getAllProductionGameInfoStatus = EgidDownloadStatus.Error;
+                        getAllProductionGameInfoStatus = EgidDownloadStatus.DownloadFailed;
                         warning = $"Request for all production game infos failed with response status: {response.StatusCode}";
 
                         logger.Info(warning);
@@ -255,7 +255,7 @@ namespace Ixtelin.GameManagerServiceLib
                         ex.Message;
                     logger.Error(warning, ex);
 
-                    getAllProductionGameInfoStatus = EgidDownloadStatus.Error;
+                    getAllProductionGameInfoStatus = EgidDownloadStatus.DownloadFailed;
                 }
 
                 lock (gameInfoLock)
@@ -265,7 +265,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                getAllProductionGameInfoStatus = EgidDownloadStatus.AlreadyInProgress;
+                getAllProductionGameInfoStatus = EgidDownloadStatus.DownloadInProgress;
             }
 
             return new GameInfoCollectionDownloadResult(
@@ -311,7 +311,7 @@ namespace Ixtelin.GameManagerServiceLib
                         if (!string.IsNullOrEmpty(response.ResponseData))
                         {
                             gameInfos = serializers.JsonSerializer.DeserializeString<List<GameSignature>>(response.ResponseData);
-                            getAllStagingGameInfoStatus = EgidDownloadStatus.Success;
+                            getAllStagingGameInfoStatus = EgidDownloadStatus.DownloadSucceeded;
                             try
                             {
 
@@ -326,7 +326,7 @@ namespace Ixtelin.GameManagerServiceLib
                         }
                         else
                         {
-                            getAllStagingGameInfoStatus = EgidDownloadStatus.InProgress;
+                            getAllStagingGameInfoStatus = EgidDownloadStatus.UpdateNotAvailable;
                             warning = "Response from GetAllStagingGameInfos was empty";
 
                             logger.Info(warning);
@@ -334,7 +334,7 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                     else
                     {
-                        getAllStagingGameInfoStatus = EgidDownloadStatus.Error;
+                        getAllStagingGameInfoStatus = EgidDownloadStatus.DownloadFailed;
                         warning = $"Request for all staging game infos failed with response status: {response.StatusCode}";
 
                         logger.Info(warning);
@@ -346,7 +346,7 @@ namespace Ixtelin.GameManagerServiceLib
                         "There was an exception thrown when requesting all staging game info from the service, message: " +
                         ex.Message;
                     logger.Error(warning, ex);
-                    getAllStagingGameInfoStatus = EgidDownloadStatus.Error;
+                    getAllStagingGameInfoStatus = EgidDownloadStatus.DownloadFailed;
                 }
 
                 lock (gameInfoLock)
@@ -356,7 +356,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                getAllStagingGameInfoStatus = EgidDownloadStatus.AlreadyInProgress;
+                getAllStagingGameInfoStatus = EgidDownloadStatus.DownloadInProgress;
             }
             return new GameInfoCollectionDownloadResult(
                 getAllStagingGameInfoStatus,
@@ -367,7 +367,7 @@ namespace Ixtelin.GameManagerServiceLib
         public async Task<PushToProductionUploadResult> PushStagingToProductionAsync(string username, string password,
             Guid gameGuid)
         {
-            var result = EgidUploadStatus.Error;
+            var result = EgidUploadStatus.UploadFailed;
 
             bool pushToProductionInProgress;
 
@@ -392,11 +392,11 @@ namespace Ixtelin.GameManagerServiceLib
                     var response = await request.ExecuteRequestAsync();
                     if (response.StatusCode == HttpStatusCode.NoContent)
                     {
-                        result = EgidUploadStatus.Success;
+                        result = EgidUploadStatus.UploadSucceeded;
                     }
                     else
                     {
-                        result = EgidUploadStatus.Error;
+                        result = EgidUploadStatus.UploadFailed;
                         var data = response.ResponseData;
                         logger.InfoFormat("Request to push game info to production failed with response status: {0}", response.StatusCode);
                     }
@@ -404,7 +404,7 @@ namespace Ixtelin.GameManagerServiceLib
                 catch (Exception e)
                 {
                     logger.ErrorFormat("There was an exception thrown when requesting to push game info to production, message: {0}", e.Message);
-                    result = EgidUploadStatus.Error;
+                    result = EgidUploadStatus.UploadFailed;
                     var msg = e.Message;
                 }
 
@@ -415,7 +415,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                result = EgidUploadStatus.AlreadyInProgress;
+                result = EgidUploadStatus.UploadInProgress;
             }
 
             return new PushToProductionUploadResult(gameGuid, result);
@@ -427,7 +427,7 @@ namespace Ixtelin.GameManagerServiceLib
             GameSignature gameInfo,
             EgidAccountType accountType)
         {
-            var result = EgidUploadStatus.Error;
+            var result = EgidUploadStatus.UploadFailed;
 
             bool updateGameInfoInProgress;
 
@@ -452,11 +452,11 @@ namespace Ixtelin.GameManagerServiceLib
                     var response = await request.ExecuteRequestAsync();
                     if (response.StatusCode == HttpStatusCode.NoContent)
                     {
-                        result = EgidUploadStatus.Success;
+                        result = EgidUploadStatus.UploadSucceeded;
                     }
                     else
                     {
-                        result = EgidUploadStatus.Error;
+                        result = EgidUploadStatus.UploadFailed;
                         var data = response.ResponseData;
                         logger.InfoFormat("Request to update game info failed with response status: {0}", response.StatusCode);
                     }
@@ -464,7 +464,7 @@ namespace Ixtelin.GameManagerServiceLib
                 catch (Exception e)
                 {
                     logger.ErrorFormat("There was an exception thrown when requesting to update ExtendedGameInfo to the service, message: {0}", e.Message);
-                    result = EgidUploadStatus.Error;
+                    result = EgidUploadStatus.UploadFailed;
                     var msg = e.Message;
                 }
 
@@ -475,7 +475,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                result = EgidUploadStatus.AlreadyInProgress;
+                result = EgidUploadStatus.UploadInProgress;
             }
 
             return new GameInfoUploadResult(result, gameInfo);
@@ -486,7 +486,7 @@ namespace Ixtelin.GameManagerServiceLib
         /// </summary>
         public void Initialize()
         {
-            mglPath = gameListAndSettingsManager.GetXmlFilename(GameListType.Default, true, null);
+            mglPath = gameListAndSettingsManager.GetXmlFilename(GameListType.MASTER_LIST, true, null);
             mglLastDownloadedPath = mglPath + ".last";
         }
 
@@ -552,7 +552,7 @@ namespace Ixtelin.GameManagerServiceLib
                     var request = BuildGetLatestMglRequest(HttpMethod.GET, cachedMglMd5Hash);
                     var response = await request.ExecuteRequestAsync2();
 
-                    OnMglDownloadStatusNotificationEvent(EgidDownloadStatus.InProgress);
+                    OnMglDownloadStatusNotificationEvent(EgidDownloadStatus.DownloadRequested);
 
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
@@ -567,13 +567,13 @@ namespace Ixtelin.GameManagerServiceLib
 
                             if (!string.IsNullOrEmpty(responseMd5Hash))
                             {
-                                status = EgidDownloadStatus.Success;
+                                status = EgidDownloadStatus.DownloadSucceeded;
 
                                 var gsl = serializers.XmlSerializer.DeserializeString<GameSignatureList>(response.ResponseData, true);
 
                                 if (gsl == null || gsl.Info == null)
                                 {
-                                    status = EgidDownloadStatus.Error;
+                                    status = EgidDownloadStatus.DownloadFailed;
                                     logger?.Error("response data could not be properly deserialized");
                                 }
                                 else
@@ -586,7 +586,7 @@ namespace Ixtelin.GameManagerServiceLib
                                     }
                                     else
                                     {
-                                        status = EgidDownloadStatus.Warning;
+                                        status = EgidDownloadStatus.UpdateNotAvailable;
 
                                         var warning =
                                             string.Format(
@@ -602,32 +602,32 @@ namespace Ixtelin.GameManagerServiceLib
                             }
                             else
                             {
-                                status = EgidDownloadStatus.Corrupted;
+                                status = EgidDownloadStatus.DownloadCorrupted;
                                 logger?.InfoFormat(
                                     "request for latest mgl was corrupted md5 hash of downloaded file did not match the etag response hash");
                             }
                         }
                         else
                         {
-                            status = EgidDownloadStatus.Corrupted;
+                            status = EgidDownloadStatus.DownloadCorrupted;
                             logger?.InfoFormat("request for latest mgl was corrupted because responseData was null or empty");
                         }
                     }
                     else if (response.StatusCode == HttpStatusCode.NotModified)
                     {
-                        status = EgidDownloadStatus.Warning;
+                        status = EgidDownloadStatus.UpdateNotAvailable;
                         logger?.InfoFormat("request for latest mgl did not have an update available");
                     }
                     else
                     {
-                        status = EgidDownloadStatus.Error;
+                        status = EgidDownloadStatus.DownloadFailed;
                         logger?.ErrorFormat("request for latest mgl failed with status code: {0}", response.StatusCode);
                     }
                 }
                 catch (Exception ex)
                 {
-                    OnMglDownloadStatusNotificationEvent(EgidDownloadStatus.Error);
-                    status = EgidDownloadStatus.Error;
+                    OnMglDownloadStatusNotificationEvent(EgidDownloadStatus.DownloadFailed);
+                    status = EgidDownloadStatus.DownloadFailed;
                     logger?.ErrorFormat("GetLatestMgl threw an exception: {0}", ex.Message);
                 }
 
@@ -638,10 +638,10 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                status = EgidDownloadStatus.AlreadyInProgress;
+                status = EgidDownloadStatus.DownloadInProgress;
             }
 
-            if (status == EgidDownloadStatus.Success)
+            if (status == EgidDownloadStatus.DownloadSucceeded)
                 logger?.DebugFormat($"Latest MGL Downloaded");
 
             OnMglDownloadStatusNotificationEvent(status);

@@ -27,7 +27,6 @@ using log4net.Config;
 using SteamKit2;
 using ValveKeyValue;
 
-using Ixtelin.Analytics;
 using Ixtelin.GameScannerCommon;
 
 using ProtoBuf;
@@ -41,8 +40,8 @@ namespace Ixtelin.GameManagerServiceLib
         private static readonly string DefaultGameColor = "Black";
         private static string defaultUserProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         private static readonly string EpicUrlPrefix = @"com.epicgames.launcher://apps/";
-        private static readonly string iv = "<AES_IV_PLACEHOLDER>";
-        private static readonly string key = "<AES_KEY_PLACEHOLDER>";
+        private static readonly string iv = "k1f8Nyb7TIGPYPx+SM8CFg==";
+        private static readonly string key = "GcF/QhYmUFp807k/pCiwZ9Ab7c9DRQexFvOdh/BXer4=";
         private static Guid leagueOfLegendsEntryGuid = Guid.Parse ("28BA5B27-1D1A-41F7-B532-019EC04B78BC");
         private static readonly string SteamAppsFolder = "steamapps";
         private static readonly string SteamUrlPrefix = @"steam://rungameid/";
@@ -702,7 +701,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                             // Battle.net launch URLs beginning with "battlenet" are cleared in
                             // both the user and the local list.
-                            if (game.SourceEx == GameSignature.GameSourceEx.BattleNet)
+                            if (game.SourceEx == GameSignature.GameSourceEx.BATTLENET)
                             {
                                 if (game.LaunchUrl?.StartsWith("battlenet") == true)
                                 {
@@ -776,7 +775,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 }
                             }
 
-                            if (game.SourceEx == GameSignature.GameSourceEx.BattleNet)
+                            if (game.SourceEx == GameSignature.GameSourceEx.BATTLENET)
                             {
                                 if (game.LaunchUrl?.StartsWith("battlenet") == true)
                                 {

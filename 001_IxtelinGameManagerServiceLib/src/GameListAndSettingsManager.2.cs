@@ -1,5 +1,5 @@
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ namespace Ixtelin.GameManagerServiceLib
 			{
 				lastUserId = userId;
 			}
-			GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.Success;
+			GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.GS_SUCCESS;
 			if (File.Exists(masterGameListDefaultPath))
 			{
 				masterGameListPath = masterGameListDefaultPath;
@@ -54,10 +54,10 @@ namespace Ixtelin.GameManagerServiceLib
 				else
 				{
 					LogMessage("Master List not found");
-					gameScannerErrorCode = GameScannerErrorCode.FileNotFound;
+					gameScannerErrorCode = GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
 				}
 			}
-			if (gameScannerErrorCode != GameScannerErrorCode.Success)
+			if (gameScannerErrorCode != GameScannerErrorCode.GS_SUCCESS)
 			{
 				return gameScannerErrorCode;
 			}
@@ -162,17 +162,17 @@ namespace Ixtelin.GameManagerServiceLib
 				else
 				{
 					LogMessage("No game found in the local MasterGameList!!");
-					gameScannerErrorCode = GameScannerErrorCode.EmptyFile;
+					gameScannerErrorCode = GameScannerErrorCode.GS_MASTER_LIST_EMPTY;
 				}
 			}
 			else
 			{
 
 				LogMessage("No MasterGameList found locally!! ");
-				gameScannerErrorCode = GameScannerErrorCode.FileNotFound;
+				gameScannerErrorCode = GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
 			}
 
-			if (gameScannerErrorCode != GameScannerErrorCode.Success)
+			if (gameScannerErrorCode != GameScannerErrorCode.GS_SUCCESS)
 			{
 				return gameScannerErrorCode;
 			}
@@ -367,11 +367,11 @@ namespace Ixtelin.GameManagerServiceLib
 			{
 				if (gameSettings.ATT_IsFavorite)
 				{
-					return GameAttributeState.On;
+					return GameAttributeState.TRUE;
 				}
-				return GameAttributeState.Off;
+				return GameAttributeState.FALSE;
 			}
-			return GameAttributeState.None;
+			return GameAttributeState.NOT_FOUND;
 		}
 
 		public string GetGameColor(GameInfo gameInfo, string userId)
@@ -399,7 +399,7 @@ namespace Ixtelin.GameManagerServiceLib
 						// Determine the color of the game
 						string gameColor = ExtractBackgroundColor(gs.DisplayIconPath);
 						gameSettings.ATT_GameColor = gameColor;
-						SetGameSettings(GameSignature.GameAttribute.GameColor, gameSettings, false, userId, false);
+						SetGameSettings(GameSignature.GameAttribute.GAME_COLOR, gameSettings, false, userId, false);
 					}
 				}
 				// The check is repeated because the signature may not be found, leaving the color
@@ -435,7 +435,7 @@ namespace Ixtelin.GameManagerServiceLib
 						// Determine the color of the game
 						string gameColor = ExtractBackgroundColor(gs.DisplayIconPath);
 						gameSettings.ATT_GameColor = gameColor;
-						SetGameSettings(GameSignature.GameAttribute.GameColor, gameSettings, false, userId, false);
+						SetGameSettings(GameSignature.GameAttribute.GAME_COLOR, gameSettings, false, userId, false);
 					}
 				}
 				if (!string.IsNullOrEmpty(gameSettings.ATT_GameColor))

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -60,10 +60,10 @@ namespace Ixtelin.GameManagerServiceLib
 
             if (gss != null)
             {
-                return gss.ATT_IsHidden ? GameAttributeState.ATTRIBUTE_ON : GameAttributeState.ATTRIBUTE_OFF;
+                return gss.ATT_IsHidden ? GameAttributeState.TRUE : GameAttributeState.FALSE;
             }
 
-            return GameAttributeState.ATTRIBUTE_NOT_SET;
+            return GameAttributeState.NOT_FOUND;
         }
 
         public GameAttributeState GetHwBoostState(GameInfo gameInfo, string userId)
@@ -74,10 +74,10 @@ namespace Ixtelin.GameManagerServiceLib
 
             if (gss != null)
             {
-                return gss.ATT_IsHWBoostON ? GameAttributeState.ATTRIBUTE_ON : GameAttributeState.ATTRIBUTE_OFF;
+                return gss.ATT_IsHWBoostON ? GameAttributeState.TRUE : GameAttributeState.FALSE;
             }
 
-            return GameAttributeState.ATTRIBUTE_NOT_SET;
+            return GameAttributeState.NOT_FOUND;
         }
 
         public string GetIconFolder(string userId)
@@ -190,7 +190,7 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         using (var aes = CreateAes())
                         {
-                            localGameListXml = serializers.CryptoXmlSerializer.DeserializePath<GameSignatureList>(aes, fileName);
+                            localGameListXml = serializers.CryptoXmlSerializer.DeserializePath<GameSignatureList>(aes, fileName, false);
                         }
                     }
                     else
@@ -372,10 +372,10 @@ namespace Ixtelin.GameManagerServiceLib
 
             if (gss != null)
             {
-                return gss.GetIsOverlayOn(appName) ? GameAttributeState.ATTRIBUTE_ON : GameAttributeState.ATTRIBUTE_OFF;
+                return gss.GetIsOverlayOn(appName) ? GameAttributeState.TRUE : GameAttributeState.FALSE;
             }
 
-            return GameAttributeState.ATTRIBUTE_NOT_SET;
+            return GameAttributeState.NOT_FOUND;
         }
 
         public GameAttributeOption GetOverlaySupportOption(Guid entryGuid, string gameId, string userId)
@@ -386,15 +386,15 @@ namespace Ixtelin.GameManagerServiceLib
             var gameSignature = GetGameSignature(entryGuid, userId) ?? GetGameSignature(gameId, userId);
             if (gameSignature == null)
             {
-                attr = GameAttributeOption.ATTRIBUTE_NOT_SUPPORTED;
+                attr = GameAttributeOption.NOT_FOUND;
             }
             else
             {
                 // Overlay support counts as enabled only when OverlayEnabled is exactly the string
                 // "1". Any other value, including null, counts as supported but not enabled.
                 attr = gameSignature.OverlayEnabled == "1"
-                    ? GameAttributeOption.ATTRIBUTE_SUPPORTED_AND_ENABLED
-                    : GameAttributeOption.ATTRIBUTE_SUPPORTED_AND_NOT_ENABLED;
+                    ? GameAttributeOption.TRUE
+                    : GameAttributeOption.FALSE;
             }
 
             return attr;
@@ -423,7 +423,7 @@ namespace Ixtelin.GameManagerServiceLib
                     // use the new provider to decode the existing game last played file
                     using (var aes = CreateAes())
                     {
-                        gameLastPlayedXml = serializers.CryptoXmlSerializer.DeserializePath<GameLastPlayedList>(aes, fileName);
+                        gameLastPlayedXml = serializers.CryptoXmlSerializer.DeserializePath<GameLastPlayedList>(aes, fileName, false);
                     }
                 }
                 else
@@ -627,7 +627,7 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     using (var aes = CreateAes())
                     {
-                        gameSignatureList = serializers.CryptoXmlSerializer.DeserializePath<GameSignatureList>(aes, fileName);
+                        gameSignatureList = serializers.CryptoXmlSerializer.DeserializePath<GameSignatureList>(aes, fileName, false);
                     }
                 }
                 else
@@ -826,27 +826,27 @@ namespace Ixtelin.GameManagerServiceLib
             string path;
             switch (gameListType)
             {
-                case GameListType.Master:
+                case GameListType.MASTER_LIST:
                     path = masterGameListPath;
                     LogMessage("GetXmlFilename: " + path);
                     break;
 
-                case GameListType.Local:
+                case GameListType.LOCAL_LIST:
                     path = GetLocalGameListPath(userId);
                     LogMessage("GetXmlFilename: " + path);
                     break;
 
-                case GameListType.User:
+                case GameListType.USER_LIST:
                     path = GetUserGameListPath(userId);
                     LogMessage("GetXmlFilename: " + path);
                     break;
 
-                case GameListType.Setting:
+                case GameListType.SETTINGS_LIST:
                     path = GetGameSettingsListPath(userId);
                     LogMessage("GetXmlFilename: " + path);
                     break;
 
-                case GameListType.History:
+                case GameListType.HISTORY_LIST:
                     path = GetGameHistoryListPath(userId);
                     LogMessage("GetXmlFilename: " + path);
                     break;
@@ -872,27 +872,27 @@ namespace Ixtelin.GameManagerServiceLib
             string filepath;
             switch (gameListType)
             {
-                case GameListType.Master:
+                case GameListType.MASTER_LIST:
                     path = Path.GetDirectoryName(masterGameListPath);
                     LogMessage("GetXmlFolder: MasterGameList.xml Path = " + masterGameListPath);
                     break;
-                case GameListType.Local:
+                case GameListType.LOCAL_LIST:
                     filepath = GetLocalGameListPath(userId);
                     path = Path.GetDirectoryName(filepath);
                     LogMessage("GetXmlFolder: LocalGameList.xml Path = " + filepath);
                     break;
-                case GameListType.User:
+                case GameListType.USER_LIST:
                     filepath = GetUserGameListPath(userId);
                     path = Path.GetDirectoryName(filepath);
                     LogMessage("GetXmlFolder: UserGameList.xml Path = " + filepath);
                     break;
-                case GameListType.Setting:
+                case GameListType.SETTINGS_LIST:
                     filepath = GetGameSettingsListPath(userId);
                     path = Path.GetDirectoryName(filepath);
                     LogMessage("GetXmlFolder: GameSettingsList.xml Path = " + filepath);
                     break;
 
-                case GameListType.History:
+                case GameListType.HISTORY_LIST:
                     filepath = GetGameHistoryListPath(userId);
                     path = Path.GetDirectoryName(filepath);
                     LogMessage("GetXmlFolder: GameHistoryList.xml Path = " + filepath);

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 namespace Ixtelin.GameManagerServiceLib
 {
     public partial class GameListAndSettingsManager : IGameListAndSettingsManager
@@ -129,7 +129,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             if (signature == null)
             {
-                return GameScannerErrorCode.GS_ERROR_BAD_PARAMETER;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             // Removal is refused while a scan runs, because the scan rewrites the same lists.
@@ -185,7 +185,7 @@ namespace Ixtelin.GameManagerServiceLib
                         // no such game
                         LogMessage(
                             @"RemoveGameInLocalGameList: Failed to remove a game from the Local Game List" + signature.DisplayName);
-                        result = GameScannerErrorCode.GS_GAME_REMOVE_FAILED;
+                        result = GameScannerErrorCode.GS_LOCAL_LIST_ITEM_NOT_FOUND;
                     }
                 }
                 else
@@ -194,12 +194,12 @@ namespace Ixtelin.GameManagerServiceLib
                     LogMessage(@"RemoveGameInLocalGameList: Failed to remove a game from the Local Game List" + signature.DisplayName);
                     // Both this result and GS_GAME_REMOVE_FAILED mean the game was not removed.
                     // Here the user has no list at all; there the list lacks the game.
-                    result = GameScannerErrorCode.GS_GAME_NOT_IN_LIST;
+                    result = GameScannerErrorCode.GS_LOCAL_LIST_NOT_FOUND;
                 }
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(@"RemoveGameInLocalGameList threw an exception: " + ex.Message);
             }
             finally
@@ -220,7 +220,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             if (signature == null)
             {
-                return GameScannerErrorCode.GS_ERROR_BAD_PARAMETER;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             if (gameScannerState != null && gameScannerState.IsScanning)
@@ -270,19 +270,19 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         // no such game
                         LogMessage(@"RemoveGameInUserGameList: Failed to remove a game from the User's Game List" + signature.DisplayName);
-                        result = GameScannerErrorCode.GS_USER_GAME_REMOVE_FAILED;
+                        result = GameScannerErrorCode.GS_USER_LIST_ITEM_NOT_FOUND;
                     }
                 }
                 else
                 {
                     // no such game
                     LogMessage(@"RemoveGameInUserGameList: Failed to remove a game from User's Game List" + signature.DisplayName);
-                    result = GameScannerErrorCode.GS_USER_GAME_NOT_IN_LIST;
+                    result = GameScannerErrorCode.GS_USER_LIST_NOT_FOUND;
                 }
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(@"RemoveGameInUserGameList threw an exception: " + ex.Message);
             }
             finally
@@ -307,14 +307,14 @@ namespace Ixtelin.GameManagerServiceLib
             // An empty GameInfo is refused before any lock is taken or any file is touched.
             if (gameInfo.IsNullOrEmptyInfo())
             {
-                return GameScannerErrorCode.GS_ERROR_INVALID_PARAMETER;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             var actualUserId = GetSafeUserId(userId);
             var gameSettingsListPath = GetGameSettingsListPath(actualUserId);
             var rigGameSettingsListPath = GetGameSettingsListRigPath(actualUserId);
 
-            var result = GameScannerErrorCode.GS_SERVICE_ERROR;
+            var result = GameScannerErrorCode.GS_FAILED;
             var rigBroadcast = false;
             try
             {
@@ -349,7 +349,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(string.Format("RemoveGameSettings threw an exception: {0}", ex.Message));
             }
             finally
@@ -377,12 +377,12 @@ namespace Ixtelin.GameManagerServiceLib
         {
             if (gameInfo.IsNullOrEmptyInfo())
             {
-                return GameScannerErrorCode.GS_ERROR_INVALID_PARAMETER;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             var actualUserId = GetSafeUserId(userId);
 
-            var result = GameScannerErrorCode.GS_SERVICE_ERROR;
+            var result = GameScannerErrorCode.GS_FAILED;
             try
             {
                 storageLockGsl.EnterWriteLock();
@@ -400,7 +400,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(string.Format("RemoveGameSettingsFromCache threw an exception: {0}", ex.Message));
             }
             finally
@@ -456,7 +456,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(@"SaveExtendedLocalGameList threw an exception: " + ex.Message);
             }
             finally
@@ -582,7 +582,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(@"SaveLocalGameList threw an exception: " + ex.Message);
             }
             finally
@@ -645,7 +645,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                result = GameScannerErrorCode.GS_SERVICE_ERROR;
+                result = GameScannerErrorCode.GS_FAILED;
                 LogMessage(@"SaveUserGameList threw an exception: " + ex.Message);
             }
             finally
@@ -671,7 +671,7 @@ namespace Ixtelin.GameManagerServiceLib
             var gameSettings = GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
 
             gameSettings.ATT_DisplayAlias = alias;
-            return SetGameSettings(GameSignature.GameAttribute.ATT_DISPLAY_ALIAS, gameSettings, true, userId, true);
+            return SetGameSettings(GameSignature.GameAttribute.ALIAS, gameSettings, true, userId, true);
         }
 
         public GameScannerErrorCode SetFavoriteState(GameInfo gameInfo, bool newState, string userId)
@@ -679,7 +679,7 @@ namespace Ixtelin.GameManagerServiceLib
             var gameSettings = GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
 
             gameSettings.ATT_IsFavorite = newState;
-            return SetGameSettings(GameSignature.GameAttribute.ATT_IS_FAVORITE, gameSettings, true, userId, true);
+            return SetGameSettings(GameSignature.GameAttribute.FAVORITE_STATE, gameSettings, true, userId, true);
         }
 
         public GameScannerErrorCode SetGameColor(GameInfo gameInfo, string gameColor, string userId)
@@ -700,13 +700,13 @@ namespace Ixtelin.GameManagerServiceLib
 
             if (color == null)
             {
-                return GameScannerErrorCode.GS_ERROR_BAD_PARAMETER;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             var gameSettings = GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
 
             gameSettings.ATT_GameColor = gameColor;
-            return SetGameSettings(GameSignature.GameAttribute.ATT_GAME_COLOR, gameSettings, true, userId, true);
+            return SetGameSettings(GameSignature.GameAttribute.GAME_COLOR, gameSettings, true, userId, true);
         }
 
         public void SetGameScannerState(IGameScannerState state)

@@ -1,7 +1,7 @@
 namespace Ixtelin.GameManagerServiceLib
 {
     using Ixtelin.GameScannerCommon;
-    using Ixtelin.GameScannerCommon.Common;
+    using static Ixtelin.GameScannerCommon.Common;
 
     using System;
     using System.Collections.Generic;
@@ -32,19 +32,19 @@ namespace Ixtelin.GameManagerServiceLib
                 string.IsNullOrEmpty(newSettings.INFO_GameID) &&
                 string.IsNullOrEmpty(newSettings.INFO_LaunchExe))
             {
-                return GameScannerErrorCode.INVALID_SETTINGS_FORMAT;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             // Writes are refused while a scan is running, and the caller gets
             // STORAGE_GAMESCAN_ISRUNNING and may retry later.
             if (this.gameScannerState.IsScanning)
             {
-                return GameScannerErrorCode.STORAGE_GAMESCAN_ISRUNNING;
+                return GameScannerErrorCode.GS_SCAN_IN_PROGRESS;
             }
 
             string safeUserId = GetSafeUserId(userId);
 
-            GameScannerErrorCode errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+            GameScannerErrorCode errorCode = GameScannerErrorCode.GS_SUCCESS;
             GameSettings gameSettings = null;
 
             try
@@ -94,59 +94,59 @@ namespace Ixtelin.GameManagerServiceLib
                 // GameSettings for a single-field update.
                 switch (attribute)
                 {
-                    case GameSignature.GameAttribute.DisplayName:
+                    case GameSignature.GameAttribute.ALIAS:
                         gameSettings.ATT_DisplayAlias = newSettings.ATT_DisplayAlias;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.IsFavorite:
+                    case GameSignature.GameAttribute.FAVORITE_STATE:
                         gameSettings.ATT_IsFavorite = newSettings.ATT_IsFavorite;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.IsHidden:
+                    case GameSignature.GameAttribute.HIDDEN_STATE:
                         gameSettings.ATT_IsHidden = newSettings.ATT_IsHidden;
                         atLeastOneFieldHasSource = true;
                         break;
                     // The overlay has a global flag and a per-app flag. Both are copied together
                     // so they stay consistent with the values SetIsOverlayOn placed on
                     // newSettings.
-                    case GameSignature.GameAttribute.IsOverlayON:
+                    case GameSignature.GameAttribute.OVERLAY_STATE:
                         gameSettings.ATT_IsOverlayON = newSettings.ATT_IsOverlayON;
                         gameSettings.ATT_PerAppIsOverlayON = newSettings.ATT_PerAppIsOverlayON;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.IsHWBoostON:
+                    case GameSignature.GameAttribute.HWBOOST_STATE:
                         gameSettings.ATT_IsHWBoostON = newSettings.ATT_IsHWBoostON;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.EntryGuid:
+                    case GameSignature.GameAttribute.ENTRY_GUID:
                         gameSettings.INFO_EntryGUID = newSettings.INFO_EntryGUID;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.WorkingDirectory:
+                    case GameSignature.GameAttribute.WORKING_DIR:
                         gameSettings.ATT_WorkingDirectory = newSettings.ATT_WorkingDirectory;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.UserTotalPlayedTime:
+                    case GameSignature.GameAttribute.TOTAL_PLAYED_TIME:
                         gameSettings.ATT_UserTotalPlayedTime = newSettings.ATT_UserTotalPlayedTime;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.UserLastInteractTime:
+                    case GameSignature.GameAttribute.LAST_INTERACT_TIME:
                         gameSettings.ATT_UserLastInteractTime = newSettings.ATT_UserLastInteractTime;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.UserLaunchParams:
+                    case GameSignature.GameAttribute.LAUNCH_PARAMS:
                         gameSettings.ATT_UserLaunchParams = newSettings.ATT_UserLaunchParams;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.UserTotalGamePlayTime:
+                    case GameSignature.GameAttribute.TOTAL_GAMEPLAY_COUNT:
                         gameSettings.ATT_UserTotalGameplayCount = newSettings.ATT_UserTotalGameplayCount;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.GameColor:
+                    case GameSignature.GameAttribute.GAME_COLOR:
                         gameSettings.ATT_GameColor = newSettings.ATT_GameColor;
                         atLeastOneFieldHasSource = true;
                         break;
-                    case GameSignature.GameAttribute.All:
+                    case GameSignature.GameAttribute.ALL:
                         gameSettings.ATT_DisplayAlias = newSettings.ATT_DisplayAlias;
                         gameSettings.ATT_WorkingDirectory = newSettings.ATT_WorkingDirectory;
                         gameSettings.ATT_UserTotalPlayedTime = newSettings.ATT_UserTotalPlayedTime;
@@ -166,7 +166,7 @@ namespace Ixtelin.GameManagerServiceLib
                     // in-memory list that gets discarded.
                     default:
                         atLeastOneFieldHasSource = false;
-                        errorCode = GameScannerErrorCode.INVALID_ARGUMENT;
+                        errorCode = GameScannerErrorCode.GS_BAD_INFO;
                         LogMessage($"GS_SetGameSettings: Failed to save because of an unknown attribute - {attribute}");
                         break;
                 }
@@ -181,7 +181,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception e)
             {
-                errorCode = GameScannerErrorCode.STORAGE_EXCEPTION;
+                errorCode = GameScannerErrorCode.GS_FAILED;
                 LogMessage($"SetGameSettings threw an exception: {e.Message}");
             }
             finally
@@ -211,12 +211,12 @@ namespace Ixtelin.GameManagerServiceLib
                 string.IsNullOrEmpty(newSettings.INFO_GameID) &&
                 string.IsNullOrEmpty(newSettings.INFO_LaunchExe))
             {
-                return GameScannerErrorCode.INVALID_SETTINGS_FORMAT;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             string safeUserId = GetSafeUserId(userId);
 
-            GameScannerErrorCode errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+            GameScannerErrorCode errorCode = GameScannerErrorCode.GS_SUCCESS;
             bool atLeastOneFieldHasSource = false;
 
             try
@@ -247,7 +247,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception e)
             {
-                errorCode = GameScannerErrorCode.STORAGE_EXCEPTION;
+                errorCode = GameScannerErrorCode.GS_FAILED;
                 LogMessage($"SetGameSettingsCache threw an exception: {e.Message}");
             }
             finally
@@ -273,14 +273,14 @@ namespace Ixtelin.GameManagerServiceLib
             // gameInfo, so the identity check in SetGameSettings passes.
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_IsHidden = newState;
-            return this.SetGameSettings(GameSignature.GameAttribute.IsHidden, gameSettings, true, userId);
+            return this.SetGameSettings(GameSignature.GameAttribute.HIDDEN_STATE, gameSettings, true, userId);
         }
 
         public GameScannerErrorCode SetHWBoostState(GameInfo gameInfo, bool newState, string userId)
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_IsHWBoostON = newState;
-            return this.SetGameSettings(GameSignature.GameAttribute.IsHWBoostON, gameSettings, true, userId);
+            return this.SetGameSettings(GameSignature.GameAttribute.HWBOOST_STATE, gameSettings, true, userId);
         }
 
         /// <summary>
@@ -288,15 +288,15 @@ namespace Ixtelin.GameManagerServiceLib
         /// </summary>
         public GameScannerErrorCode SetInteractTime(GameInfo gameInfo, DateTime dateTime, string userId)
         {
-            GameScannerErrorCode errorCode = GameScannerErrorCode.STORAGE_GAMESIGNATURE_NOTFOUND;
+            GameScannerErrorCode errorCode = GameScannerErrorCode.GS_GAME_NOT_FOUND;
             string safeUserId = GetSafeUserId(userId);
 
             // Empty game info could never match a signature, so it is rejected before any lock is
             // taken.
             if (gameInfo.IsNullOrEmptyInfo())
             {
-                LogMessage("SetInteractTime " + GameScannerErrorCode.INVALID_ARGUMENT);
-                return GameScannerErrorCode.INVALID_ARGUMENT;
+                LogMessage("SetInteractTime " + GameScannerErrorCode.GS_BAD_INFO);
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             GameSignature gameSignature = null;
@@ -337,7 +337,7 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         this.serializers.CryptoXmlSerializer.Serialize(aes, signatureList, localGameListPath);
                     }
-                    errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+                    errorCode = GameScannerErrorCode.GS_SUCCESS;
                 }
 
                 this.storageLockLgl.ExitWriteLock();
@@ -379,7 +379,7 @@ namespace Ixtelin.GameManagerServiceLib
                         {
                             this.serializers.CryptoXmlSerializer.Serialize(aes, signatureList, userGameListPath);
                         }
-                        errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+                        errorCode = GameScannerErrorCode.GS_SUCCESS;
                     }
                 }
             }
@@ -415,7 +415,7 @@ namespace Ixtelin.GameManagerServiceLib
         /// </summary>
         public GameScannerErrorCode SetLastPlayedGame(GameInfo gameInfo, DateTime dateTime, string userId)
         {
-            GameScannerErrorCode errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+            GameScannerErrorCode errorCode = GameScannerErrorCode.GS_SUCCESS;
 
             try
             {
@@ -523,7 +523,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.SetIsOverlayOn(appName, newState);
-            GameScannerErrorCode errorCode = this.SetGameSettings(GameSignature.GameAttribute.IsOverlayON, gameSettings, true, userId);
+            GameScannerErrorCode errorCode = this.SetGameSettings(GameSignature.GameAttribute.OVERLAY_STATE, gameSettings, true, userId);
 
             // Other settings entries that share the same launch exe, compared case-insensitively
             // in the current culture, get the same overlay state.
@@ -538,7 +538,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (settings.GetIsOverlayOn(appName) != newState)
                     {
                         settings.SetIsOverlayOn(appName, newState);
-                        this.SetGameSettings(GameSignature.GameAttribute.IsOverlayON, settings, true, userId);
+                        this.SetGameSettings(GameSignature.GameAttribute.OVERLAY_STATE, settings, true, userId);
                     }
                 }
             }
@@ -557,14 +557,14 @@ namespace Ixtelin.GameManagerServiceLib
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_UserLastInteractTime = dateTime;
-            return this.SetGameSettings(GameSignature.GameAttribute.UserLastInteractTime, gameSettings, true, userId, notifySettingsChanged);
+            return this.SetGameSettings(GameSignature.GameAttribute.LAST_INTERACT_TIME, gameSettings, true, userId, notifySettingsChanged);
         }
 
         public GameScannerErrorCode SetUserLaunchParameters(GameInfo gameInfo, string newLaunchParams, string userId)
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_UserLaunchParams = newLaunchParams;
-            return this.SetGameSettings(GameSignature.GameAttribute.UserLaunchParams, gameSettings, true, userId);
+            return this.SetGameSettings(GameSignature.GameAttribute.LAUNCH_PARAMS, gameSettings, true, userId);
         }
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_UserTotalGameplayCount = count;
-            return this.SetGameSettings(GameSignature.GameAttribute.UserTotalGamePlayTime, gameSettings, true, userId, notifySettingsChanged);
+            return this.SetGameSettings(GameSignature.GameAttribute.TOTAL_GAMEPLAY_COUNT, gameSettings, true, userId, notifySettingsChanged);
         }
 
         public GameScannerErrorCode SetUserTotalPlayedTime(GameInfo gameInfo, int minutes, string userId)
@@ -601,7 +601,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_UserTotalPlayedTime = seconds;
-            return this.SetGameSettings(GameSignature.GameAttribute.UserTotalPlayedTime, gameSettings, true, userId, notifySettingsChanged);
+            return this.SetGameSettings(GameSignature.GameAttribute.TOTAL_PLAYED_TIME, gameSettings, true, userId, notifySettingsChanged);
         }
 
         public GameScannerErrorCode SetWorkingDirectory(GameInfo gameInfo, string workingDirectory, string userId)
@@ -609,12 +609,12 @@ namespace Ixtelin.GameManagerServiceLib
             // The directory must exist when the call is made, otherwise nothing is stored.
             if (!Directory.Exists(workingDirectory))
             {
-                return GameScannerErrorCode.INVALID_ARGUMENT;
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             GameSettings gameSettings = this.GetGameSettings(gameInfo, userId) ?? new GameSettings(gameInfo);
             gameSettings.ATT_WorkingDirectory = workingDirectory;
-            return this.SetGameSettings(GameSignature.GameAttribute.WorkingDirectory, gameSettings, true, userId);
+            return this.SetGameSettings(GameSignature.GameAttribute.WORKING_DIR, gameSettings, true, userId);
         }
 
         public void Unregister()
@@ -631,13 +631,13 @@ namespace Ixtelin.GameManagerServiceLib
 
         public GameScannerErrorCode UpdateDisplayIcon(GameInfo gameInfo, string path, string userId)
         {
-            GameScannerErrorCode errorCode = GameScannerErrorCode.STORAGE_GAMESIGNATURE_NOTFOUND;
+            GameScannerErrorCode errorCode = GameScannerErrorCode.GS_GAME_NOT_FOUND;
             string safeUserId = GetSafeUserId(userId);
 
             if (gameInfo.IsNullOrEmptyInfo())
             {
-                LogMessage("UpdateDisplayIcon " + GameScannerErrorCode.INVALID_ARGUMENT);
-                return GameScannerErrorCode.INVALID_ARGUMENT;
+                LogMessage("UpdateDisplayIcon " + GameScannerErrorCode.GS_BAD_INFO);
+                return GameScannerErrorCode.GS_BAD_INFO;
             }
 
             GameSignature gameSignature = null;
@@ -674,7 +674,7 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         this.serializers.CryptoXmlSerializer.Serialize(aes, signatureList, localGameListPath);
                     }
-                    errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+                    errorCode = GameScannerErrorCode.GS_SUCCESS;
                 }
 
                 // Same as in SetInteractTime: the local list lock is released before notifying and
@@ -719,13 +719,13 @@ namespace Ixtelin.GameManagerServiceLib
                         {
                             this.serializers.CryptoXmlSerializer.Serialize(aes, signatureList, userGameListPath);
                         }
-                        errorCode = GameScannerErrorCode.E_RZ_SUCCESS;
+                        errorCode = GameScannerErrorCode.GS_SUCCESS;
                     }
                 }
             }
             catch (Exception e)
             {
-                errorCode = GameScannerErrorCode.STORAGE_EXCEPTION;
+                errorCode = GameScannerErrorCode.GS_FAILED;
                 LogMessage($"UpdateDisplayIcon threw an exception: {e.Message}");
             }
             finally
@@ -751,7 +751,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         public GameScannerErrorCode UpdateGameParameters(GameInfo gameInfo, string newAlias, string newLaunchParams, bool newOverlayState, string userId, string appName)
         {
-            GameScannerErrorCode res = GameScannerErrorCode.E_RZ_SUCCESS;
+            GameScannerErrorCode res = GameScannerErrorCode.GS_SUCCESS;
             // An empty alias leaves the current alias unchanged.
             if (!string.IsNullOrEmpty(newAlias))
             {
@@ -760,14 +760,14 @@ namespace Ixtelin.GameManagerServiceLib
 
             // Each step runs only if the step before it succeeded. The first failure stops the
             // sequence and is returned.
-            if (res == GameScannerErrorCode.E_RZ_SUCCESS)
+            if (res == GameScannerErrorCode.GS_SUCCESS)
             {
                 res = this.SetOverlayState(gameInfo, newOverlayState, userId, appName);
             }
 
             // A null value leaves the launch parameters unchanged, but an empty string is saved
             // and clears them.
-            if (newLaunchParams != null && res == GameScannerErrorCode.E_RZ_SUCCESS)
+            if (newLaunchParams != null && res == GameScannerErrorCode.GS_SUCCESS)
             {
                 res = this.SetUserLaunchParameters(gameInfo, newLaunchParams, userId);
             }

@@ -1,5 +1,5 @@
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -112,7 +112,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                updateStatus = GameScannerErrorCode.GS_GAMESIGNATURE_NOT_FOUND;
+                updateStatus = GameScannerErrorCode.GS_GAME_NOT_FOUND;
             }
 
             // Any non-success result from the local list, including a save error, falls through to
@@ -120,7 +120,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (updateStatus != GameScannerErrorCode.GS_SUCCESS)
             {
                 // then lookup existing UGL game signature
-                GameSignature uglGameSignature = this.GetUserGameList(userId, loadExtendedInternalGameSignature: false)
+                GameSignature uglGameSignature = this.GetUserGameList(userId, false)
                                                  .FirstOrDefault(gs => gs.EntryGUID == gameSignature.EntryGUID);
 
                 if (uglGameSignature != null)
@@ -184,7 +184,7 @@ namespace Ixtelin.GameManagerServiceLib
                 }
                 else
                 {
-                    updateStatus = GameScannerErrorCode.GS_GAMESIGNATURE_NOT_FOUND;
+                    updateStatus = GameScannerErrorCode.GS_GAME_NOT_FOUND;
                 }
             }
 
@@ -263,7 +263,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 LogMessage("Updating League of Legends path in LGL");
                                 NotifyLocalGameSignatureUpdated(leagueOfLegendsGameSignature, "LaunchExe");
 
-                                SaveLocalGameList();
+                                SaveLocalGameList(null);
                             }
                             else
                             {
@@ -345,7 +345,7 @@ namespace Ixtelin.GameManagerServiceLib
             // A GUS-detected ".url" shortcut is first tried as a URL entry. Success and either
             // "already found" result end the call. Any other result falls through to the ordinary
             // exe-based add below.
-            if (detectMethod == DetectMethod.GUS
+            if (detectMethod == DetectMethod.MANUAL
                 && !string.IsNullOrEmpty(signature.LaunchExe)
                 && signature.LaunchExe.EndsWith("url", StringComparison.CurrentCultureIgnoreCase))
             {
@@ -481,9 +481,9 @@ namespace Ixtelin.GameManagerServiceLib
                 // a launch-helper match, then exe filename. The first hit wins.
                 if (mglSignature == null)
                 {
-                    if (signature.SourceEx == GameSourceEx.Microsoft && !string.IsNullOrEmpty(signature.GameInfo))
+                    if (signature.SourceEx == GameSourceEx.UWP && !string.IsNullOrEmpty(signature.GameInfo))
                     {
-                        matchingSignature = this.MasterGameListDictionary.Values.FirstOrDefault(gs => gs.SourceEx == GameSourceEx.Microsoft && gs.AppUserModelId != null && gs.AppUserModelId.ToLower().Equals(signature.GameInfo.ToLower()));
+                        matchingSignature = this.MasterGameListDictionary.Values.FirstOrDefault(gs => gs.SourceEx == GameSourceEx.UWP && !string.IsNullOrEmpty(gs.GameInfo) && gs.GameInfo.ToLower().Equals(signature.GameInfo.ToLower()));
                     }
 
                     if (matchingSignature == null)
@@ -568,7 +568,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // from the display name.
                 if (matchingSignature == null)
                 {
-                    signature.OverlayDefault = OverlayDefaultSetting.EnableAll;
+                    signature.OverlayDefault = OverlayDefaultSetting.TRUE;
                     signature.OverlayEnabled = "1";
 
                     if (string.IsNullOrEmpty(signature.DisplayName))
@@ -580,7 +580,7 @@ namespace Ixtelin.GameManagerServiceLib
                     this.manuallyAddedSourceManager.UpdateGameSource(signature);
 
                     // create new guids for unidentified games
-                    if (signature.SourceEx == GameSourceEx.RzSteam || signature.SourceEx == GameSourceEx.Epic)
+                    if (signature.SourceEx == GameSourceEx.STEAM || signature.SourceEx == GameSourceEx.EPIC)
                     {
                         signature.EntryGUID = CreateEntryGuid(signature.SourceEx, signature.SourceExId);
                     }
@@ -618,12 +618,12 @@ namespace Ixtelin.GameManagerServiceLib
                 }
                 else
                 {
-                    GameAttribute gaMask = GameAttribute.SET_DEFAULTS;
+                    GameAttribute gaMask = GameAttribute.ALL;
 
                     GameSettings gms = new GameSettings(signature);
                     if (matchingSignature != null)
                     {
-                        gms.ATT_IsOverlayON = matchingSignature.OverlayEnabled == "1" && matchingSignature.OverlayDefault == OverlayDefaultSetting.Disable;
+                        gms.ATT_IsOverlayON = matchingSignature.OverlayEnabled == "1" && matchingSignature.OverlayDefault == OverlayDefaultSetting.FALSE;
                     }
                     else
                     {
@@ -666,7 +666,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                     SetGameSettings(gaMask, gms, true, safeUserId, true);
                 }
-                if (signature.SourceEx == GameSourceEx.Microsoft)
+                if (signature.SourceEx == GameSourceEx.UWP)
                 {
                     this.uwpHelper.GetUwpFullName(signature);
                 }
@@ -726,7 +726,7 @@ namespace Ixtelin.GameManagerServiceLib
                 catch (Exception ex)
                 {
                     LogMessage("AddGameToUserGameList: Failed to serialize game list - " + ex.Message);
-                    errorCode = GameScannerErrorCode.GS_SERIALIZATION_ERROR;
+                    errorCode = GameScannerErrorCode.GS_FAILED;
                 }
             }
             catch (Exception ex)

@@ -3,8 +3,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto.Digests;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
-using Ixtelin.UnityAbstractions;
+using static Ixtelin.GameScannerCommon.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -35,16 +34,16 @@ namespace Ixtelin.GameManagerServiceLib
             if (this.internalGameSignatures.ContainsKey(signature.EntryGUID))
             {
                 this.AddInternalGameToExtendedGameList(signature, userId);
-                return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_OK, signature);
+                return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_SUCCESS, signature);
             }
 
             // URL needs to be processed first
-            if (detectMethod == GameSignature.DetectMethod.DD20
+            if (detectMethod == GameSignature.DetectMethod.MANUAL
                 && !string.IsNullOrEmpty(signature.LaunchExe)
                 && signature.LaunchExe.EndsWith("url", StringComparison.CurrentCultureIgnoreCase))
             {
                 GameScannerErrorCode urlError = this.AddUrlToUserGameList(signature.LaunchExe, userId);
-                if (urlError == GameScannerErrorCode.GS_OK)
+                if (urlError == GameScannerErrorCode.GS_SUCCESS)
                 {
                     return new Tuple<GameScannerErrorCode, GameSignature>(urlError, signature);
                 }
@@ -61,7 +60,7 @@ namespace Ixtelin.GameManagerServiceLib
             // The safe id names files and folders. Lowercased, it is the key for both list
             // dictionaries, so lookups must use the same casing.
             string safeUserId = this.GetSafeUserId(userId);
-            GameScannerErrorCode gameScanReturnCode = GameScannerErrorCode.GS_OK;
+            GameScannerErrorCode gameScanReturnCode = GameScannerErrorCode.GS_SUCCESS;
 
             List<GameSignature> gameList = null;
             bool isXmlUpdated = false;
@@ -176,7 +175,7 @@ namespace Ixtelin.GameManagerServiceLib
                     // UWP entries are matched by GameInfo first. After that come store id plus
                     // source, then the exact launch path, then the launch helper. The first hit
                     // wins.
-                    if (signature.SourceEx == GameSignature.GameSourceEx.Uwp && !string.IsNullOrEmpty(signature.GameInfo))
+                    if (signature.SourceEx == GameSignature.GameSourceEx.UWP && !string.IsNullOrEmpty(signature.GameInfo))
                     {
                         // try to find legit name using GameInfo as this holds our original alignment with MGL
                         masterSignature = MasterGameListDictionary.Values
@@ -187,7 +186,7 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         masterSignature = MasterGameListDictionary.Values
                             .FirstOrDefault(g =>
-                                g.Source.Equals(signature.Source, StringComparison.CurrentCultureIgnoreCase)
+                                g.SourceEx == signature.SourceEx
                                 && g.SourceExId.Equals(signature.SourceExId, StringComparison.CurrentCultureIgnoreCase));
                     }
 
@@ -284,7 +283,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // from that name.
                 if (masterSignature == null)
                 {
-                    signature.OverlayDefault = GameSignature.OverlayDefaultSetting.Disabled;
+                    signature.OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE;
                     signature.OverlayEnabled = "1";
 
                     if (string.IsNullOrEmpty(signature.DisplayName))
@@ -296,7 +295,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                     // Steam and GOG have stable numeric store ids, so those ids are hashed. Every
                     // other source hashes the cleaned display name.
-                    if (signature.SourceEx == GameSignature.GameSourceEx.Steam || signature.SourceEx == GameSignature.GameSourceEx.Gog)
+                    if (signature.SourceEx == GameSignature.GameSourceEx.STEAM || signature.SourceEx == GameSignature.GameSourceEx.GOGGALAXY)
                     {
                         signature.EntryGUID = this.CreateEntryGuid(signature.SourceEx, signature.SourceExId);
                     }
@@ -341,7 +340,7 @@ namespace Ixtelin.GameManagerServiceLib
                         // The overlay is on only if the catalogue both enables it and marks it as
                         // on by default. Unknown games start with overlay and hardware boost off.
                         newSettings.ATT_IsOverlayON = masterSignature.OverlayEnabled == "1"
-                            && masterSignature.OverlayDefault == GameSignature.OverlayDefaultSetting.Default;
+                            && masterSignature.OverlayDefault == GameSignature.OverlayDefaultSetting.TRUE;
                     }
                     else
                     {
@@ -385,10 +384,10 @@ namespace Ixtelin.GameManagerServiceLib
                         }
                     }
 
-                    this.SetGameSettings(GameSignature.GameAttribute.ATT_ALL, newSettings, true, safeUserId, true);
+                    this.SetGameSettings(GameSignature.GameAttribute.ALL, newSettings, true, safeUserId, true);
                 }
 
-                if (signature.SourceEx == GameSignature.GameSourceEx.Uwp)
+                if (signature.SourceEx == GameSignature.GameSourceEx.UWP)
                 {
                     this.uwpHelper.GetUwpFullName(signature);
                 }
@@ -398,18 +397,18 @@ namespace Ixtelin.GameManagerServiceLib
                 if (this.internalGameSignatures.ContainsKey(signature.EntryGUID))
                 {
                     this.AddInternalGameToExtendedGameList(signature, userId);
-                    return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_OK, signature);
+                    return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_SUCCESS, signature);
                 }
 
                 // This second duplicate check runs after the catalogue data was copied, since the
                 // launch exe and helper may have changed.
-                if (gameList.Any(existingItem => existingItem.MatchesLaunchExeOrLaunchHelper(signature)))
+                if (gameList.Any(existingItem => gameSignatureHelper.IsLaunchExeOrUrlMatching(existingItem, signature) || gameSignatureHelper.IsLaunchExeMatchingOtherLaunchHelperExact(signature, existingItem)))
                 {
                     this.LogMessage("GS_AddGame2UserGameList: GS_USER_LIST_ITEM_FOUND");
                     return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND, null);
                 }
 
-                if (localList.Any(existingItem => existingItem.MatchesLaunchExeOrLaunchHelper(signature)))
+                if (localList.Any(existingItem => gameSignatureHelper.IsLaunchExeOrUrlMatching(existingItem, signature) || gameSignatureHelper.IsLaunchExeMatchingOtherLaunchHelperExact(signature, existingItem)))
                 {
                     this.LogMessage("GS_AddGame2UserGameList: GS_LOCAL_LIST_ITEM_FOUND");
                     return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND, null);
@@ -452,7 +451,7 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     this.LogMessage("AddGameToUserGameList: Failed to serialize game list - " + ex.Message);
 
-                    gameScanReturnCode = GameScannerErrorCode.GS_ERROR_SERIALIZE;
+                    gameScanReturnCode = GameScannerErrorCode.GS_FAILED;
                 }
             }
             catch (Exception ex)
@@ -649,27 +648,27 @@ namespace Ixtelin.GameManagerServiceLib
 
             switch (gameSource)
             {
-                case GameSignature.GameSourceEx.Steam:
+                case GameSignature.GameSourceEx.STEAM:
                     prefixForCrcType = "steam";
                     hashKey = this.HashKeyForTypePlatformId;
                     break;
-                case GameSignature.GameSourceEx.Gog:
+                case GameSignature.GameSourceEx.GOGGALAXY:
                     prefixForCrcType = "gog";
                     hashKey = this.HashKeyForTypePlatformId;
                     break;
-                case GameSignature.GameSourceEx.Uplay:
+                case GameSignature.GameSourceEx.UPLAY:
                     prefixForCrcType = "uplay";
                     hashKey = this.HashKeyForTypeGameTitle;
                     // Titles pass through RemoveSpecialChar before hashing, so names that differ
                     // only in those characters get the same GUID. Store ids are hashed unchanged.
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
-                case GameSignature.GameSourceEx.Origin:
+                case GameSignature.GameSourceEx.ORIGIN:
                     prefixForCrcType = "origin";
                     hashKey = this.HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
-                case GameSignature.GameSourceEx.Uwp:
+                case GameSignature.GameSourceEx.UWP:
                     prefixForCrcType = "uwp";
                     hashKey = this.HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);

@@ -7,7 +7,7 @@ using log4net;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using System.Diagnostics;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
@@ -29,7 +29,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             logger.Debug($"Adding BethesdaUrl: {internetShortcut.Url}");
             var installedBethesdaGame = bethesdaGamesReader.GetInstalledGames().FirstOrDefault(e => internetShortcut.Url.Equals(e.GetLaunchUrl()));
-            var errorCode = GameScannerErrorCode.INVALID_URL_ENTRY;
+            var errorCode = GameScannerErrorCode.GS_BAD_INFO;
             GameSignature gs = null;
             string gameFile = null;
             List<string> exesFound = null;
@@ -41,7 +41,7 @@ namespace Ixtelin.GameManagerServiceLib
                 var bethesdaGameLaunchUrlToGameSignatureDictionary = new Dictionary<string, GameSignature>(StringComparer.CurrentCultureIgnoreCase);
                 // The comparer ignores case, and a later master entry with the same launch URL
                 // replaces an earlier one.
-                foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.Bethesda))
+                foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.BETHESDA))
                 {
                     if (!String.IsNullOrEmpty(ginfo.LaunchUrl))
                     {
@@ -144,15 +144,15 @@ namespace Ixtelin.GameManagerServiceLib
                     RegistryKey = installedBethesdaGame.RegistryKey,
                     RegistryPathKeyName = installedBethesdaGame.RegistryValue,
                     RunningExe = gameRunningExes,
-                    SourceEx = GameSignature.GameSourceEx.Bethesda
+                    SourceEx = GameSignature.GameSourceEx.BETHESDA
                 };
                 // gs is the master-list entry, or null, so known catalogue settings are reused
                 // when one exists.
-                errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.AddUrlToUserGameList, gs);
+                errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.ADD_URL, gs);
             }
             else
             {
-                errorCode = GameScannerErrorCode.NO_URL_ENTRY;
+                errorCode = GameScannerErrorCode.GS_BAD_INFO;
             }
             return errorCode;
         }
@@ -166,7 +166,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             logger.Debug($"Adding EpicUrl: {internetShortcut.Url}");
             var installedEpicGame = epicLauncherInstalledGamesReader.GetInstalledGames().FirstOrDefault(e => internetShortcut.Url.Equals(e.GetLaunchUrl()));
-            var errorCode = GameScannerErrorCode.INVALID_URL_ENTRY;
+            var errorCode = GameScannerErrorCode.GS_BAD_INFO;
             GameSignature gs = null;
             string gameFile = null;
             List<string> exesFound = null;
@@ -176,7 +176,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 // Create a Dictionary from LaunchUrl to Epic game signature entries in the MasterGameListDictionary
                 var epicGameLaunchUrlToGameSignatureDictionary = new Dictionary<string, GameSignature>(StringComparer.CurrentCultureIgnoreCase);
-                foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.EpicGamesLauncher))
+                foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.EPIC))
                 {
                     if (!String.IsNullOrEmpty(ginfo.LaunchUrl))
                     {
@@ -259,13 +259,13 @@ namespace Ixtelin.GameManagerServiceLib
                 LaunchUrl = internetShortcut.Url,
                 DisplayName = gameDisplayName,
                 RunningExe = gameRunningExes,
-                SourceEx = GameSignature.GameSourceEx.EpicGamesLauncher
+                SourceEx = GameSignature.GameSourceEx.EPIC
             };
-            errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.AddUrlToUserGameList, gs);
+            errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.ADD_URL, gs);
         }
         else
         {
-            errorCode = GameScannerErrorCode.NO_URL_ENTRY;
+            errorCode = GameScannerErrorCode.GS_BAD_INFO;
         }
         return errorCode;
     }
@@ -298,10 +298,10 @@ namespace Ixtelin.GameManagerServiceLib
             // Here LaunchExe must name an existing directory, not a file.
             if (String.IsNullOrEmpty(signature?.LaunchExe) || !Directory.Exists(signature.LaunchExe))
     {
-        return GameScannerErrorCode.NO_URL_ENTRY;
+        return GameScannerErrorCode.GS_BAD_INFO;
     }
 
-    var errorCode = GameScannerErrorCode.SUCCESS;
+    var errorCode = GameScannerErrorCode.GS_SUCCESS;
 
     List<GameSignature> gameSignatureList = null;
     var newEntryAdded = false;
@@ -321,7 +321,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         // The local list is matched only by SourceExId, and only when the new signature is a local
         // Steam install.
-        var gameEntry = gameList.Any(s => signature.SourceEx == GameSignature.GameSourceEx.SteamLocalInstall && signature.SourceExId.Equals(s.SourceExId));
+        var gameEntry = gameList.Any(s => signature.SourceEx == GameSignature.GameSourceEx.STEAM && signature.SourceExId.Equals(s.SourceExId));
         if (gameEntry)
         {
             LogMessage("AddSteamUrlToUserGameList: GS_LOCAL_LIST_ITEM_FOUND");
@@ -345,14 +345,14 @@ namespace Ixtelin.GameManagerServiceLib
             gameSignatureList = new List<GameSignature>();
         }
 
-        var userGameEntry = gameSignatureList.Any(s => s.SourceEx == GameSignature.GameSourceEx.SteamLocalInstall && signature.SourceExId.Equals(s.SourceExId));
+        var userGameEntry = gameSignatureList.Any(s => s.SourceEx == GameSignature.GameSourceEx.STEAM && signature.SourceExId.Equals(s.SourceExId));
         if (userGameEntry)
         {
             LogMessage("AddSteamUrlToUserGameList: GS_LOCAL_LIST_ITEM_FOUND");
             return GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND;
         }
 
-        var signatureFound = MasterGameListDictionary.Values.FirstOrDefault(s => s.SourceEx == GameSignature.GameSourceEx.SteamLocalInstall && signature.SourceExId.Equals(s.SourceExId));
+        var signatureFound = MasterGameListDictionary.Values.FirstOrDefault(s => s.SourceEx == GameSignature.GameSourceEx.STEAM && signature.SourceExId.Equals(s.SourceExId));
         if (signatureFound != null)
         {
             LogMessage("AddSteamUrlToUserGameList: Matched signature found in master list, assign render option");
@@ -367,7 +367,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         if (signatureFound == null)
         {
-            if (signature.SourceEx == GameSignature.GameSourceEx.Steam || signature.SourceEx == GameSignature.GameSourceEx.SteamLocalInstall)
+            if (signature.SourceEx == GameSignature.GameSourceEx.STEAM || signature.SourceEx == GameSignature.GameSourceEx.STEAM)
             {
                 // Steam GUIDs are built from the Steam ID. Other sources use the display name, so
                 // they depend on DisplayName being set before this point.
@@ -377,13 +377,13 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 signature.EntryGUID = CreateEntryGuid(signature.SourceEx, signature.DisplayName);
             }
-            signature.OverlayDefault = GameSignature.OverlayDefaultSetting.DefaultOff;
+            signature.OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE;
             signature.OverlayEnabled = "1"; // Default means Toggle/Enabled
             if (String.IsNullOrEmpty(signature.DisplayName)) signature.DisplayName = GetCorrectDisplayName(signature);
         }
 
         signature.MachineID = machineId; // Used to distinguish installed on current machine from elsewhere
-        signature.DetectingMethod = GameSignature.DetectMethod.AddUrlToUserGameList;
+        signature.DetectingMethod = GameSignature.DetectMethod.ADD_URL;
         signature.LastInteractTime = DateTime.Now;
 
         if (signatureFound != null)
@@ -412,7 +412,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 // The overlay starts on only when the master entry has it enabled and its default
                 // is on.
-                settings.ATT_IsOverlayON = signatureFound.OverlayEnabled == "1" && signatureFound.OverlayDefault == GameSignature.OverlayDefaultSetting.DefaultOn;
+                settings.ATT_IsOverlayON = signatureFound.OverlayEnabled == "1" && signatureFound.OverlayDefault == GameSignature.OverlayDefaultSetting.TRUE;
             }
             else
             {
@@ -453,7 +453,7 @@ namespace Ixtelin.GameManagerServiceLib
                 }
             }
 
-            SetGameSettings(GameSignature.GameAttribute.Overlay, settings, true, safeUserId, true);
+            SetGameSettings(GameSignature.GameAttribute.OVERLAY_STATE, settings, true, safeUserId, true);
         }
 
         var outputDir = GetIconFolder(safeUserId);
@@ -536,14 +536,14 @@ private GameScannerErrorCode DoAddTwitchUrlToUserGameList(string urlFilePath, st
     // The installed game is matched by launch URL. A master entry is optional and only supplies
     // inherited settings.
     var installedTwitchGame = twitchGamesDataReader.GetInstalledGames().FirstOrDefault(e => internetShortcut.Url.Equals(e.GetLaunchUrl()));
-    var errorCode = GameScannerErrorCode.INVALID_URL_ENTRY;
+    var errorCode = GameScannerErrorCode.GS_BAD_INFO;
     GameSignature gs = null;
     string gameFile = null;
     if (installedTwitchGame != null)
     {
         // Create a Dictionary from LaunchUrl to twitch game signature entries in the MasterGameListDictionary
         var twitchGameLaunchUrlToGameSignatureDictionary = new Dictionary<string, GameSignature>(StringComparer.CurrentCultureIgnoreCase);
-        foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.TwitchClient))
+        foreach (var ginfo in MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.TWITCH))
         {
             if (!String.IsNullOrEmpty(ginfo.LaunchUrl))
             {
@@ -564,13 +564,13 @@ private GameScannerErrorCode DoAddTwitchUrlToUserGameList(string urlFilePath, st
             DisplayName = installedTwitchGame.Title,
             RegistryKey = installedTwitchGame.RegistryKey,
             RegistryPathKeyName = installedTwitchGame.RegistryValue,
-            SourceEx = GameSignature.GameSourceEx.TwitchClient
+            SourceEx = GameSignature.GameSourceEx.TWITCH
         };
-        errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.AddUrlToUserGameList, gs);
+        errorCode = AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.ADD_URL, gs);
     }
     else
     {
-        errorCode = GameScannerErrorCode.NO_URL_ENTRY;
+        errorCode = GameScannerErrorCode.GS_BAD_INFO;
     }
     return errorCode;
 }
@@ -588,13 +588,13 @@ private GameScannerErrorCode DoAddUplayUrlToUserGameList(string urlFilePath, str
         if (String.IsNullOrEmpty(uplayProductId))
         {
             LogMessage($"AddSteamUrlToUserGameList: Failed to extract Uplay game ID ({urlFilePath}): {internetShortcut.Url}");
-            return GameScannerErrorCode.NO_URL_ENTRY;
+            return GameScannerErrorCode.GS_BAD_INFO;
         }
     }
     catch (Exception ex)
     {
         LogMessage($"AddSteamUrlToUserGameList: Error extracting Uplay game ID ({urlFilePath} - {internetShortcut.Url}): {ex.Message}");
-        return GameScannerErrorCode.NO_URL_ENTRY;
+        return GameScannerErrorCode.GS_BAD_INFO;
     }
 
     // Extract parent ID
@@ -618,13 +618,13 @@ private GameScannerErrorCode DoAddUplayUrlToUserGameList(string urlFilePath, str
     // if nothing is found.
     var nonThirdPartyUplayData = uplayData.Where(u => u.ThirdPartyPlatform == null).ToList();
 
-    var launchExe = ExtractUplayLaunchExe(uplayProductId, parentProductId, nonThirdPartyUplayData, useNonThirdPartyExes: true);
+    var launchExe = ExtractUplayLaunchExe(uplayProductId, parentProductId, nonThirdPartyUplayData, tryRegistry: true);
     if (launchExe == null)
     {
             var thirdPartyUplayData = uplayData.Where(u => u.ThirdPartyPlatform != null).ToList();
 
             // Not a Product Id on Uplay, could be Epic Third Party or if not found there (na for now) it could be Steam, so make a second pass.
-            launchExe = ExtractUplayLaunchExe(uplayProductId, parentProductId, thirdPartyUplayData, useNonThirdPartyExes: false);
+            launchExe = ExtractUplayLaunchExe(uplayProductId, parentProductId, thirdPartyUplayData, tryRegistry: false);
     }
 
     if (launchExe != null)
@@ -636,11 +636,11 @@ private GameScannerErrorCode DoAddUplayUrlToUserGameList(string urlFilePath, str
             RegistryKey = launchExe.RegistryKey,
             RegistryPathKeyName = launchExe.RegistryValue,
             DisplayName = launchExe.DisplayName,
-            SourceEx = GameSignature.GameSourceEx.Uplay
+            SourceEx = GameSignature.GameSourceEx.UPLAY
         };
-        return AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.AddUrlToUserGameList, null);
+        return AddGameToUserGameList(gameSignature, userId, GameSignature.DetectMethod.ADD_URL, null);
     }
-    return GameScannerErrorCode.NO_URL_ENTRY;
+    return GameScannerErrorCode.GS_BAD_INFO;
 }
 
 /// <summary>

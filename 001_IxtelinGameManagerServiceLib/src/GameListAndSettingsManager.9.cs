@@ -10,7 +10,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -134,7 +134,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             // Extract AppId
             signature.SourceExId = internetShortcut.Url.ToLower().Replace(SteamUrlPrefix, string.Empty);
-            signature.SourceEx = GameSignature.GameSourceEx.Steam;
+            signature.SourceEx = GameSignature.GameSourceEx.STEAM;
 
             GameSignature matchedSignature;
             try
@@ -144,7 +144,7 @@ namespace Ixtelin.GameManagerServiceLib
                 storageLockMgl.EnterReadLock();
 
                 // Find profile via Steam App ID
-                matchedSignature = MasterGameListDictionary.Values.FirstOrDefault(m => m.SourceEx == GameSignature.GameSourceEx.Steam && m.SourceExId != null && m.SourceExId.Equals(signature.SourceExId));
+                matchedSignature = MasterGameListDictionary.Values.FirstOrDefault(m => m.SourceEx == GameSignature.GameSourceEx.STEAM && m.SourceExId != null && m.SourceExId.Equals(signature.SourceExId));
                 // Should no longer do any matching again via exe or folder name, because all GameSignature should have a steam source ex id now
                 if (matchedSignature == null)
                 {
@@ -244,7 +244,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             // Extract AppId
             signature.SourceExId = internetShortcut.Url.ToLower().Replace(SteamUrlPrefix, string.Empty);
-            signature.SourceEx = GameSignature.GameSourceEx.Steam;
+            signature.SourceEx = GameSignature.GameSourceEx.STEAM;
 
             #region Steam From appinfo.vdf
 
@@ -348,7 +348,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             // Extract AppId
             signature.SourceExId = internetShortcut.Url.ToLower().Replace(SteamUrlPrefix, string.Empty);
-            signature.SourceEx = GameSignature.GameSourceEx.Steam;
+            signature.SourceEx = GameSignature.GameSourceEx.STEAM;
 
             #region Steam From appinfo.vdf
 
@@ -543,7 +543,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (string.IsNullOrEmpty(launchExe) && tryRegistry)
             {
                 // Try to find from registry details
-                foreach (var uplayRegistryDirectory in uplayConfigurationDataReader.GetUplayGameDirectories().Where(g => !string.IsNullOrEmpty(g.UplayRegistry) || !string.IsNullOrEmpty(g.DisplayName)))
+                foreach (var uplayRegistryDirectory in uplayConfigurationDataReader.GetUplayGameDirectories().Where(g => !string.IsNullOrEmpty(g.RegistryKey) || !string.IsNullOrEmpty(g.DisplayName)))
                 {
                     List<UplayConfigurationData> values;
                     if (fallbackDictionary.TryGetValue(uplayRegistryDirectory.DisplayName, out values))
@@ -701,15 +701,15 @@ namespace Ixtelin.GameManagerServiceLib
 
                 if (matchedSignature == null)
                 {
-                    if (signature.SourceEx == GameSignature.GameSourceEx.Uplay
-                        || signature.SourceEx == GameSignature.GameSourceEx.Wargaming
-                        || signature.SourceEx == GameSignature.GameSourceEx.BattleNet)
+                    if (signature.SourceEx == GameSignature.GameSourceEx.UPLAY
+                        || signature.SourceEx == GameSignature.GameSourceEx.WARGAMING
+                        || signature.SourceEx == GameSignature.GameSourceEx.BATTLENET)
                     {
                         // Launcher games are matched only against entries of those same three
                         // sources, by case-insensitive LaunchUrl equality.
-                        matchedSignature = MasterGameListDictionary.Values.Where(g => g.SourceEx == GameSignature.GameSourceEx.Uplay
-                                                                                      || g.SourceEx == GameSignature.GameSourceEx.Wargaming
-                                                                                      || g.SourceEx == GameSignature.GameSourceEx.BattleNet).FirstOrDefault(g => !string.IsNullOrEmpty(g.LaunchUrl) && g.LaunchUrl.Equals(signature.LaunchUrl, StringComparison.CurrentCultureIgnoreCase));
+                        matchedSignature = MasterGameListDictionary.Values.Where(g => g.SourceEx == GameSignature.GameSourceEx.UPLAY
+                                                                                      || g.SourceEx == GameSignature.GameSourceEx.WARGAMING
+                                                                                      || g.SourceEx == GameSignature.GameSourceEx.BATTLENET).FirstOrDefault(g => !string.IsNullOrEmpty(g.LaunchUrl) && g.LaunchUrl.Equals(signature.LaunchUrl, StringComparison.CurrentCultureIgnoreCase));
                     }
                 }
 
@@ -837,7 +837,7 @@ namespace Ixtelin.GameManagerServiceLib
                             if (dictionary.TryGetValue(gSettings.INFO_EntryGUID, out gSignature))
                             {
                                 // Non-Steam games get an empty string, not null.
-                                gSettings.INFO_SteamId = (gSignature.SourceEx == GameSignature.GameSourceEx.Steam) ? gSignature.SourceExId : string.Empty;
+                                gSettings.INFO_SteamId = (gSignature.SourceEx == GameSignature.GameSourceEx.STEAM) ? gSignature.SourceExId : string.Empty;
                             }
                         }
                     }
@@ -1004,23 +1004,23 @@ namespace Ixtelin.GameManagerServiceLib
 
             switch (gameListType)
             {
-                case GameListType.MasterGameList:
+                case GameListType.MASTER_LIST:
                     filePath = "C:\\ProgramData\\Ixtelin\\GameScanner\\MasterGameList.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.LocalGameList:
+                case GameListType.LOCAL_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameManager3\\GssDataBackup\\LocalGameList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.UserGameList:
+                case GameListType.USER_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameManager3\\GssDataBackup\\{userId}\\UserGameList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.GameSettingsList:
+                case GameListType.SETTINGS_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameManager3\\GssDataBackup\\{userId}\\GameSettingsList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.GameHistoryList:
+                case GameListType.HISTORY_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameManager3\\GssDataBackup\\{userId}\\GameHistoryList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
@@ -1052,23 +1052,23 @@ namespace Ixtelin.GameManagerServiceLib
 
             switch (gameListType)
             {
-                case GameListType.MasterGameList:
+                case GameListType.MASTER_LIST:
                     filePath = "C:\\ProgramData\\Ixtelin\\GameScanner\\MasterGameList.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.LocalGameList:
+                case GameListType.LOCAL_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameScanner\\Data\\LocalGameList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.UserGameList:
+                case GameListType.USER_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameScanner\\Data\\{userId}\\UserGameList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.GameSettingsList:
+                case GameListType.SETTINGS_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameScanner\\Data\\{userId}\\GameSettingsList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;
-                case GameListType.GameHistoryList:
+                case GameListType.HISTORY_LIST:
                     filePath = $"C:\\ProgramData\\Ixtelin\\GameScanner\\Data\\{userId}\\GameHistoryList_{machineId}.xml";
                     LogMessage("GetGssXmlFilename: " + filePath);
                     break;

@@ -9,7 +9,7 @@ using System.Threading;
 using log4net;
 using Microsoft.Win32;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -405,7 +405,7 @@ namespace Ixtelin.GameManagerServiceLib
                         // For UWP master entries, the icon is taken from the installed app whose
                         // family name matches GameInfo, compared case-insensitively. If no such
                         // app is found, the icon stays unset.
-                        if (signatureWithMatchingPath.SourceEx == GameSignature.GameSourceEx.Source_UWP)
+                        if (signatureWithMatchingPath.SourceEx == GameSignature.GameSourceEx.UWP)
                         {
                             var uwpApp = uwpHelper.GetInstalledUwpApps(SystemId).FirstOrDefault(u =>
                                 u.FamilyName.Equals(signatureWithMatchingPath.GameInfo,
@@ -427,8 +427,8 @@ namespace Ixtelin.GameManagerServiceLib
                         // The original userId is passed on here, not the safe id. The add is
                         // recorded with the Manual_custom_path detect method.
                         var addResult = AddGameToUserGameList(gameSignature, userId,
-                            GameSignature.DetectMethod.Manual_custom_path, signatureWithMatchingPath);
-                        if (addResult == GameScannerErrorCode.Success)
+                            GameSignature.DetectMethod.MANUAL_CUSTOM_PATH, signatureWithMatchingPath);
+                        if (addResult == GameScannerErrorCode.GS_SUCCESS)
                         {
                             hasAddedGame = true;
                         }
@@ -455,7 +455,7 @@ namespace Ixtelin.GameManagerServiceLib
                         }
 
                         hasAddedGame = UpdateGameSignatureLaunchExe(gs, exePath, userId) ==
-                                       GameScannerErrorCode.Success;
+                                       GameScannerErrorCode.GS_SUCCESS;
                     }
                 }
             }
@@ -488,14 +488,14 @@ namespace Ixtelin.GameManagerServiceLib
             string userId,
             GameSignature mglSignature = null)
         {
-            return AddGameToUserGameList(signature, userId, GameSignature.DetectMethod.Manual, mglSignature);
+            return AddGameToUserGameList(signature, userId, GameSignature.DetectMethod.MANUAL, mglSignature);
         }
         
         public Tuple<GameScannerErrorCode, GameSignature> AddGameToUserGameListReturnGS(GameSignature signature,
             string userId,
             GameSignature mglSignature = null)
         {
-            return AddGameToUserGameListReturnGS(signature, userId, GameSignature.DetectMethod.Manual, mglSignature);
+            return AddGameToUserGameListReturnGS(signature, userId, GameSignature.DetectMethod.MANUAL, mglSignature);
         }
 
         public GameScannerErrorCode AddSteamUrlToUserGameList(string urlFilePath, string userId)
@@ -511,11 +511,11 @@ namespace Ixtelin.GameManagerServiceLib
                 DisplayIconPath = uwpAppInfo.LogoPath,
                 Manufacturer = uwpAppInfo.PublisherDisplayName,
                 LaunchExe = Path.Combine(uwpAppInfo.InstalledLocation, uwpAppInfo.ExeFileName),
-                SourceEx = GameSignature.GameSourceEx.Source_UWP,
+                SourceEx = GameSignature.GameSourceEx.UWP,
                 GameInfo = uwpAppInfo.FamilyName,
                 RunningExe = $"\\{uwpAppInfo.Name}_*_{uwpAppInfo.PublisherId}\\{uwpAppInfo.ExeFileName}",
                 OverlayEnabled = "0",
-                OverlayDefault = GameSignature.OverlayDefaultSetting.Overlay_Disabled
+                OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE
             };
             
             return AddGameToUserGameList(gameSignature, userId);
@@ -534,7 +534,7 @@ namespace Ixtelin.GameManagerServiceLib
             // file. Listeners are then told with a null list.
             var safeUserId = GetSafeUserId(userId);
             GameSettingsList gameSettingsList = new GameSettingsList(safeUserId);
-            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.Success;
+            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.GS_SUCCESS;
             var savePath = GetGameSettingsListPath(safeUserId);
             var rigPath = GetGameSettingsListRigPath(safeUserId);
             try
@@ -547,7 +547,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                gameScannerErrorCode = GameScannerErrorCode.FileAccess;
+                gameScannerErrorCode = GameScannerErrorCode.GS_FAILED;
                 LogMessage(string.Format("ClearGameSettings threw an exception: {0}", ex.Message));
             }
             finally
@@ -571,10 +571,10 @@ namespace Ixtelin.GameManagerServiceLib
             // without writing any file.
             if (gameScannerState != null && gameScannerState.IsScanning)
             {
-                return GameScannerErrorCode.ScanInProgress;
+                return GameScannerErrorCode.GS_SCAN_IN_PROGRESS;
             }
 
-            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.Success;
+            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.GS_SUCCESS;
             var safeUserId = GetSafeUserId(userId);
             GameSignatureList lgl = new GameSignatureList(safeUserId);
             var savePath = GetLocalGameListPath(safeUserId);
@@ -612,7 +612,7 @@ namespace Ixtelin.GameManagerServiceLib
             catch (Exception ex)
             {
                 LogMessage(string.Format("ClearLocalGameList threw an exception: {0}", ex.Message));
-                gameScannerErrorCode = GameScannerErrorCode.FileAccess;
+                gameScannerErrorCode = GameScannerErrorCode.GS_FAILED;
             }
             finally
             {
@@ -633,7 +633,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         public GameScannerErrorCode ClearUserGameList(string userId)
         {
-            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.Success;
+            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.GS_SUCCESS;
             var safeUserId = GetSafeUserId(userId);
             GameSignatureList ugl = new GameSignatureList(safeUserId);
             var savePath = GetUserGameListPath(safeUserId);
@@ -662,7 +662,7 @@ namespace Ixtelin.GameManagerServiceLib
             catch (Exception ex)
             {
                 LogMessage(string.Format("ClearUserGameList threw an exception: {0}", ex.Message));
-                gameScannerErrorCode = GameScannerErrorCode.FileAccess;
+                gameScannerErrorCode = GameScannerErrorCode.GS_FAILED;
             }
             finally
             {
@@ -683,7 +683,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         public GameScannerErrorCode ConfigSetSId(string sid)
         {
-            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.Success;
+            GameScannerErrorCode gameScannerErrorCode = GameScannerErrorCode.GS_SUCCESS;
             // Ids of 8 characters or fewer are rejected as invalid.
             if (!string.IsNullOrEmpty(sid) && sid.Length > 8)
             {
@@ -706,19 +706,19 @@ namespace Ixtelin.GameManagerServiceLib
                     else
                     {
                         LogMessage("sid (not valid): " + sid);
-                        gameScannerErrorCode = GameScannerErrorCode.Argument;
+                        gameScannerErrorCode = GameScannerErrorCode.GS_BAD_INFO;
                     }
                 }
                 catch (Exception ex)
                 {
                     LogMessage("Exception: " + ex.Message);
-                    gameScannerErrorCode = GameScannerErrorCode.Argument;
+                    gameScannerErrorCode = GameScannerErrorCode.GS_BAD_INFO;
                 }
             }
             else
             {
                 LogMessage("sid (not valid): " + sid);
-                gameScannerErrorCode = GameScannerErrorCode.Argument;
+                gameScannerErrorCode = GameScannerErrorCode.GS_BAD_INFO;
             }
 
             return gameScannerErrorCode;

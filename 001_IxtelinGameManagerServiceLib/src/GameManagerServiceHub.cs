@@ -4,8 +4,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.Analytics;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -50,11 +49,11 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
             if (!this.gameListAndSettingsManager.AddDetectedGame(exePath, clientInstance.Id, Guid.Empty))
             {
-                return GameScannerErrorCode.GS_API_ERROR;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return GameScannerErrorCode.GS_SUCCESS;
@@ -69,7 +68,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception e)
             {
-                status = EgidUploadStatus.GS_EGID_UPLOAD_ERROR;
+                status = EgidUploadStatus.UploadFailed;
                 this.logger?.Error($"Error calling {nameof(AddGameInfoAsync)}: {e.Message}");
             }
 
@@ -83,7 +82,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.AddGameToUserGameList(signature, clientInstance.Id, null);
@@ -109,7 +108,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.AddUwpApp(uwpAppInfo, clientInstance.Id);
@@ -122,7 +121,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.ClearGameSettings(clientInstance.Id);
@@ -135,7 +134,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.ClearLocalGameList(clientInstance.Id);
@@ -148,7 +147,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.ClearUserGameList(clientInstance.Id);
@@ -171,7 +170,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             else
             {
-                eGsErrorCode = GameScannerErrorCode.GS_FAIL;
+                eGsErrorCode = GameScannerErrorCode.GS_FAILED;
             }
             return eGsErrorCode;
         }
@@ -245,7 +244,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameAttributeState.GS_UNKNOWN;
+                return GameAttributeState.NOT_FOUND;
             }
 
             return this.gameListAndSettingsManager.GetFavoriteState(gameInfo, clientInstance.Id);
@@ -321,7 +320,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameAttributeState.GS_UNKNOWN;
+                return GameAttributeState.NOT_FOUND;
             }
 
             return this.gameListAndSettingsManager.GetHiddenState(gameInfo, clientInstance.Id);
@@ -333,7 +332,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameAttributeState.GS_UNKNOWN;
+                return GameAttributeState.NOT_FOUND;
             }
 
             return this.gameListAndSettingsManager.GetHwBoostState(gameInfo, clientInstance.Id);
@@ -573,7 +572,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameAttributeState.GS_UNKNOWN;
+                return GameAttributeState.NOT_FOUND;
             }
 
             return this.gameListAndSettingsManager.GetOverlayState(gameInfo, clientInstance.Id, clientInstance.AppName);
@@ -585,7 +584,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameAttributeOption.GS_OPT_UNKNOWN;
+                return GameAttributeOption.NOT_FOUND;
             }
 
             return this.gameListAndSettingsManager.GetOverlaySupportOption(entryGuid, gameId, clientInstance.Id);
@@ -745,7 +744,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.RemoveGameInLocalGameList(signature, clientInstance.Id);
@@ -758,7 +757,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.RemoveGameInUserGameList(signature, clientInstance.Id);
@@ -771,7 +770,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.RemoveGameSettings(gameInfo, clientInstance.Id);
@@ -783,7 +782,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetAlias(gameInfo, alias, clientInstance.Id);
@@ -796,7 +795,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetFavoriteState(gameInfo, newState, clientInstance.Id);
@@ -809,7 +808,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetGameColor(gameInfo, gameColor, clientInstance.Id);
@@ -822,7 +821,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetHiddenState(gameInfo, newState, clientInstance.Id);
@@ -835,7 +834,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetHWBoostState(gameInfo, newState, clientInstance.Id);
@@ -847,7 +846,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetOverlayState(gameInfo, newState, clientInstance.Id,
@@ -860,7 +859,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetUserLaunchParameters(gameInfo, newLaunchParams, clientInstance.Id);
@@ -872,7 +871,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             if (clientInstance == null)
             {
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.SetWorkingDirectory(gameInfo, workingDirectory, clientInstance.Id);
@@ -896,14 +895,14 @@ namespace Ixtelin.GameManagerServiceLib
                 }
                 catch (Exception e)
                 {
-                    status = GameScannerErrorCode.GS_API_ERROR;
+                    status = GameScannerErrorCode.GS_FAILED;
                     this.logger?.Error("(GS_START_SCAN): Calling StartScan threw an exception", e);
                     Console.WriteLine("(GS_START_SCAN): Calling StartScan threw an exception", e);
                 }
             }
             else
             {
-                status = GameScannerErrorCode.GS_API_ERROR;
+                status = GameScannerErrorCode.GS_FAILED;
             }
 
             this.logger?.Debug("(GS_START_SCAN): Ending...");
@@ -921,7 +920,7 @@ namespace Ixtelin.GameManagerServiceLib
             var clientInstance = this.GetClientInstance();
             if (clientInstance == null)
             {
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.UpdateDisplayIcon(gameInfo, path, clientInstance.Id);
@@ -938,7 +937,7 @@ namespace Ixtelin.GameManagerServiceLib
             if (clientInstance == null)
             {
                 this.logger?.Error("Client instance is null");
-                return GameScannerErrorCode.GS_FAIL;
+                return GameScannerErrorCode.GS_FAILED;
             }
 
             return this.gameListAndSettingsManager.UpdateGameParameters(gameInfo, newAlias, newLaunchParams, newOverlayState, clientInstance.Id, clientInstance.AppName);

@@ -18,12 +18,12 @@ namespace Ixtelin.GameManagerServiceLib
             return ver2;
         }
         /// <summary>
-        /// On macOS, MyDocuments resolves to the home directory, so this yields
+        /// UserProfile is the home directory, so this yields
         /// "~/Library/Application Support".
         /// </summary>
         public static string GetUserApplicationSupportDirectory()
         {
-            var docs = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
+            var docs = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
             var library = Path.Combine(docs, "Library");
             var userDataDir = Path.Combine(library, "Application Support");
             return userDataDir;

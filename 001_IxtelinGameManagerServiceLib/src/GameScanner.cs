@@ -4,7 +4,7 @@ namespace Ixtelin.GameManagerServiceLib
     using System;
     using System.Collections.Generic;
     using Ixtelin.GameScannerCommon;
-    using Ixtelin.GameScannerCommon.Common;
+    using static Ixtelin.GameScannerCommon.Common;
 
     #region GameScanner
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Ixtelin.GameManagerServiceLib
 {
     using GameScannerCommon;
-    using GameScannerCommon.Common;
+    using static GameScannerCommon.Common;
     using log4net;
     using System;
     using System.Collections.Concurrent;
@@ -148,7 +148,7 @@ namespace Ixtelin.GameManagerServiceLib
             // "StartScan called".
             if (this.gameScanner == null)
             {
-                return GameScannerErrorCode.GS_IGAMESCANNER_NOTSET;
+                return GameScannerErrorCode.GS_NOT_CONFIGURED;
             }
 
             return this.StartScan(userId, this.strategies);
@@ -159,7 +159,7 @@ namespace Ixtelin.GameManagerServiceLib
             this.gameScanner?.LogMessage("StartScan called");
             if (this.gameScanner == null)
             {
-                return GameScannerErrorCode.GS_IGAMESCANNER_NOTSET;
+                return GameScannerErrorCode.GS_NOT_CONFIGURED;
             }
 
             //Get the Local and User Game lists
@@ -242,7 +242,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             if (this.gameScanner == null)
             {
-                return GameScannerErrorCode.GS_IGAMESCANNER_NOTSET;
+                return GameScannerErrorCode.GS_NOT_CONFIGURED;
             }
 
             GameScannerErrorCode retCode = GameScannerErrorCode.GS_SUCCESS;
@@ -268,7 +268,7 @@ namespace Ixtelin.GameManagerServiceLib
                             this.gameScanner.LogErrorMessage(string.Format("Error stopping scan {0}", ex.Message));
                             // If one token fails to cancel, the rest are still tried, and the
                             // failure code is returned once the loop ends.
-                            retCode = GameScannerErrorCode.GS_STATE_CANCELLATION_FAILED;
+                            retCode = GameScannerErrorCode.GS_FAILED;
                         }
                     }
                 }
@@ -683,7 +683,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
 
 
-                if (grp.Count(g => g.SourceEx == GameSignature.GameSourceEx.ManualGameNode) != 1)
+                if (grp.Count(g => g.SourceEx == GameSignature.GameSourceEx.MANUAL_GAME_NODE) != 1)
                 {
                     continue;
                 }
@@ -703,12 +703,12 @@ namespace Ixtelin.GameManagerServiceLib
                 // If the winner is not the manual entry, it takes the manual entry's source and
                 // icon. The manual entry's registry info is saved first and written back after the
                 // merge below.
-                if (gameToKeep.SourceEx != GameSignature.GameSourceEx.ManualGameNode)
+                if (gameToKeep.SourceEx != GameSignature.GameSourceEx.MANUAL_GAME_NODE)
                 {
-                    var goodSignature = keptSignature.FirstOrDefault(g => g.SourceEx == GameSignature.GameSourceEx.ManualGameNode);
+                    var goodSignature = keptSignature.FirstOrDefault(g => g.SourceEx == GameSignature.GameSourceEx.MANUAL_GAME_NODE);
                     if (goodSignature != null)
                     {
-                        gameToKeep.SourceEx = GameSignature.GameSourceEx.ManualGameNode;
+                        gameToKeep.SourceEx = GameSignature.GameSourceEx.MANUAL_GAME_NODE;
                         if (!string.IsNullOrEmpty(goodSignature.DisplayIconPath))
                         {
                             gameToKeep.DisplayIconPath = goodSignature.DisplayIconPath;
@@ -744,7 +744,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
 
             // Remove duplicates among the scanned (non-manual) games based on launch exe, only one of the games will remain
-            var foundGamesListWithWorkingDir = foundGamesList.Where(gs => !string.IsNullOrEmpty(gs.LaunchExe) && gs.SourceEx != GameSignature.GameSourceEx.ManualGameNode).ToList();
+            var foundGamesListWithWorkingDir = foundGamesList.Where(gs => !string.IsNullOrEmpty(gs.LaunchExe) && gs.SourceEx != GameSignature.GameSourceEx.MANUAL_GAME_NODE).ToList();
             foreach (var grp in foundGamesListWithWorkingDir.GroupBy(gs => gs.LaunchExe.ToLower()).Where(grp => grp.Count() > 1).ToList())
             {
                 var keptSignature = grp.OrderByDescending(g => this.gameListAndSettingsManager.MasterGameListDictionary.ContainsKey(g.EntryGUID)).ThenByDescending(g => exeMappings.ContainsKey(g.LaunchExe))

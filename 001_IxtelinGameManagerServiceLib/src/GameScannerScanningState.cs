@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 namespace Ixtelin.GameManagerServiceLib
 {
     /// <summary>
@@ -18,11 +18,11 @@ namespace Ixtelin.GameManagerServiceLib
         public bool IsScanning { get { return true; } }
         public GameScannerErrorCode StartScan(string userId)
         {
-            return GameScannerErrorCode.GE_FAIL_START;
+            return GameScannerErrorCode.GS_FAILED;
         }
         public GameScannerErrorCode StartScan(string userId, Dictionary<ScanPriority, List<IGameScannerStrategy>> scanningStrategies)
         {
-            return GameScannerErrorCode.GE_FAIL_START;
+            return GameScannerErrorCode.GS_FAILED;
         }
         /// <summary>
         /// The only call in this state that reaches the controller.

@@ -1,5 +1,5 @@
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 namespace Ixtelin.GameManagerServiceLib
 {
     /// <summary>
@@ -29,6 +29,6 @@ namespace Ixtelin.GameManagerServiceLib
         /// <summary>
         /// Stopping while stopped reports a distinct error code, not success.
         /// </summary>
-        public GameScannerErrorCode StopScan() { return GameScannerErrorCode.GE_FAIL_ALREADY_STOP_SCAN; }
+        public GameScannerErrorCode StopScan() { return GameScannerErrorCode.GS_SCAN_IDLE; }
     }
 }

@@ -46,7 +46,7 @@ namespace Ixtelin.GameManagerServiceLib
                 gameSignature.LaunchHelper = arcData.LauncherPath;
                 gameSignature.RegistryKey = arcData.RegistryKey;
                 gameSignature.RegistryPathKeyName = arcData.RegistryValue;
-                gameSignature.SourceEx = GameSignature.GameSourceEx.Arc;
+                gameSignature.SourceEx = GameSignature.GameSourceEx.ARC;
 
                 // Skipping comes before the overlay defaults are set, so games already found or
                 // already in the user list keep their own settings.
@@ -55,12 +55,12 @@ namespace Ixtelin.GameManagerServiceLib
                 // These overlay values are only defaults. AddFoundGame replaces them with master
                 // list values when the GUID is in the master list.
                 gameSignature.OverlayEnabled = "1";
-                gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.DontOverride;
+                gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                 gameSignature.MachineID = gameListAndSettingsManager.MachineId;
 
                 // The client path is passed as the valid path, and AddFoundGame canonises it
                 // before it is stored as LaunchExe.
-                this.AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.Registry);
+                this.AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.ARC_REGISTRY);
             }
 
             if (arcDataList != null)

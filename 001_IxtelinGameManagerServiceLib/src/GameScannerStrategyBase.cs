@@ -206,7 +206,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 // The key is the launch exe plus the Steam id for Steam games, or an empty string
                 // for other sources. Two Steam titles can then share one exe without being merged.
-                var launchExeKey = new Tuple<string, string>(gameSignature.LaunchExe, gameSignature.SourceEx == GameSignature.GameSourceEx.Steam ? gameSignature.SourceExId : string.Empty);
+                var launchExeKey = new Tuple<string, string>(gameSignature.LaunchExe, gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM ? gameSignature.SourceExId : string.Empty);
                 foundGameByLaunchExe = gameScanListData.FoundGamesLaunchExe.GetOrAdd(launchExeKey, gameSignature);
             }
 
@@ -231,7 +231,7 @@ namespace Ixtelin.GameManagerServiceLib
                     this.LogMessage(string.Format("Removing entry with EntryGUID = {0} and replacing it with EntryGUID = {1}", removedGameSignature.EntryGUID, gameSignature.EntryGUID));
                 }
 
-                var foundLaunchExeKey = new Tuple<string, string>(gameSignature.LaunchExe, gameSignature.SourceEx == GameSignature.GameSourceEx.Steam ? gameSignature.SourceExId : string.Empty);
+                var foundLaunchExeKey = new Tuple<string, string>(gameSignature.LaunchExe, gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM ? gameSignature.SourceExId : string.Empty);
                 // TryUpdate only succeeds if the index still holds the record seen above. A
                 // concurrent change makes it return false, and the result is only logged.
                 var res = gameScanListData.FoundGamesLaunchExe.TryUpdate(foundLaunchExeKey, gameSignature, foundGameByLaunchExe);
@@ -299,7 +299,7 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     // For a master list game the overlay starts on only when enabled and with no
                     // override. Unknown games start with overlay and hardware boost off.
-                    defaultGameSettings.ATT_IsOverlayON = mglGameSignature.OverlayEnabled == @"1" && mglGameSignature.OverlayDefault == GameSignature.OverlayDefaultSetting.DontOverride;
+                    defaultGameSettings.ATT_IsOverlayON = mglGameSignature.OverlayEnabled == @"1" && mglGameSignature.OverlayDefault == GameSignature.OverlayDefaultSetting.TRUE;
                 }
                 else
                 {
@@ -345,12 +345,12 @@ namespace Ixtelin.GameManagerServiceLib
 
             switch (gameSource)
             {
-                case GameSignature.GameSourceEx.Steam:
+                case GameSignature.GameSourceEx.STEAM:
                     GameSourceId = @"steam";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
-                case GameSignature.GameSourceEx.GOG:
+                case GameSignature.GameSourceEx.GOGGALAXY:
                     GameSourceId = @"gog";
                     hashKey = HashKeyForTypePlatformId;
                     break;
@@ -369,20 +369,20 @@ namespace Ixtelin.GameManagerServiceLib
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
 
-                case GameSignature.GameSourceEx.Microsoft:
+                case GameSignature.GameSourceEx.UWP:
                     GameSourceId = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
-                case GameSignature.GameSourceEx.PSplus:
+                case GameSignature.GameSourceEx.XBOX:
                     //used to be uwp
                     GameSourceId = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
-                case GameSignature.GameSourceEx.EpicGames:
+                case GameSignature.GameSourceEx.EPIC:
                     GameSourceId = @"epic";
                     hashKey = HashKeyForTypePlatformId;
                     break;
@@ -430,12 +430,12 @@ namespace Ixtelin.GameManagerServiceLib
 
             switch (gameSource)
             {
-                case GameSignature.GameSourceEx.Steam:
+                case GameSignature.GameSourceEx.STEAM:
                     GameSourceId = @"steam";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
-                case GameSignature.GameSourceEx.GOG:
+                case GameSignature.GameSourceEx.GOGGALAXY:
                     GameSourceId = @"gog";
                     hashKey = HashKeyForTypePlatformId;
                     break;
@@ -452,13 +452,13 @@ namespace Ixtelin.GameManagerServiceLib
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
 
-                case GameSignature.GameSourceEx.Microsoft:
+                case GameSignature.GameSourceEx.UWP:
                     GameSourceId = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
-                case GameSignature.GameSourceEx.PSplus:
+                case GameSignature.GameSourceEx.XBOX:
                     //used to be uwp
                     GameSourceId = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;

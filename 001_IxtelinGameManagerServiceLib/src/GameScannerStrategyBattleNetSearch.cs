@@ -51,7 +51,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // Only master-list entries sourced from Battle.net with a SourceExId can be
                 // matched to agent products; a later duplicate SourceExId overwrites the earlier
                 // one.
-                foreach (var game in gameListAndSettingsManager.MasterGameListDictionary.Values.Where(g => g.SourceEx == GameSignature.GameSourceEx.eBattlenet))
+                foreach (var game in gameListAndSettingsManager.MasterGameListDictionary.Values.Where(g => g.SourceEx == GameSignature.GameSourceEx.BATTLENET))
                 {
                     if (!string.IsNullOrEmpty(game.SourceExId))
                     {
@@ -181,7 +181,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 var gsToAdd = new GameSignature
                                 {
                                     OverlayEnabled = "1",
-                                    OverlayDefault = GameSignature.OverlayDefaultSetting.Disable
+                                    OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE
                                 };
 
                                 if (mglGameData != null)
@@ -226,7 +226,7 @@ namespace Ixtelin.GameManagerServiceLib
                                     gsToAdd.EntryGUID = gameSignatureGuid;
                                     gsToAdd.DisplayName = displayName;
                                     gsToAdd.Manufacturer = "Blizzard Entertainment";
-                                    gsToAdd.SourceEx = GameSignature.GameSourceEx.eBattlenet;
+                                    gsToAdd.SourceEx = GameSignature.GameSourceEx.BATTLENET;
 
                                     // If the exe was already mapped to another GUID, try to rebind
                                     // it to this game's GUID; TryUpdate only succeeds if the value
@@ -242,7 +242,7 @@ namespace Ixtelin.GameManagerServiceLib
                                     continue;
                                 }
 
-                                AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, exePath, gsToAdd, GameSignature.DetectMethod.eFolderScan);
+                                AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, exePath, gsToAdd, GameSignature.DetectMethod.BATTLENET_AGENT_DB);
                             }
                         }
                     }

@@ -33,6 +33,117 @@ namespace Ixtelin.GameManagerServiceLib
         {
         }
 
+        public override void Scan(IGameListAndSettingsManager gameListAndSettingsManager,
+                                    IGameScanListData gameScanListData,
+                                    ConcurrentQueue<Task<GameSignature>> iconExtractionTasks,
+                                    string userId)
+        {
+            LogMessage("Starting BattleNet V2 Search");
+
+            var battleNetAgentData = GetBattleNetData();
+            if (battleNetAgentData.Any())
+            {
+                // Master-list entries from Battle.net are matched to agent products by SourceExId.
+                var battleNetMglDictionary = new Dictionary<string, GameSignature>(StringComparer.CurrentCultureIgnoreCase);
+                foreach (var game in gameListAndSettingsManager.MasterGameListDictionary.Values.Where(g => g.SourceEx == GameSignature.GameSourceEx.BATTLENET))
+                {
+                    if (!string.IsNullOrEmpty(game.SourceExId))
+                    {
+                        battleNetMglDictionary[game.SourceExId] = game;
+                    }
+                }
+
+                var battleNetGuidMappings = gameScanListData.SpecialGuidMappings[GameScanGuidMapping.BattleNetId];
+
+                foreach (var battleNetGameData in battleNetAgentData)
+                {
+                    if (GetStopScanFlag())
+                    {
+                        break;
+                    }
+
+                    try
+                    {
+                        if (battleNetGuidMappings.TryGetValue(battleNetGameData.Product, out Guid gameGuid) &&
+                            gameScanListData.FoundGames.ContainsKey(gameGuid))
+                        {
+                            continue;
+                        }
+
+                        if (battleNetGameData.Binaries.Game == null || !Directory.Exists(battleNetGameData.InstallDir))
+                        {
+                            continue;
+                        }
+
+                        // The 64-bit binary is preferred on a 64-bit OS when the agent recorded one.
+                        var relativePath = Environment.Is64BitOperatingSystem && !string.IsNullOrEmpty(battleNetGameData.Binaries.Game.RelativePath64)
+                            ? battleNetGameData.Binaries.Game.RelativePath64
+                            : battleNetGameData.Binaries.Game.RelativePath;
+                        if (string.IsNullOrEmpty(relativePath))
+                        {
+                            continue;
+                        }
+
+                        var exePath = Path.GetFullPath(Path.Combine(battleNetGameData.InstallDir, relativePath.TrimStart('\\', '/')));
+                        if (!File.Exists(exePath) && !Directory.Exists(exePath))
+                        {
+                            continue;
+                        }
+
+                        var gsToAdd = new GameSignature
+                        {
+                            OverlayEnabled = "1",
+                            OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE
+                        };
+
+                        if (battleNetMglDictionary.TryGetValue(battleNetGameData.Product, out GameSignature mglGameData))
+                        {
+                            gsToAdd.CopyGameSignatureSettings(mglGameData);
+                        }
+                        else
+                        {
+                            gsToAdd.SourceExId = battleNetGameData.Product;
+                            var displayName = GetCorrectDisplayName(exePath);
+                            if (string.IsNullOrEmpty(displayName))
+                            {
+                                displayName = Path.GetFileNameWithoutExtension(exePath);
+                            }
+
+                            if (!gameScanListData.EgidNameGuids.TryGetValue(displayName, out Guid gameSignatureGuid))
+                            {
+                                gameSignatureGuid = Guid.NewGuid();
+                            }
+
+                            gameSignatureGuid = battleNetGuidMappings.GetOrAdd(gsToAdd.SourceExId, gameSignatureGuid);
+                            var usedGuid = gameScanListData.SpecialGuidMappings[GameScanGuidMapping.LaunchExe].GetOrAdd(exePath, gameSignatureGuid);
+                            if (usedGuid != gameSignatureGuid)
+                            {
+                                gameScanListData.SpecialGuidMappings[GameScanGuidMapping.LaunchExe].TryUpdate(exePath, gameSignatureGuid, usedGuid);
+                            }
+
+                            gsToAdd.EntryGUID = gameSignatureGuid;
+                            gsToAdd.DisplayName = displayName;
+                            gsToAdd.Manufacturer = "Blizzard Entertainment";
+                            gsToAdd.SourceEx = GameSignature.GameSourceEx.BATTLENET;
+                        }
+
+                        if (CanSkipGame(gsToAdd, gameScanListData.UserGameList, gameScanListData.FoundGames))
+                        {
+                            continue;
+                        }
+
+                        AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, exePath, gsToAdd, GameSignature.DetectMethod.BATTLENET_AGENT_DB_V2);
+                    }
+                    catch (Exception e)
+                    {
+                        LogMessageFormat("Failed to extract launch path from BattleNetDataV2: {0}", e.Message);
+                    }
+                }
+            }
+
+            LogMessage("Finished BattleNet V2 Search");
+        }
+
         protected virtual List<BattleNetGameDataV2> GetBattleNetData()
         {
             var result = new List<BattleNetGameDataV2>();

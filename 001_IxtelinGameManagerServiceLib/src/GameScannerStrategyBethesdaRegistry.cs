@@ -48,7 +48,7 @@ namespace Ixtelin.GameManagerServiceLib
             // Launch URLs are matched case-insensitively; the last master entry with a given URL
             // wins.
             var launchUrlMglDictionary = new Dictionary<string, GameSignature>(StringComparer.CurrentCultureIgnoreCase);
-            foreach (var game in gameListAndSettingsManager.MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.eBethesdaNet))
+            foreach (var game in gameListAndSettingsManager.MasterGameListDictionary.Values.Where(m => m.SourceEx == GameSignature.GameSourceEx.BETHESDA))
             {
                 if (!string.IsNullOrEmpty(game.LaunchUrl))
                 {
@@ -160,8 +160,8 @@ namespace Ixtelin.GameManagerServiceLib
                             // A GUID derived from the folder name; if it collides with a master
                             // entry from another source, it is rederived with that source to keep
                             // it stable yet distinct.
-                            var usedMasterGuid = CreateEntryGuid(GameSignature.GameSourceEx.eBethesdaNet, gameDirectoryName);
-                            if (gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(usedMasterGuid, out GameSignature mglData) && mglData.SourceEx != GameSignature.GameSourceEx.eBethesdaNet)
+                            var usedMasterGuid = CreateEntryGuid(GameSignature.GameSourceEx.BETHESDA, gameDirectoryName);
+                            if (gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(usedMasterGuid, out GameSignature mglData) && mglData.SourceEx != GameSignature.GameSourceEx.BETHESDA)
                             {
                                 usedMasterGuid = CreateEntryGuid(mglData.SourceEx, gameDirectoryName);
                             }
@@ -196,14 +196,14 @@ namespace Ixtelin.GameManagerServiceLib
                                 continue;
                             }
 
-                            gameSignature.SourceEx = GameSignature.GameSourceEx.eBethesdaNet;
+                            gameSignature.SourceEx = GameSignature.GameSourceEx.BETHESDA;
                             gameSignature.DisplayName = bethesdaGameData.DisplayName;
                             gameSignature.LaunchUrl = launchUrl;
                             gameSignature.RegistryKey = bethesdaGameData.RegistryKey;
                             gameSignature.RegistryPathKeyName = bethesdaGameData.RegistryValue;
                             gameSignature.DisplayIconPath = bethesdaGameData.IconPath;
                             gameSignature.OverlayEnabled = "1";
-                            gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.Disable;
+                            gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.FALSE;
                             gameSignature.MachineID = gameListAndSettingsManager.MachineId;
 
                             //Copy the Bethesda Game Icon instead of using the Default Bethesda Icon
@@ -228,7 +228,7 @@ namespace Ixtelin.GameManagerServiceLib
                             }
                         }
 
-                        AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, exePath, gameSignature, GameSignature.DetectMethod.eCSVImport);
+                        AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, exePath, gameSignature, GameSignature.DetectMethod.BETHESDA_REGISTRY);
                     }
                 }
             }

@@ -63,7 +63,7 @@ namespace Ixtelin.GameManagerServiceLib
                     continue;
                 }
                 // Steam games are left to other strategies and never matched by default folder.
-                if (mglGame.SourceEx == GameSignature.GameSourceEx.eSteam)
+                if (mglGame.SourceEx == GameSignature.GameSourceEx.STEAM)
                 {
                     LogMessage(" DefaultExe scanning ,steam game ,skip ");
                     continue;
@@ -86,7 +86,7 @@ namespace Ixtelin.GameManagerServiceLib
                             {
                                 try
                                 {
-                                    var dirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Library");
+                                    var dirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library");
                                     folderToCheck = string.Format("{0}{1}", dirPath, folderToCheck);
                                 }
                                 catch (Exception) { }
@@ -102,7 +102,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 // The folder, not an exe, is registered as the path, and the first
                                 // existing folder ends the search for this drive only, so the same
                                 // game may be added again from another drive.
-                                AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, folderToCheck, gsToAdd, GameSignature.DetectMethod.eDefaultExeSearch);
+                                AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, folderToCheck, gsToAdd, GameSignature.DetectMethod.EXE_PATH_AUTODETECT);
 
                                 break;
                             }

@@ -49,7 +49,7 @@ namespace Ixtelin.GameManagerServiceLib
                     LaunchExe = data.InstallPath,
                     RegistryKey = data.RegistryKey,
                     RegistryPathKeyName = data.RegistryValue,
-                    SourceEx = GameSignature.GameSourceEx.EARegistryGames
+                    SourceEx = GameSignature.GameSourceEx.ORIGIN
                 };
 
                 // The skip check must come before overlay defaults and the machine id are set, so
@@ -60,10 +60,10 @@ namespace Ixtelin.GameManagerServiceLib
                 }
 
                 init.OverlayEnabled = "1";
-                init.OverlayDefault = GameSignature.OverlayDefaultSetting.Default;
+                init.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                 init.MachineID = gameListAndSettingsManager.MachineId;
 
-                AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, init.LaunchExe, init, GameSignature.DetectMethod.EARegistrySearch );
+                AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, init.LaunchExe, init, GameSignature.DetectMethod.EA_REGISTRY );
             }
 
             // The list is cleared and dropped so its entries can be collected while the rest of

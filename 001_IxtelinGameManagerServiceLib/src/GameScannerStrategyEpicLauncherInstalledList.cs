@@ -46,7 +46,7 @@ namespace Ixtelin.GameManagerServiceLib
             // Master-list Epic entries keyed by launch URL, compared case-insensitively; a later
             // entry with the same URL replaces the earlier one.
             Dictionary<string, GameSignature> epicGamesToGameSignature = new Dictionary<string, GameSignature>( StringComparer.CurrentCultureIgnoreCase );
-            foreach ( GameSignature gameSignature in gameListAndSettingsManager.MasterGameListDictionary.Values.Where( m => m.SourceEx == GameSignature.GameSourceEx.EpicLauncherInstalled ) )
+            foreach ( GameSignature gameSignature in gameListAndSettingsManager.MasterGameListDictionary.Values.Where( m => m.SourceEx == GameSignature.GameSourceEx.EPIC ) )
             {
                 if ( !string.IsNullOrEmpty( gameSignature.LaunchUrl ) )
                 {
@@ -176,10 +176,10 @@ namespace Ixtelin.GameManagerServiceLib
                         // The entry GUID comes from the product id; if the master list holds that
                         // GUID under another source, the GUID is rebuilt with that source so the
                         // game keeps its existing identity.
-                        Guid entryGuid = CreateEntryGuid( GameSignature.GameSourceEx.EpicLauncherInstalled, epicGameManifest.ProductId );
+                        Guid entryGuid = CreateEntryGuid( GameSignature.GameSourceEx.EPIC, epicGameManifest.ProductId );
 
                         GameSignature gameSignature2;
-                        if ( gameListAndSettingsManager.MasterGameListDictionary.TryGetValue( entryGuid, out gameSignature2 ) && gameSignature2.SourceEx != GameSignature.GameSourceEx.EpicLauncherInstalled )
+                        if ( gameListAndSettingsManager.MasterGameListDictionary.TryGetValue( entryGuid, out gameSignature2 ) && gameSignature2.SourceEx != GameSignature.GameSourceEx.EPIC )
                         {
                             entryGuid = CreateEntryGuid( gameSignature2.SourceEx, epicGameManifest.ProductId );
                         }
@@ -193,16 +193,16 @@ namespace Ixtelin.GameManagerServiceLib
                             continue;
                         }
 
-                        init.SourceEx = GameSignature.GameSourceEx.EpicLauncherInstalled;
+                        init.SourceEx = GameSignature.GameSourceEx.EPIC;
                         init.DisplayName = epicGameManifest.DisplayName;
                         init.LaunchUrl = launchUrl;
                         init.OverlayEnabled = "1";
-                        init.PlatForm = GameSignature.GamePlatform.PCGaming;
-                        init.OverlayDefault = GameSignature.OverlayDefaultSetting.Default;
+                        init.PlatForm = GameSignature.GamePlatform.WINDOWS;
+                        init.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                         init.MachineID = gameListAndSettingsManager.MachineId;
                     }
 
-                    AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, launchExe, init, GameSignature.DetectMethod.EpicLauncher );
+                    AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, launchExe, init, GameSignature.DetectMethod.EPIC_LAUNCHER );
                 }
             }
 

@@ -72,17 +72,17 @@ namespace Ixtelin.GameManagerServiceLib
                     // under both Origin and Uplay counts as Origin.
                     if ( !string.IsNullOrEmpty( dirName ) && originGameDirectories.Any( ( str ) => dirName.StartsWith( str, StringComparison.CurrentCultureIgnoreCase ) ) )
                     {
-                        init.SourceEx = GameSignature.GameSourceEx.Origin;
+                        init.SourceEx = GameSignature.GameSourceEx.ORIGIN;
                         // Origin and Uplay entry GUIDs come from the display name, so the same
                         // title gives the same GUID across scans.
-                        init.EntryGUID = GameScannerStrategyBase.CreateEntryGuid( init.SourceEx, init.DisplayName );
+                        init.EntryGUID = CreateEntryGuid( init.SourceEx, init.DisplayName );
                     }
                     else if ( dictionary.ContainsKey( init.GameGUID ) )
                     {
-                        init.SourceEx = GameSignature.GameSourceEx.GogGalaxyUninstall;
+                        init.SourceEx = GameSignature.GameSourceEx.GOGGALAXY;
                         // The GOG GUID is built from SourceExId, which is never set here, not from
                         // the GOG id held in the dictionary.
-                        init.EntryGUID = GameScannerStrategyBase.CreateEntryGuid( init.SourceEx, init.SourceExId );
+                        init.EntryGUID = CreateEntryGuid( init.SourceEx, init.SourceExId );
                         if ( string.IsNullOrEmpty( init.Manufacturer ) )
                         {
                             init.Manufacturer = GetGogGalaxyManufacturer( dictionary[init.GameGUID] );
@@ -90,8 +90,8 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                     else if ( !string.IsNullOrEmpty( dirName ) && uplayGameDirectories.Any( ( o ) => dirName.StartsWith( o.Item1, StringComparison.CurrentCultureIgnoreCase ) ) )
                     {
-                        init.SourceEx = GameSignature.GameSourceEx.UPlay;
-                        init.EntryGUID = GameScannerStrategyBase.CreateEntryGuid( init.SourceEx, init.DisplayName );
+                        init.SourceEx = GameSignature.GameSourceEx.UPLAY;
+                        init.EntryGUID = CreateEntryGuid( init.SourceEx, init.DisplayName );
                         if ( string.IsNullOrEmpty( init.Manufacturer ) )
                         {
                             init.Manufacturer = GetUplayManufacturer( uplayGameDirectories.FirstOrDefault( ( o ) => dirName.StartsWith( o.Item1, StringComparison.CurrentCultureIgnoreCase ) ) );
@@ -99,7 +99,7 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                     else
                     {
-                        init.SourceEx = GameSignature.GameSourceEx.GameUxInstalled;
+                        init.SourceEx = GameSignature.GameSourceEx.GAMEUX;
                     }
 
                     // The skip check runs after the source and GUID are final, since both can
@@ -110,10 +110,10 @@ namespace Ixtelin.GameManagerServiceLib
                     }
 
                     init.OverlayEnabled = "1";
-                    init.OverlayDefault = GameSignature.OverlayDefaultSetting.Default;
+                    init.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                     init.MachineID = gameListAndSettingsManager.MachineId;
 
-                    AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, init.LaunchExe, init, GameSignature.DetectMethod.GameUXInfoSearch );
+                    AddFoundGame( gameListAndSettingsManager, gameScanListData, userId, init.LaunchExe, init, GameSignature.DetectMethod.GAMEUX_INFO );
                 }
                 catch ( Exception ex )
                 {

@@ -71,7 +71,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // RegistryValue is kept as the signature's path key name so later lookups can
                 // reread the same registry value.
                 GameSignature.RegistryPathKeyName = GogData.RegistryValue;
-                GameSignature.SourceEx = GameSignature.GameSourceEx.GOG;
+                GameSignature.SourceEx = GameSignature.GameSourceEx.GOGGALAXY;
                 GameSignature.SourceExId = GogData.PlatformID;
 
                 // Games already in the user's list or already found by an earlier strategy are
@@ -81,7 +81,7 @@ namespace Ixtelin.GameManagerServiceLib
                     // Overlay is stored as the string "1", not a bool; new finds start enabled
                     // with no default chosen.
                     GameSignature.OverlayEnabled = "1";
-                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.NothingSet;
+                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                     GameSignature.MachineID = gameListAndSettingsManager.MachineId;
 
                     AddFoundGame(
@@ -90,7 +90,7 @@ namespace Ixtelin.GameManagerServiceLib
                         userId,
                         GameSignature.LaunchExe,
                         GameSignature,
-                        GameSignature.DetectMethod.SearchRegistryForGogLibrary);
+                        GameSignature.DetectMethod.GOG_REGISTRY);
                 }
             }
 

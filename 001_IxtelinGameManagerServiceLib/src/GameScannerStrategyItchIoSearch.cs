@@ -35,13 +35,13 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // The EntryGuid is derived from source plus title, so the same title gives the
                 // same GUID on every scan.
-                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.ItchIo, ItchIoGameData.Title);
+                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.ITCHIO, ItchIoGameData.Title);
                 if (gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(EntryGuid, out GameSignature oldSource))
                 {
                     // If that GUID already belongs to a game from another source, the GUID is
                     // rebuilt with that source so the existing library entry is reused instead of
                     // duplicated.
-                    if (oldSource.SourceEx != GameSignature.GameSourceEx.ItchIo)
+                    if (oldSource.SourceEx != GameSignature.GameSourceEx.ITCHIO)
                     {
                         EntryGuid = CreateEntryGuid(oldSource.SourceEx, ItchIoGameData.Title);
                     }
@@ -57,12 +57,12 @@ namespace Ixtelin.GameManagerServiceLib
                 GameSignature.GameGUID = Guid.Parse(ItchIoGameData.Id);
                 GameSignature.DisplayName = ItchIoGameData.Title;
                 GameSignature.LaunchExe = ItchIoGameData.FilePath;
-                GameSignature.SourceEx = GameSignature.GameSourceEx.ItchIo;
+                GameSignature.SourceEx = GameSignature.GameSourceEx.ITCHIO;
 
                 if (!CanSkipGame(GameSignature, gameScanListData.UserGameList, gameScanListData.FoundGames))
                 {
                     GameSignature.OverlayEnabled = "1";
-                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.NothingSet;
+                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                     GameSignature.MachineID = gameListAndSettingsManager.MachineId;
 
                     AddFoundGame(
@@ -71,7 +71,7 @@ namespace Ixtelin.GameManagerServiceLib
                         userId,
                         GameSignature.LaunchExe,
                         GameSignature,
-                        GameSignature.DetectMethod.SearchItchIoLauncherApp);
+                        GameSignature.DetectMethod.ITCHIO_DB);
                 }
             }
 

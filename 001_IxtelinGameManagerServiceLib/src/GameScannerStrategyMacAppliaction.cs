@@ -40,10 +40,10 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // Same GUID scheme as the other stores: source plus app name, then rebuilt with
                 // the older source if the master list already holds that GUID under another store.
-                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.MacAppStore, macAppGame.AppName);
+                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.MAC_APP_STORE, macAppGame.AppName);
                 if (gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(EntryGuid, out GameSignature oldSource))
                 {
-                    if (oldSource.SourceEx != GameSignature.GameSourceEx.MacAppStore)
+                    if (oldSource.SourceEx != GameSignature.GameSourceEx.MAC_APP_STORE)
                     {
                         EntryGuid = CreateEntryGuid(oldSource.SourceEx, macAppGame.AppName);
                     }
@@ -57,13 +57,13 @@ namespace Ixtelin.GameManagerServiceLib
                 // apps.
                 GameSignature.LaunchExe = macAppGame.InstallLocation;
                 GameSignature.GameInfo = macAppGame.GameInfo;
-                GameSignature.SourceEx = GameSignature.GameSourceEx.MacAppStore;
-                GameSignature.PlatForm = GameSignature.GamePlatform.MacOS;
+                GameSignature.SourceEx = GameSignature.GameSourceEx.MAC_APP_STORE;
+                GameSignature.PlatForm = GameSignature.GamePlatform.MAC;
 
                 if (!CanSkipGame(GameSignature, gameScanListData.UserGameList, gameScanListData.FoundGames))
                 {
                     GameSignature.OverlayEnabled = "1";
-                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.NothingSet;
+                    GameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
                     GameSignature.MachineID = gameListAndSettingsManager.MachineId;
 
                     AddFoundGame(
@@ -72,7 +72,7 @@ namespace Ixtelin.GameManagerServiceLib
                         userId,
                         GameSignature.LaunchExe,
                         GameSignature,
-                        GameSignature.DetectMethod.SearchMacAppStore);
+                        GameSignature.DetectMethod.MAC_APP_STORE);
                 }
             }
 

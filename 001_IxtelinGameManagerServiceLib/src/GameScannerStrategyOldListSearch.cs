@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
-using GameScannerCommon;
 
 using Ixtelin.GameScannerCommon;
 
@@ -54,7 +53,7 @@ namespace Ixtelin.GameManagerServiceLib
                         userId,
                         gameSignature.LaunchExe,
                         gameSignature,
-                        GameSignature.DetectMethod.SearchLocalSetting);
+                        GameSignature.DetectMethod.PREVIOUS_RESULT);
                 }
             }
 

@@ -60,9 +60,9 @@ namespace Ixtelin.GameManagerServiceLib
         {
             string foundValidPath = validPath;
 
-            if (gameSignature.SourceEx == GameSignature.GameSourceEx.Steam && !string.IsNullOrEmpty(gameSignature.SourceExId))
+            if (gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM && !string.IsNullOrEmpty(gameSignature.SourceExId))
             {
-                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.Steam, gameSignature.SourceExId);
+                Guid EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.STEAM, gameSignature.SourceExId);
                 // An existing SteamId mapping wins over the derived GUID so a game keeps its
                 // earlier identity; otherwise the GUID is derived from the Steam id alone.
                 if (gameScanListData.SpecialGuidMappings[GameScanGuidMapping.SteamId].ContainsKey(gameSignature.SourceExId))
@@ -71,7 +71,7 @@ namespace Ixtelin.GameManagerServiceLib
                 }
                 else
                 {
-                    EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.Steam, gameSignature.SourceExId);
+                    EntryGuid = CreateEntryGuid(GameSignature.GameSourceEx.STEAM, gameSignature.SourceExId);
                 }
 
                 gameSignature.EntryGUID = EntryGuid;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
 
-using GameScannerCommon;
 
 using Ixtelin.GameScannerCommon;
 
@@ -44,7 +43,7 @@ namespace Ixtelin.GameManagerServiceLib
                     continue;
                 }
 
-                if (masterSignature.SourceEx != GameSignature.GameSourceEx.Steam)
+                if (masterSignature.SourceEx != GameSignature.GameSourceEx.STEAM)
                 {
                     continue;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 
-using GameScannerCommon;
 
 using Ixtelin.GameScannerCommon;
 
@@ -43,7 +42,7 @@ namespace Ixtelin.GameManagerServiceLib
                     continue;
                 }
 
-                if (masterSignature.SourceEx != GameSignature.GameSourceEx.Steam)
+                if (masterSignature.SourceEx != GameSignature.GameSourceEx.STEAM)
                 {
                     continue;
                 }

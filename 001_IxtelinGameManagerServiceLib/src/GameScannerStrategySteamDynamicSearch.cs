@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 
-using GameScannerCommon;
 
 using Ixtelin.GameScannerCommon;
 
@@ -99,8 +98,8 @@ namespace Ixtelin.GameManagerServiceLib
 
                 gameSignature.MachineID = gameListAndSettingsManager.MachineId;
                 gameSignature.OverlayEnabled = "1";
-                gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.NothingSet;
-                gameSignature.SourceEx = GameSignature.GameSourceEx.Steam;
+                gameSignature.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE;
+                gameSignature.SourceEx = GameSignature.GameSourceEx.STEAM;
 
                 // Otherwise the master entry's DefaultExe is searched for in the install folder;
                 // EnumerateFiles throws if that folder is missing.
@@ -122,7 +121,7 @@ namespace Ixtelin.GameManagerServiceLib
                     userId,
                     gameSignature.LaunchExe,
                     gameSignature,
-                    GameSignature.DetectMethod.SearchSteamLibrary);
+                    GameSignature.DetectMethod.STEAM_DYNAMIC);
             }
 
             LogMessage("Finished SteamDynamic Search");

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Ixtelin.GameScannerCommon;
-using Unity.Interception.Utilities;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -287,7 +286,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 {
                                     // Passes on the EntryGUID, which may have been swapped above
                                     // for the id that already owned the launch path.
-                                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.SteamLibrarySearch);
+                                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.STEAM_LIBRARY);
                                 }
 
                             }
@@ -376,7 +375,7 @@ namespace Ixtelin.GameManagerServiceLib
                             }
 
                             // Check if the exe already found or if master list has a icon for a game
-                            AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.SteamLibrarySearch);
+                            AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, gameSignature.LaunchExe, gameSignature, GameSignature.DetectMethod.STEAM_LIBRARY);
                         }
                         catch (Exception exc)
                         {
@@ -621,7 +620,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                     StringBuilder abreviation = new StringBuilder();
                     decodedDisplayName.Split(new char[] { ' ', '\'', '"' }, StringSplitOptions.RemoveEmptyEntries)
-                        .ForEach((s) => { abreviation.Append(s[0]); });
+                        .ToList().ForEach((s) => { abreviation.Append(s[0]); });
                     string titleAbreviated = String.Format("{0}.exe", abreviation);
 
                     // Okay first we need to find the App, this is often a .exe with a name similar to the game, sometimes has a different name than what we may think. Frequently the name is a version of the alphanumeric title of the game
@@ -666,6 +665,14 @@ namespace Ixtelin.GameManagerServiceLib
             catch (Exception) { }
 
             return succeed;
+        }
+
+        /// <summary>
+        /// Extracts the icon of the exe into the folder of the destination file.
+        /// </summary>
+        protected virtual bool ExtractIconFromExe(GameSignature gameSignature, string exe, string icoFileDestination)
+        {
+            return Dependencies.IconExtractorFacade.ExtractIconDisplayPath(gameSignature, Path.GetDirectoryName(icoFileDestination), exe);
         }
 
         /// <summary>

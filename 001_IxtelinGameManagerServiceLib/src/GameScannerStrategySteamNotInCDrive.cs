@@ -74,7 +74,7 @@ namespace Ixtelin.GameManagerServiceLib
                             // scan.
                             GameSignature newGameSig = new GameSignature();
                             newGameSig.CopyGameSignatureSettings(gameSig);
-                            AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, path, newGameSig, GameSignature.DetectMethod.STEAM_NOT_IN_CDRIVE_SEARCH);
+                            AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, path, newGameSig, GameSignature.DetectMethod.STEAM_NOT_IN_C);
                         }
                     }
                 }

@@ -84,7 +84,7 @@ namespace Ixtelin.GameManagerServiceLib
                         continue;
 
                     //just add the steam shortcut entry to the found list and let the system figure it out
-                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, steamShortcut.ExePath, steamShortcutEntryGameSig, GameSignature.DetectMethod.STEAM_SHORTCUTS_SEARCH);
+                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, steamShortcut.ExePath, steamShortcutEntryGameSig, GameSignature.DetectMethod.STEAM_SHORTCUTS);
                 }
                 catch (Exception e)
                 {

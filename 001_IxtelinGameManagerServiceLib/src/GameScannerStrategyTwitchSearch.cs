@@ -37,9 +37,9 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // The GUID is derived from source and title. If the master list already has that
                 // GUID under another source, that source is used to derive it instead.
-                var entryId = CreateEntryGuid(GameSignature.GameSourceEx.TWITCH_EXTERNALLY_PUBLISHED, twitchGame.Title);
+                var entryId = CreateEntryGuid(GameSignature.GameSourceEx.TWITCH, twitchGame.Title);
                 if (gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(entryId, out GameSignature existingGameSig) &&
-                    existingGameSig.SourceEx != GameSignature.GameSourceEx.TWITCH_EXTERNALLY_PUBLISHED)
+                    existingGameSig.SourceEx != GameSignature.GameSourceEx.TWITCH)
                 {
                     entryId = CreateEntryGuid(existingGameSig.SourceEx, twitchGame.Title);
                 }
@@ -56,7 +56,7 @@ namespace Ixtelin.GameManagerServiceLib
                 twitchEntry.LaunchUrl       = twitchGame.GetLaunchUrl();
                 twitchEntry.RegistryKey     = twitchGame.RegistryKey;
                 twitchEntry.RegistryPathKeyName = twitchGame.RegistryValue;
-                twitchEntry.SourceEx        = GameSignature.GameSourceEx.TWITCH_EXTERNALLY_PUBLISHED;
+                twitchEntry.SourceEx        = GameSignature.GameSourceEx.TWITCH;
 
                 // Overlay defaults and the machine id are set only on entries that will actually
                 // be added.
@@ -66,7 +66,7 @@ namespace Ixtelin.GameManagerServiceLib
                     twitchEntry.OverlayEnabled = "1";
                     twitchEntry.OverlayDefault = GameSignature.OverlayDefaultSetting.WINDOWED;
                     twitchEntry.MachineID = gameListAndSettingsManager.MachineId;
-                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, twitchEntry.LaunchExe, twitchEntry, GameSignature.DetectMethod.TWITCH_SEARCH);
+                    AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, twitchEntry.LaunchExe, twitchEntry, GameSignature.DetectMethod.TWITCH_DB);
                 }
             }
             // Releases the reader's list before logging the end of the scan.

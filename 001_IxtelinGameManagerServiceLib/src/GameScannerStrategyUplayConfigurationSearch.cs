@@ -257,7 +257,7 @@ namespace Ixtelin.GameManagerServiceLib
                         uplayEntry.OverlayEnabled = "1";
                         uplayEntry.OverlayDefault = GameSignature.OverlayDefaultSetting.WINDOWED;
                         uplayEntry.MachineID = gameListAndSettingsManager.MachineId;
-                        AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, uplayEntry.LaunchExe, uplayEntry, GameSignature.DetectMethod.UPLAY_CONFIGURATION_SEARCH);
+                        AddFoundGame(gameListAndSettingsManager, gameScanListData, userId, uplayEntry.LaunchExe, uplayEntry, GameSignature.DetectMethod.UPLAY_DB);
                     }
                     catch (Exception e)
                     {

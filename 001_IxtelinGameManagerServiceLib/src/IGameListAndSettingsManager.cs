@@ -1,6 +1,5 @@
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
-using Ixtelin.GameScannerCommon.Models;
+using static Ixtelin.GameScannerCommon.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

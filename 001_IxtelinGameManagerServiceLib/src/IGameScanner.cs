@@ -1,5 +1,5 @@
 using Ixtelin.GameScannerCommon;
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using System.Collections.Generic;
 
 namespace Ixtelin.GameManagerServiceLib

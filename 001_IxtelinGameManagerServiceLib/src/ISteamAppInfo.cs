@@ -1,4 +1,4 @@
-using Ixtelin.GameScannerCommon.Common;
+using static Ixtelin.GameScannerCommon.Common;
 using System.Collections.Generic;
 using Non = ValveKeyValue;
 

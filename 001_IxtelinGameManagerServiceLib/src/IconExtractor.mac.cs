@@ -63,7 +63,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
 
             // try to extract icon from Steam registry - we need this as Steam games don't store this info in registry
-            if (!extractStatus && gameSignature.SourceEx == GameSignature.GameSourceEx.Steam && !String.IsNullOrEmpty(gameSignature.RegistryKey))
+            if (!extractStatus && gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM && !String.IsNullOrEmpty(gameSignature.RegistryKey))
             {
                 extractStatus = ExtractIconFromSteamRegistry(gameSignature, iconDirectory);
             }

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using Ixtelin.GameScannerCommon;
 using log4net;
 using System.Threading;
-using Ixtelin.Analytics;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -170,7 +169,7 @@ namespace Ixtelin.GameManagerServiceLib
             // Any blacklisted name that appears among master-game-list file names is dropped here.
             // So a known game's exe is never skipped as blacklisted.
             this.CacheFileNames();
-            this.RemoveGamesFromBlacklist(this.GameListAndSettingsManager.GetLocalGameList());
+            this.RemoveGamesFromBlacklist(this.GameListAndSettingsManager.GetLocalGameList(null));
             this.RemoveGamesFromBlacklist(this.GameListAndSettingsManager.GetUserGameList(null));
 
             this.processMonitor.Start();
@@ -939,7 +938,7 @@ namespace Ixtelin.GameManagerServiceLib
                                         this.logger?.Debug($"Added successfully = {added}");
                                         if (added)
                                         {
-                                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID);
+                                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID, null);
                                             this.logger?.Debug($"Getting back Game Signature = {gameSignature}");
                                             if (gameSignature != null)
                                             {
@@ -957,7 +956,7 @@ namespace Ixtelin.GameManagerServiceLib
                                         }
                                         else
                                         {
-                                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID);
+                                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID, null);
                                             var isAntiCheatGame = false;
                                             if (gameSignature != null)
                                             {
@@ -996,7 +995,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 this.logger?.Debug($"Added detected successfully = {added}");
                                 if (added)
                                 {
-                                    gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID);
+                                    gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID, null);
                                     if (gameSignature != null)
                                     {
                                         var isAntiCheatGame = this.IsAntiCheatGame(gameSignature);
@@ -1014,7 +1013,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 }
                                 else
                                 {
-                                    gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID);
+                                    gameSignature = this.GameListAndSettingsManager.GetGameSignature(gameSignatureInMgl.EntryGUID, null);
                                     var isAntiCheatGame = false;
                                     if (gameSignature != null)
                                     {
@@ -1050,7 +1049,7 @@ namespace Ixtelin.GameManagerServiceLib
                         {
                             this.logger?.Debug("Didn't find a match in possibleMglSignatures, so using first one");
                             var firstInList = possibleInListMatches.FirstOrDefault();
-                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(firstInList.EntryGUID);
+                            gameSignature = this.GameListAndSettingsManager.GetGameSignature(firstInList.EntryGUID, null);
                             if (gameSignature != null)
                             {
                                 var isAntiCheatGame = this.IsAntiCheatGame(gameSignature);
@@ -1144,17 +1143,17 @@ namespace Ixtelin.GameManagerServiceLib
 
             var gameInfo = new GameInfo(gameSignature);
             var timeOfStart = DateTime.Now;
-            var lastInteractTime = this.GameListAndSettingsManager.GetUserLastInteractTime(gameInfo);
+            var lastInteractTime = this.GameListAndSettingsManager.GetUserLastInteractTime(gameInfo, null);
             // A start less than 2 s after the last interaction does not add a play. For example, a
             // game restarted within 1 s is still counted once.
             if (timeOfStart - lastInteractTime > duplicateStartStopTimeSpan)
             {
-                var totalTimesPlayed = this.GameListAndSettingsManager.GetUserTotalGameplayCount(gameInfo);
+                var totalTimesPlayed = this.GameListAndSettingsManager.GetUserTotalGameplayCount(gameInfo, null);
                 this.GameListAndSettingsManager.SetUserTotalGameplayCount(gameInfo, ++totalTimesPlayed, null, false);
             }
 
-            this.GameListAndSettingsManager.SetLastPlayedGame(gameInfo, timeOfStart);
-            this.GameListAndSettingsManager.SetUserLastInteractTime(gameInfo, timeOfStart);
+            this.GameListAndSettingsManager.SetLastPlayedGame(gameInfo, timeOfStart, null);
+            this.GameListAndSettingsManager.SetUserLastInteractTime(gameInfo, timeOfStart, null);
 
             // Only a real exe path that is not one of the launch helpers can update the stored
             // LaunchExe.
@@ -1162,8 +1161,8 @@ namespace Ixtelin.GameManagerServiceLib
             && Path.IsPathRooted(processInfo.FilePath))
             {
                 // Make sure this is the latest and greatest (accounting for PCGW quirks/incorrectness)
-                this.GameListAndSettingsManager.UpdateGameSignatureLaunchExe(gameSignature, processInfo.FilePath);
-                var tmpGs = this.GameListAndSettingsManager.GetGameSignature(gameSignature.EntryGUID);
+                this.GameListAndSettingsManager.UpdateGameSignatureLaunchExe(gameSignature, processInfo.FilePath, null);
+                var tmpGs = this.GameListAndSettingsManager.GetGameSignature(gameSignature.EntryGUID, null);
                 if (tmpGs != null
                 && !gameSignature.LaunchExe.Equals(tmpGs.LaunchExe, StringComparison.CurrentCultureIgnoreCase))
                 {
@@ -1344,15 +1343,15 @@ namespace Ixtelin.GameManagerServiceLib
             #region Gog and non-Steam games
 
             // Steam version if we're down to only two choices
-            if (gameSignatures.Count == 2 && gameSignatures.Any(s => s.SourceEx == GameSignature.GameSourceEx.Preload)
-            && gameSignatures.Any(s => s.SourceEx != GameSignature.GameSourceEx.Preload) && Path.IsPathRooted(processInfo.FilePath))
+            if (gameSignatures.Count == 2 && gameSignatures.Any(s => s.SourceEx == GameSignature.GameSourceEx.PRELOAD)
+            && gameSignatures.Any(s => s.SourceEx != GameSignature.GameSourceEx.PRELOAD) && Path.IsPathRooted(processInfo.FilePath))
             {
                 try
                 {
                     if (processInfo.FilePath.ToLower().Contains("\\steamapps\\common"))
                     {
                         gameSignature =
-                            gameSignatures.FirstOrDefault(s => s.SourceEx == GameSignature.GameSourceEx.Preload);
+                            gameSignatures.FirstOrDefault(s => s.SourceEx == GameSignature.GameSourceEx.PRELOAD);
                         if (gameSignature != null)
                         {
                             this.LogMessage(
@@ -1362,7 +1361,7 @@ namespace Ixtelin.GameManagerServiceLib
                     else
                     {
                         gameSignature = gameSignatures.FirstOrDefault(
-                            s => s.SourceEx != GameSignature.GameSourceEx.Preload);
+                            s => s.SourceEx != GameSignature.GameSourceEx.PRELOAD);
                         if (gameSignature != null)
                         {
                             this.LogMessage(
@@ -1573,7 +1572,7 @@ namespace Ixtelin.GameManagerServiceLib
             var lastUpdateDate = DateTime.Now.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss");
             if (this.GameListAndSettingsManager != null)
             {
-                var runningGames = this.GameListAndSettingsManager.GetRunningGames();
+                var runningGames = this.GameListAndSettingsManager.GetRunningGames(null);
                 if (runningGames != null)
                 {
                     try
@@ -1599,10 +1598,10 @@ namespace Ixtelin.GameManagerServiceLib
             var endtime = DateTime.Now;
             // Stays zero when the game has no settings. The duration event then reports 0.
             var duration = default(TimeSpan);
-            if (this.GameListAndSettingsManager.GetGameSettings(gameInfo) != null)
+            if (this.GameListAndSettingsManager.GetGameSettings(gameInfo, null) != null)
             {
                 // Update Playing Time
-                var lastInteractTime = this.GameListAndSettingsManager.GetUserLastInteractTime(gameInfo);
+                var lastInteractTime = this.GameListAndSettingsManager.GetUserLastInteractTime(gameInfo, null);
                 // Measured from the last interaction, which the start handler set to the start
                 // time.
                 duration = endtime - lastInteractTime;
@@ -1614,7 +1613,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // times are still updated below.
                 if (duration > duplicateStartStopTimeSpan)
                 {
-                    var totalTimePlayed = this.GameListAndSettingsManager.GetUserTotalPlayedTime(gameInfo);
+                    var totalTimePlayed = this.GameListAndSettingsManager.GetUserTotalPlayedTime(gameInfo, null);
                     this.logger?.Debug($"previous Seconds Played: {totalTimePlayed}");
                     if (totalTimePlayed < 0)
                     {
@@ -1654,8 +1653,8 @@ namespace Ixtelin.GameManagerServiceLib
                     this.GameListAndSettingsManager.SetUserTotalPlayedTime(gameInfo, totalSeconds, null, false);
                 }
 
-                this.GameListAndSettingsManager.SetLastPlayedGame(gameInfo, endtime);
-                this.GameListAndSettingsManager.SetUserLastInteractTime(gameInfo, endtime);
+                this.GameListAndSettingsManager.SetLastPlayedGame(gameInfo, endtime, null);
+                this.GameListAndSettingsManager.SetUserLastInteractTime(gameInfo, endtime, null);
             }
 
             try
@@ -1946,7 +1945,7 @@ new GameSignatureWithPathEventArgs(gameSignature));
         /// </summary>
         protected virtual void UpdateLeagueOfLegendsSignatures()
         {
-            var localGameList = this.GameListAndSettingsManager.GetLocalGameList();
+            var localGameList = this.GameListAndSettingsManager.GetLocalGameList(null);
             var userGameList = this.GameListAndSettingsManager.GetUserGameList(null);
             try
             {

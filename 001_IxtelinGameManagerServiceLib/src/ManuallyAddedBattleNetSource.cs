@@ -56,7 +56,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.BattleNetManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.BATTLENET;
                     break;
                 }
 
@@ -68,7 +68,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.BattleNetManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.BATTLENET;
                     break;
                 }
             }

@@ -55,7 +55,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.BattleNetManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.BATTLENET;
                     break;
                 }
 
@@ -67,7 +67,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.BattleNetManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.BATTLENET;
                     break;
                 }
             }

@@ -42,7 +42,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // "C:\Games\X" would also match "C:\Games\X2\a.exe".
                 if (gameSignature.LaunchExe.StartsWith(installedGame.Path, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    newSource = GameSignature.GameSourceEx.BethesdaManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.BETHESDA;
 
                     // An existing launch URL is kept; the other fields are always overwritten on a
                     // match.

@@ -39,7 +39,7 @@ namespace Ixtelin.GameManagerServiceLib
                 // Prefix match on the install folder, so any executable inside it matches.
                 if (gameSignature.LaunchExe.StartsWith(installedGame.InstallLocation, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    newSource = GameSignature.GameSourceEx.EpicManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.EPIC;
 
                     // An existing launch URL is kept; one is only filled in when empty.
                     if (!String.IsNullOrEmpty(gameSignature.LaunchUrl))

@@ -101,7 +101,7 @@ namespace Ixtelin.GameManagerServiceLib
                             gameSignature.DisplayName = gogInstallGameData.Title;
                         }
 
-                        newSource = GameSignature.GameSourceEx.GOGManuallyAdded;
+                        newSource = GameSignature.GameSourceEx.GOGGALAXY;
                         // On a match LaunchExe is replaced with the raw registry value, not the
                         // normalised path it was compared against.
                         gameSignature.LaunchExe = gogInstallGameData.LauncherPath;

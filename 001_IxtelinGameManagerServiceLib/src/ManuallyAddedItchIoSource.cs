@@ -40,7 +40,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 if (gameSignature.LaunchExe.Equals(installedGame.FilePath, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    newSource = GameSignature.GameSourceEx.ItchIoManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.ITCHIO;
                     // Guid.Parse throws on an Id that is not a GUID; nothing here catches it.
                     gameSignature.GameGUID = Guid.Parse(installedGame.Id);
                     gameSignature.DisplayName = installedGame.Title;

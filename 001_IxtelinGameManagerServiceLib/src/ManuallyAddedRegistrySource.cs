@@ -133,20 +133,20 @@ namespace Ixtelin.GameManagerServiceLib
                         if (!string.IsNullOrEmpty(directoryPath)
                             && origingDirectoryPaths.Any(o => directoryPath.StartsWith(o, StringComparison.CurrentCultureIgnoreCase)))
                         {
-                            newSource = GameSignature.GameSourceEx.OriginManuallyAdded;
+                            newSource = GameSignature.GameSourceEx.ORIGIN;
                             break;
                         }
 
                         if (gogGalaxyGuids.Contains(gameSignature.GameGUID))
                         {
-                            newSource = GameSignature.GameSourceEx.GOGManuallyAdded;
+                            newSource = GameSignature.GameSourceEx.GOGGALAXY;
                             break;
                         }
 
                         if (!string.IsNullOrEmpty(directoryPath)
                             && uplayDirectoryPaths.Any(o => directoryPath.StartsWith(o, StringComparison.CurrentCultureIgnoreCase)))
                         {
-                            newSource = GameSignature.GameSourceEx.UplayManuallyAdded;
+                            newSource = GameSignature.GameSourceEx.UPLAY;
                             break;
                         }
 

@@ -32,8 +32,8 @@ namespace Ixtelin.GameManagerServiceLib
         public void UpdateGameSource(GameSignature gameSignature)
         {
             // Only games still Unknown or Windows are examined; any other source is left alone.
-            if (gameSignature.SourceEx != GameSignature.GameSourceEx.Unknown
-             && gameSignature.SourceEx != GameSignature.GameSourceEx.Windows)
+            if (gameSignature.SourceEx != GameSignature.GameSourceEx.UNKNOWN
+             && gameSignature.SourceEx != GameSignature.GameSourceEx.DIRECT)
                 return;
 
             var strategyInterface = typeof(IManuallyAddedSource);

@@ -41,7 +41,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 if (gameSignature.LaunchExe.Equals(installedGame.FilePath, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    newSource = GameSignature.GameSourceEx.TwitchManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.TWITCH;
                     if (String.IsNullOrEmpty(gameSignature.LaunchUrl))
                     {
                         gameSignature.LaunchUrl = installedGame.GetLaunchUrl();

@@ -49,7 +49,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchExePath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.UplayManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.UPLAY;
                     gameSignature.DisplayName = installedGame.Name;
                     break;
                 }
@@ -60,7 +60,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (!gameSignature.LaunchExe.Equals(launchExePath, StringComparison.CurrentCultureIgnoreCase))
                         continue;
 
-                    newSource = GameSignature.GameSourceEx.UplayManuallyAdded;
+                    newSource = GameSignature.GameSourceEx.UPLAY;
                     gameSignature.DisplayName = installedGame.Name;
                     break;
                 }

@@ -13,7 +13,7 @@ namespace Ixtelin.GameManagerServiceLib
     {
         private readonly IEgidProxyApi egidProxy;
         private readonly ILog logger;
-        private Timer timer;
+        private System.Timers.Timer timer;
 
         public MglPoller(IEgidProxyApi egidProxy, ILog logger)
         {

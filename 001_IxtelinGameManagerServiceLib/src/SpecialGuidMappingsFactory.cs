@@ -51,15 +51,15 @@ namespace Ixtelin.GameManagerServiceLib
         {
             var dictionaryWhereBattleNetId = specialGuidMappings[GameScanGuidMapping.BattleNetId];
             // Battle.net games
-            foreach (GameSignature gs in masterGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLE_DOT_NET && !string.IsNullOrEmpty(gs.SourceExId)))
+            foreach (GameSignature gs in masterGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLENET && !string.IsNullOrEmpty(gs.SourceExId)))
             {
                 dictionaryWhereBattleNetId.GetOrAdd(gs.SourceExId, gs.EntryGUID);
             }
-            foreach (GameSignature gs in userGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLE_DOT_NET && !string.IsNullOrEmpty(gs.SourceExId)))
+            foreach (GameSignature gs in userGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLENET && !string.IsNullOrEmpty(gs.SourceExId)))
             {
                 dictionaryWhereBattleNetId.GetOrAdd(gs.SourceExId, gs.EntryGUID);
             }
-            foreach (GameSignature gs in localGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLE_DOT_NET && !string.IsNullOrEmpty(gs.SourceExId)))
+            foreach (GameSignature gs in localGameList.Values.Where(gs => gs.SourceEx == GameSignature.GameSourceEx.BATTLENET && !string.IsNullOrEmpty(gs.SourceExId)))
             {
                 dictionaryWhereBattleNetId.GetOrAdd(gs.SourceExId, gs.EntryGUID);
             }
@@ -71,7 +71,7 @@ namespace Ixtelin.GameManagerServiceLib
             // SourceExId.
             var dictionaryWhereGameGuid = specialGuidMappings[GameScanGuidMapping.GameGuid];
             // Games with special Guid
-            foreach (GameSignature gs in masterGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLE_DOT_NET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
+            foreach (GameSignature gs in masterGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLENET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
             {
                 // GameGuid will refer to this signature's EntryGUID
                 var newGuid = dictionaryWhereGameGuid.GetOrAdd(gs.GameGUID.ToString(), gs.EntryGUID);
@@ -84,7 +84,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
             // The same pass over the user list; it only adds GameGUIDs that the master list did
             // not claim.
-            foreach (GameSignature gs in userGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLE_DOT_NET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
+            foreach (GameSignature gs in userGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLENET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
             {
                 // GameGuid will refer to this signature's EntryGUID
                 var newGuid = dictionaryWhereGameGuid.GetOrAdd(gs.GameGUID.ToString(), gs.EntryGUID);
@@ -95,7 +95,7 @@ namespace Ixtelin.GameManagerServiceLib
                     gs.EntryGUID = newGuid;
                 }
             }
-            foreach (GameSignature gs in localGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLE_DOT_NET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
+            foreach (GameSignature gs in localGameList.Values.Where(g => g.GameGUID != Guid.Empty && g.SourceEx != GameSignature.GameSourceEx.BATTLENET && g.SourceEx != GameSignature.GameSourceEx.STEAM))
             {
                 // GameGuid will refer to this signature's EntryGUID
                 var newGuid = dictionaryWhereGameGuid.GetOrAdd(gs.GameGUID.ToString(), gs.EntryGUID);
@@ -261,15 +261,15 @@ namespace Ixtelin.GameManagerServiceLib
         private void CreateSpecialUwpMappings(Dictionary<Guid, GameSignature> userGameList, Dictionary<Guid, GameSignature> localGameList, Dictionary<GameScanGuidMapping, ConcurrentDictionary<string, Guid>> specialGuidMappings, Dictionary<Guid, GameSignature> masterGameList)
         {
             var dictionaryWhereUwpFamilyNameIsKey = specialGuidMappings[GameScanGuidMapping.UwpFamilyName];
-            foreach (GameSignature gs in masterGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.MICROSOFT_STORE))
+            foreach (GameSignature gs in masterGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.UWP))
             {
                 dictionaryWhereUwpFamilyNameIsKey.GetOrAdd(gs.GameInfo, gs.EntryGUID);
             }
-            foreach (GameSignature gs in userGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.MICROSOFT_STORE))
+            foreach (GameSignature gs in userGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.UWP))
             {
                 dictionaryWhereUwpFamilyNameIsKey.GetOrAdd(gs.GameInfo, gs.EntryGUID);
             }
-            foreach (GameSignature gs in localGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.MICROSOFT_STORE))
+            foreach (GameSignature gs in localGameList.Values.Where(gs => !string.IsNullOrEmpty(gs.GameInfo) && gs.SourceEx == GameSignature.GameSourceEx.UWP))
             {
                 dictionaryWhereUwpFamilyNameIsKey.GetOrAdd(gs.GameInfo, gs.EntryGUID);
             }

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Ixtelin.GameScannerCommon.TargetPath;
+using Ixtelin.GameScannerCommon;
 
 namespace Ixtelin.GameManagerServiceLib
 {

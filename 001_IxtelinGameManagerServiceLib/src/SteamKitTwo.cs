@@ -253,7 +253,7 @@ namespace Ixtelin.GameManagerServiceLib {
             var retVal = GetSteamAppInfo(new List<uint> {appId}, timeOut);
             if (!retVal.TryGetValue(appId.ToString(), out steamAppInfo)) {
                 LogErrorFormat("Could not get the app Id {0}, No value with appid: {0} found in dictionary", appId);
-                steamAppInfo = new SteamKit2AppInfo(null, logger);
+                steamAppInfo = new SteamKit2AppInfo((KeyValue)null, logger);
             }
 
             return steamAppInfo;

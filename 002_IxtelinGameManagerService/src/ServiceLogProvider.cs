@@ -17,7 +17,7 @@ internal static class ServiceLogProvider
         {
             // Both repositories read the same config.log4net and reload it when it changes; any
             // failure leaves logging unconfigured without stopping startup.
-            var ixtelinLogRepository = LogManager.CreateRepository(Resources.LoggerName);
+            var ixtelinLogRepository = LogManager.CreateRepository(ServiceConstant.gms3LoggerName);
             var crashLogRepository = LogManager.CreateRepository(ServiceConstant.gms3CrashLoggerName);
 
             string executingAssemblyResources = ServiceUtil.GetExecutingAssemblyResources();
@@ -26,7 +26,7 @@ internal static class ServiceLogProvider
                 string log4netPath = Path.Combine(executingAssemblyResources, "config.log4net");
                 if (File.Exists(log4netPath))
                 {
-                    XmlConfigurator.ConfigureAndWatch(LogManager.GetRepository(Resources.LoggerName),
+                    XmlConfigurator.ConfigureAndWatch(LogManager.GetRepository(ServiceConstant.gms3LoggerName),
                         new FileInfo(log4netPath));
                     XmlConfigurator.ConfigureAndWatch(LogManager.GetRepository(ServiceConstant.gms3CrashLoggerName),
                         new FileInfo(log4netPath));

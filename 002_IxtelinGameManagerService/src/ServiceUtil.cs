@@ -75,8 +75,8 @@ internal static class ServiceUtil
 
     public static string GetUserApplicationSupportDirectory()
     {
-        // Builds Documents/Library/Application Support, shared by the log path and crash logs.
-        return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Library"), "Application Support");
+        // Builds ~/Library/Application Support, shared by the log path and crash logs.
+        return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library"), "Application Support");
     }
 
     public static string GetExecutingAssemblyResources()

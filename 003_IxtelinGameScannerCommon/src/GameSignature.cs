@@ -82,7 +82,10 @@ namespace Ixtelin.GameScannerCommon
 			STEAM_LIBRARY = 25,
 			STEAM_SHORTCUTS = 26,
 			BATTLENET_AGENT_DB = 27,
-			BATTLENET_AGENT_DB_V2 = 28
+			BATTLENET_AGENT_DB_V2 = 28,
+			MAC_APP_STORE = 29,
+			ADD_URL = 30,
+			MANUAL_CUSTOM_PATH = 31
 		}
 
 		public enum GamePlatform
@@ -111,7 +114,13 @@ namespace Ixtelin.GameScannerCommon
 			TWITCH = 13,
 			ITCHIO = 14,
 			BETHESDA = 15,
-			XBOX = 16
+			XBOX = 16,
+			MAC_APP_STORE = 17,
+			STEAM_SHORTCUT = 18,
+			PRELOAD = 19,
+			MANUAL_GAME_NODE = 20,
+			GAMEUX = 21,
+			WARGAMING = 22
 		}
 
 		public enum GameAttribute
@@ -134,7 +143,8 @@ namespace Ixtelin.GameScannerCommon
 		public enum OverlayDefaultSetting
 		{
 			TRUE = 0,
-			FALSE = 1
+			FALSE = 1,
+			WINDOWED = 2
 		}
 		#endregion
 

@@ -1,4 +1,3 @@
-using GameScannerCommon;
 using System;
 using System.ComponentModel;
 

@@ -11,7 +11,7 @@ using System.Text;
 namespace Ixtelin.GameScannerCommon
 {
     /// <summary>
-    /// Reads and writes string key/value pairs in appsetting.json under the user's documents
+    /// Reads and writes string key/value pairs in appsetting.json under the user's home
     /// folder.
     /// </summary>
     public static class JsonHelper
@@ -21,9 +21,9 @@ namespace Ixtelin.GameScannerCommon
 
         public static string getGmsInstallPath()
         {
-            // MyDocuments resolves to the home folder on macOS, so this lands in
+            // UserProfile is the home folder, so this lands in
             // ~/Library/Application Support.
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), GmsInastallPath);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), GmsInastallPath);
         }
 
         /// <summary>

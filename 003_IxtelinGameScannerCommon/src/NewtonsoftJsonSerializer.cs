@@ -33,7 +33,7 @@ namespace Ixtelin.GameScannerCommon
         /// </summary>
         public TType DeserializeBytes<TType>(byte[] data, IEnumerable<Type> knownTypes) where TType : class
         {
-            JsonSerializer serializer = new JsonSerializer();
+            Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
             try
             {
                 serializer.Converters.Add(new JsonKnownTypeConverter(knownTypes));
@@ -77,7 +77,7 @@ namespace Ixtelin.GameScannerCommon
         /// </summary>
         public TType DeserializePath<TType>(string path, IEnumerable<Type> knownTypes) where TType : class
         {
-            JsonSerializer serializer = new JsonSerializer();
+            Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
             try
             {
                 serializer.Converters.Add(new JsonKnownTypeConverter(knownTypes));
@@ -123,7 +123,7 @@ namespace Ixtelin.GameScannerCommon
         {
             try
             {
-                JsonSerializer serializer =  new JsonSerializer();
+                Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
                 serializer.Converters.Add(new JsonKnownTypeConverter(knownTypes));
                 serializer.Converters.Add(new StringEnumConverter());
 
@@ -170,7 +170,7 @@ namespace Ixtelin.GameScannerCommon
         /// </summary>
         public void Serialize<TType>(TType data, string path, IEnumerable<Type> knownTypes, bool serializeInterface) where TType : class
         {
-            JsonSerializer serializer = new JsonSerializer();
+            Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
             serializer.Converters.Add(new StringEnumConverter());
             // The interface resolver is used only when asked for and TType is an interface; a
             // class type ignores the flag.

@@ -81,7 +81,7 @@ namespace Ixtelin.GameScannerCommon
             // The match is case-sensitive and exact, so only volumes reporting "exfat" are kept.
             List<string> drives = DriveInfo.GetDrives().Where(d => d.DriveFormat == "exfat").Select(d => d.Name).ToList();
 
-            string libraryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Library");
+            string libraryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library");
             // The user's Library folder is always appended, so the list is never empty.
             drives.Add(libraryPath);
             return drives;

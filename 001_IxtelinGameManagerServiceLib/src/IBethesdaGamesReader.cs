@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Ixtelin.GameManagerServiceLib
+{
+    public interface IBethesdaGamesReader
+    {
+        List<BethesdaGameData> GetInstalledGames();
+    }
+}

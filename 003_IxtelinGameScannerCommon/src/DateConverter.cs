@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace Ixtelin.GameScannerCommon
+{
+    /// <summary>
+    /// Converts the DateTime properties of a GameSignature to and from their text form.
+    /// </summary>
+    public class DateConverter : DateTimeConverter
+    {
+    }
+}

@@ -1,0 +1,109 @@
+// Stand-in for the macOS AppKit framework on Linux: NSApplication's run loop is a wait that
+// lasts until the process is asked to end (Ctrl+C, SIGTERM), which then exits the process.
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Foundation;
+
+namespace AppKit
+{
+    public class NSApplication : NSObject
+    {
+        private static readonly object gate = new object();
+        private static readonly ManualResetEventSlim quitRequested = new ManualResetEventSlim(false);
+        private static NSApplication shared;
+        private static PosixSignalRegistration[] signalRegistrations;
+
+        private NSApplication()
+        {
+        }
+
+        /// <summary>Whether AppKit checks that it is called on the main thread. Nothing checks it here.</summary>
+        public static bool CheckForIllegalCrossThreadCalls { get; set; } = true;
+
+        public static NSApplication SharedApplication
+        {
+            get
+            {
+                lock (gate)
+                {
+                    return shared ?? (shared = new NSApplication());
+                }
+            }
+        }
+
+        /// <summary>Receives the launch and termination calls. Program code may leave it unset.</summary>
+        public NSApplicationDelegate Delegate { get; set; }
+
+        /// <summary>Sets up the shared application; calling it again does nothing.</summary>
+        public static void Init()
+        {
+            _ = SharedApplication;
+        }
+
+        /// <summary>
+        /// Runs the application: tells the delegate it finished launching, then blocks the calling
+        /// thread until SIGINT or SIGTERM arrives, tells the delegate it will terminate, and exits
+        /// the process with code 0. Never returns.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            Init();
+            lock (gate)
+            {
+                if (signalRegistrations == null)
+                {
+                    Action<PosixSignalContext> onSignal = context =>
+                    {
+                        // Cancelling keeps the runtime from ending the process itself; this
+                        // thread wakes Main, which exits in order.
+                        context.Cancel = true;
+                        quitRequested.Set();
+                    };
+                    signalRegistrations = new[]
+                    {
+                        PosixSignalRegistration.Create(PosixSignal.SIGINT, onSignal),
+                        PosixSignalRegistration.Create(PosixSignal.SIGTERM, onSignal),
+                    };
+                }
+            }
+
+            NSApplication app = SharedApplication;
+            app.Delegate?.DidFinishLaunching(new NSNotification(
+                new NSString("NSApplicationDidFinishLaunchingNotification"), app, new NSDictionary()));
+
+            quitRequested.Wait();
+
+            try
+            {
+                app.Delegate?.WillTerminate(new NSNotification(
+                    new NSString("NSApplicationWillTerminateNotification"), app, new NSDictionary()));
+            }
+            finally
+            {
+                Environment.Exit(0);
+            }
+        }
+    }
+
+    /// <summary>Base class of the object an application reports its life cycle to.</summary>
+    public class NSApplicationDelegate : NSObject
+    {
+        public NSApplicationDelegate()
+        {
+        }
+
+        public virtual void DidFinishLaunching(NSNotification notification)
+        {
+        }
+
+        public virtual void WillTerminate(NSNotification notification)
+        {
+        }
+
+        public virtual bool ApplicationShouldTerminateAfterLastWindowClosed(NSApplication sender)
+        {
+            return false;
+        }
+    }
+}

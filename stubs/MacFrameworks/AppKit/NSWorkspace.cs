@@ -1,0 +1,285 @@
+// Stand-in for the macOS AppKit framework on Linux: NSWorkspace announces application launches
+// and exits, taking as applications the processes whose executable lies inside a "*.app"
+// bundle folder, and hands out plain icons.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using CoreGraphics;
+using Foundation;
+
+namespace AppKit
+{
+    public class NSWorkspace : NSObject
+    {
+        private static readonly Lazy<NSWorkspace> shared = new Lazy<NSWorkspace>(() => new NSWorkspace());
+        private static readonly NSString didLaunch = new NSString("NSWorkspaceDidLaunchApplicationNotification");
+        private static readonly NSString didTerminate = new NSString("NSWorkspaceDidTerminateApplicationNotification");
+
+        private readonly AppProcessWatcher watcher;
+
+        private NSWorkspace()
+        {
+            watcher = new AppProcessWatcher(this);
+            // Watching starts with the first observer, so a program that never listens pays nothing.
+            NotificationCenter = new NSNotificationCenter(watcher.Start);
+        }
+
+        public static NSWorkspace SharedWorkspace => shared.Value;
+
+        public static NSString DidLaunchApplicationNotification => didLaunch;
+
+        public static NSString DidTerminateApplicationNotification => didTerminate;
+
+        /// <summary>
+        /// Posts DidLaunchApplicationNotification and DidTerminateApplicationNotification. Their
+        /// UserInfo holds NSApplicationName (NSString), NSApplicationPath (NSString, the .app
+        /// folder) and NSApplicationProcessIdentifier (NSNumber).
+        /// </summary>
+        public NSNotificationCenter NotificationCenter { get; }
+
+        /// <summary>
+        /// A 32x32 image of one opaque colour derived from the path, the same for the same path.
+        /// Like macOS, it gives an image for any path, even one that does not exist.
+        /// </summary>
+        public NSImage IconForFile(string fullPath)
+        {
+            uint hash = 2166136261;
+            foreach (byte b in Encoding.UTF8.GetBytes(fullPath ?? string.Empty))
+            {
+                hash = (hash ^ b) * 16777619;
+            }
+            return NSImage.Solid(32, 32, (byte)(hash >> 16), (byte)(hash >> 8), (byte)hash);
+        }
+
+        internal void PostApplicationNotification(bool launched, AppProcess app)
+        {
+            var userInfo = new NSDictionary(new[]
+            {
+                new KeyValuePair<NSObject, NSObject>(new NSString("NSApplicationName"), new NSString(app.Name)),
+                new KeyValuePair<NSObject, NSObject>(new NSString("NSApplicationPath"), new NSString(app.BundlePath)),
+                new KeyValuePair<NSObject, NSObject>(new NSString("NSApplicationProcessIdentifier"), new NSNumber(app.Pid)),
+            });
+            NotificationCenter.Post(new NSNotification(launched ? didLaunch : didTerminate, this, userInfo));
+        }
+    }
+
+    internal sealed class AppProcess
+    {
+        public int Pid;
+        public string BundlePath;
+        public string Name;
+    }
+
+    /// <summary>
+    /// Polls the process list every 500 ms on a background thread. The applications running when
+    /// it starts are only remembered; later ones are announced as launched, and any remembered
+    /// one that has gone as terminated.
+    /// </summary>
+    internal sealed class AppProcessWatcher
+    {
+        private const int PollMilliseconds = 500;
+        private readonly NSWorkspace workspace;
+        private Dictionary<int, AppProcess> known;
+        private int started;
+
+        public AppProcessWatcher(NSWorkspace workspace)
+        {
+            this.workspace = workspace;
+        }
+
+        public void Start()
+        {
+            if (Interlocked.Exchange(ref started, 1) == 1)
+            {
+                return;
+            }
+            // The first snapshot is taken before returning, so an application started after the
+            // observer was added is always announced.
+            known = Scan();
+            var thread = new Thread(Run) { IsBackground = true, Name = "NSWorkspace application watcher" };
+            thread.Start();
+        }
+
+        private void Run()
+        {
+            while (true)
+            {
+                Thread.Sleep(PollMilliseconds);
+                try
+                {
+                    Poll();
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine("NSWorkspace: application watch failed: " + ex.Message);
+                }
+            }
+        }
+
+        private void Poll()
+        {
+            Dictionary<int, AppProcess> current = Scan();
+            foreach (AppProcess gone in known.Values.OrderBy(p => p.Pid))
+            {
+                if (!current.TryGetValue(gone.Pid, out AppProcess now) || now.BundlePath != gone.BundlePath)
+                {
+                    workspace.PostApplicationNotification(false, gone);
+                }
+            }
+            foreach (AppProcess now in current.Values.OrderBy(p => p.Pid))
+            {
+                if (!known.TryGetValue(now.Pid, out AppProcess before) || before.BundlePath != now.BundlePath)
+                {
+                    workspace.PostApplicationNotification(true, now);
+                }
+            }
+            known = current;
+        }
+
+        private static Dictionary<int, AppProcess> Scan()
+        {
+            var result = new Dictionary<int, AppProcess>();
+            if (Directory.Exists("/proc/self"))
+            {
+                foreach (string dir in Directory.EnumerateDirectories("/proc"))
+                {
+                    if (!int.TryParse(Path.GetFileName(dir), out int pid))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        AddIfApp(result, pid, ExecutablePathsFromProc(dir));
+                    }
+                    catch (Exception)
+                    {
+                        // The process ended or cannot be read; it is looked at again next time.
+                    }
+                }
+            }
+            else
+            {
+                foreach (Process process in Process.GetProcesses())
+                {
+                    try
+                    {
+                        AddIfApp(result, process.Id, new[] { process.MainModule?.FileName });
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        process.Dispose();
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The executable's path (the /proc/PID/exe link), then argv[0], then argv[1] when it is
+        /// inside a bundle's Contents/MacOS: the last one finds a script application, which runs
+        /// as its interpreter with the script as the first argument. Relative arguments with a
+        /// slash are taken against the process's current folder.
+        /// </summary>
+        private static IEnumerable<string> ExecutablePathsFromProc(string dir)
+        {
+            string exe = null;
+            try
+            {
+                exe = new FileInfo(Path.Combine(dir, "exe")).LinkTarget;
+            }
+            catch (Exception)
+            {
+            }
+            if (exe != null)
+            {
+                const string deleted = " (deleted)";
+                yield return exe.EndsWith(deleted, StringComparison.Ordinal) ? exe.Substring(0, exe.Length - deleted.Length) : exe;
+            }
+
+            string[] argv;
+            try
+            {
+                argv = File.ReadAllText(Path.Combine(dir, "cmdline")).Split('\0');
+            }
+            catch (Exception)
+            {
+                yield break;
+            }
+            if (argv.Length > 0)
+            {
+                yield return Absolute(dir, argv[0]);
+            }
+            if (argv.Length > 1 && argv[1].Contains(".app/Contents/MacOS/", StringComparison.OrdinalIgnoreCase))
+            {
+                yield return Absolute(dir, argv[1]);
+            }
+        }
+
+        /// <summary>A relative path argument taken against the process's current folder; null for a bare name.</summary>
+        private static string Absolute(string dir, string path)
+        {
+            if (path.Length == 0 || path.StartsWith("/", StringComparison.Ordinal))
+            {
+                return path;
+            }
+            if (!path.Contains('/'))
+            {
+                // A bare command name was found on PATH, not in the current folder.
+                return null;
+            }
+            try
+            {
+                string cwd = new FileInfo(Path.Combine(dir, "cwd")).LinkTarget;
+                return cwd == null ? null : Path.GetFullPath(Path.Combine(cwd, path));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static void AddIfApp(Dictionary<int, AppProcess> result, int pid, IEnumerable<string> candidates)
+        {
+            foreach (string candidate in candidates)
+            {
+                string bundle = BundleOf(candidate);
+                if (bundle != null)
+                {
+                    result[pid] = new AppProcess
+                    {
+                        Pid = pid,
+                        BundlePath = bundle,
+                        Name = Path.GetFileNameWithoutExtension(bundle),
+                    };
+                    return;
+                }
+            }
+        }
+
+        /// <summary>The innermost "*.app" folder that contains the absolute path, or null.</summary>
+        private static string BundleOf(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !path.StartsWith("/", StringComparison.Ordinal))
+            {
+                return null;
+            }
+            string[] parts = path.Split('/');
+            // The last part is the executable itself, so only the folders above it count.
+            for (int i = parts.Length - 2; i > 0; i--)
+            {
+                if (parts[i].Length > 4 && parts[i].EndsWith(".app", StringComparison.OrdinalIgnoreCase))
+                {
+                    return string.Join("/", parts, 0, i + 1);
+                }
+            }
+            return null;
+        }
+    }
+}
