@@ -687,9 +687,9 @@ namespace Ixtelin.GameManagerServiceLib
             // Ids of 8 characters or fewer are rejected as invalid.
             if (!string.IsNullOrEmpty(sid) && sid.Length > 8)
             {
-                // On macOS the test id is accepted without any registry check, and systemId is
+                // Without a registry (macOS, Linux) the test id is accepted without any check, and systemId is
                 // left unchanged.
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && sid.Equals(@"TestUserNoId"))
+                if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && sid.Equals(@"TestUserNoId"))
                 {
                     return gameScannerErrorCode;
                 }

@@ -79,7 +79,7 @@ namespace Ixtelin.GameManagerServiceLib
                         {
                             var folderToCheck = possibleFolder;
 
-                            // Folders under "Application Support" are prefixed with the Documents
+                            // Folders under "Application Support" are prefixed with the user's
                             // "Library" path; if that lookup throws, the folder is checked
                             // unchanged.
                             if (folderToCheck.Contains("Application Support"))

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using Ixtelin.GameScannerCommon;
 using log4net;
-using Xunit;
+
 
 namespace GameManager.Tests;
 
