@@ -30,6 +30,7 @@ internal static class UnityConfigurationFactory
     {
         var configuration = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(ServiceUtil.GetExecutingAssemblyResources(), "appsettings.json"), optional: false)
+            .AddEnvironmentVariables()
             .Build();
 
         container.RegisterInstance<ILog>(LogManager.GetLogger(ServiceConstant.gms3LoggerName, GameManagerServiceLib.Resources.LoggerName));
