@@ -610,8 +610,8 @@ namespace Ixtelin.GameManagerServiceLib
 
         /// <summary>
         /// The notification keys are read without null checks; a missing key throws on ToString.
-        /// The event is raised even when processInfo is null because the name was ignored or
-        /// extraction failed.
+        /// No event is raised when processInfo is null because the name was ignored or extraction
+        /// failed.
         /// </summary>
         protected void DidLaunchApp(NSNotification n)
         {
@@ -624,12 +624,13 @@ namespace Ixtelin.GameManagerServiceLib
            
             Console.WriteLine(name.ToString() + " " + path.ToString() + " " + id.ToString());
 
-            ProcessStartedEvent?.Invoke(this, new ProcessInfoEventArgs(processInfo));
+            if (processInfo != null)
+                ProcessStartedEvent?.Invoke(this, new ProcessInfoEventArgs(processInfo));
 
         }
         /// <summary>
-        /// Uses the cached path from launch when one exists; the event is raised even when
-        /// processInfo is null.
+        /// Uses the cached path from launch when one exists; no event is raised when processInfo
+        /// is null.
         /// </summary>
         protected void DidTerminateApp(NSNotification n)
         {
@@ -642,7 +643,8 @@ namespace Ixtelin.GameManagerServiceLib
 
             Console.WriteLine(name.ToString() + " " + path.ToString() + " " + id.ToString());
 
-            ProcessStoppedEvent?.Invoke(this, new ProcessInfoEventArgs(processInfo));
+            if (processInfo != null)
+                ProcessStoppedEvent?.Invoke(this, new ProcessInfoEventArgs(processInfo));
 
         }
 
