@@ -707,7 +707,7 @@ private string ExtractBackgroundColor(string iconPath)
                 {
                     // Pixels with alpha of 127 or less are skipped so that mostly transparent
                     // areas do not win.
-                    if (color != Color.White && color != Color.Black && color.A > 127)
+                    if (color.ToArgb() != Color.White.ToArgb() && color.ToArgb() != Color.Black.ToArgb() && color.A > 127)
                     {
                         instagramColorClassic = $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
                         break;
