@@ -185,6 +185,12 @@ namespace Ixtelin.GameManagerServiceLib
 
         private void ImportGameData(string userId)
         {
+            // Without a registry (macOS, Linux) there is no import marker and nothing to import.
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return;
+            }
+
             RegistryKey rigkeys = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
             string regPath = @"Software\Ixtelin\" + userId;
             // The registry subkey marks that this user's plain text lists were imported; once it

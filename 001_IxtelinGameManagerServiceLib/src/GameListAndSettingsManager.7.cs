@@ -77,7 +77,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // Checked under the locks, so a path must exist when it is added. A missing or
                 // empty path returns GS_BAD_INFO with no signature.
-                if (string.IsNullOrEmpty(signature.LaunchExe) || !this.pathwrapper.FileExists(signature.LaunchExe))
+                if (string.IsNullOrEmpty(signature.LaunchExe) || !this.pathwrapper.DirectoryExists(signature.LaunchExe))
                 {
                     LogMessage("GS_AddGame2UserGameList: GS_BAD_INFO");
                     return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_BAD_INFO, null);
@@ -187,6 +187,7 @@ namespace Ixtelin.GameManagerServiceLib
                         masterSignature = MasterGameListDictionary.Values
                             .FirstOrDefault(g =>
                                 g.SourceEx == signature.SourceEx
+                                && !string.IsNullOrEmpty(g.SourceExId)
                                 && g.SourceExId.Equals(signature.SourceExId, StringComparison.CurrentCultureIgnoreCase));
                     }
 
@@ -265,9 +266,9 @@ namespace Ixtelin.GameManagerServiceLib
                     // suffix match: the detected path ends with a catalogue exe or helper, or a
                     // catalogue exe ends with this file name.
                     masterSignature = MasterGameListDictionary.Values.FirstOrDefault(g =>
-                        signature.LaunchExe.EndsWith(g.LaunchExe) ||
-                        signature.LaunchExe.EndsWith(g.LaunchHelper) ||
-                        g.LaunchExe.EndsWith(exeFilename));
+                        (!string.IsNullOrEmpty(g.LaunchExe) && signature.LaunchExe.EndsWith(g.LaunchExe)) ||
+                        (!string.IsNullOrEmpty(g.LaunchHelper) && signature.LaunchExe.EndsWith(g.LaunchHelper)) ||
+                        (!string.IsNullOrEmpty(g.LaunchExe) && g.LaunchExe.EndsWith(exeFilename)));
 
                     if (masterSignature != null)
                     {
@@ -414,7 +415,7 @@ namespace Ixtelin.GameManagerServiceLib
                     return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND, null);
                 }
 
-                if (Directory.Exists(signature.LaunchExe))
+                if (File.Exists(signature.LaunchExe))
                 {
                     var fileVersion = FileVersionInfo.GetVersionInfo(signature.LaunchExe);
 

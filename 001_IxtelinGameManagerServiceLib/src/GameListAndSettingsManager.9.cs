@@ -256,7 +256,8 @@ namespace Ixtelin.GameManagerServiceLib
                 steamAppInfo = await SteamCmdProcessor.GetAppInfoForDBDataBySteamKitAsync(signature.SourceExId);
             }
 
-            if (steamAppInfo != null)
+            // An app Steam does not know comes back as an empty row (no LaunchData).
+            if (steamAppInfo?.LaunchData != null)
             {
                 // appinfo contains registry. Formatted like so:
                 // <launch>
@@ -278,7 +279,7 @@ namespace Ixtelin.GameManagerServiceLib
                         // The path is canonized before the existence check, so the path stored is
                         // the same one that was checked.
                         tentativeSignature = tentativeSignature.CanonizePath();
-                        if (File.Exists(tentativeSignature))
+                        if (Directory.Exists(tentativeSignature))
                         {
                             signature.LaunchExe = tentativeSignature;
 
@@ -356,7 +357,7 @@ namespace Ixtelin.GameManagerServiceLib
             // SteamKit.
             var appInfos = SteamCmdProcessor.GetAppInfoForDBDataBySteamKitAsync(signature.SourceExId).Result;
 
-            if (appInfos != null)
+            if (appInfos?.LaunchData != null)
             {
                 // appinfo contains registry. Formatted like so:
                 // <launch>
@@ -377,7 +378,7 @@ namespace Ixtelin.GameManagerServiceLib
                         var tentativeSignature = Path.Combine(thisLibraryFolder, appInfos.InstallDir, launchData.LaunchExe);
                         tentativeSignature = tentativeSignature.CanonizePath();
 
-                        if (File.Exists(tentativeSignature))
+                        if (Directory.Exists(tentativeSignature))
                         {
                             signature.LaunchExe = tentativeSignature;
 
@@ -932,6 +933,11 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     displayName = Path.GetFileNameWithoutExtension(gameSignature.LaunchExe);
                 }
+            }
+            else if (Directory.Exists(gameSignature.LaunchExe))
+            {
+                // A .app bundle has no version resource: its name is the display name.
+                displayName = Path.GetFileNameWithoutExtension(gameSignature.LaunchExe);
             }
 
             if(!string.IsNullOrEmpty(displayName))

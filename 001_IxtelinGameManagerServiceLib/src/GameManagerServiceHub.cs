@@ -430,7 +430,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 Console.WriteLine("Error getting partial master game list: " + e.Message);
                 this.logger?.Error("Error getting partial master game list", e);
-                response = new PartialGameSignatureList();
+                this.mglCache = new GameSignatureList();
             }
 
             var list = this.mglCache.SignatureList;
@@ -705,6 +705,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 this.logger?.Error("Client instance is null");
                 yield return new List<UwpAppInfo>();
+                yield break;
             }
 
             var status = await Task.Run(() => this.gameListAndSettingsManager.GetUwpApps());

@@ -550,7 +550,7 @@ namespace Ixtelin.GameManagerServiceLib
             this.gameListAndSettingsManager.FixGameSettingsCacheColors(userId, foundGamesDictionary);
             this.gameListAndSettingsManager.SaveGameSettingsCache(userId);
             this.gameListAndSettingsManager.SaveLocalGameList(userId, lgl);
-            this.gameScanner.NotifyScanFinished(foundGamesList, true);
+            this.gameScanner.NotifyScanFinished(foundGamesList, !this.stopScanFlag);
 
             //Google analytics
             this.SendToGoogleAnalytics(foundGamesList);
