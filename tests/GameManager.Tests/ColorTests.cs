@@ -82,11 +82,18 @@ public class ColorTests
         await using var service = await ServiceProcess.StartAsync();
         var connection = await service.ConnectUserAsync();
 
-        var app = GameListTests.NewApp("Color Game");
-        var color = await connection.InvokeAsync<string>("GetDefaultColorFromExe", app);
-        Assert.Matches("^#FF[0-9A-F]{6}$", color);
-        Assert.NotEqual(color, await connection.InvokeAsync<string>("GetDefaultColorFromExe", GameListTests.NewApp("Other Game")));
-        Assert.Equal(color, await connection.InvokeAsync<string>("GetDefaultColorFromExe", app));
+        // The .icns file and its one ic07 entry each start with a type and a big-endian length that counts those 8 bytes.
+        static byte[] BigEndian(int n) => BitConverter.GetBytes(n).Reverse().ToArray();
+        var png = File.ReadAllBytes(Png((_, _) => ((byte)20, (byte)60, (byte)210)));
+        var app = GameListTests.NewApp("Blue Heron");
+        File.WriteAllText(Path.Combine(app, "Contents", "Info.plist"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
+            "<plist version=\"1.0\"><dict><key>CFBundleIconFile</key><string>AppIcon</string></dict></plist>");
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(app, "Contents", "Resources")).FullName, "AppIcon.icns"),
+            "icns"u8.ToArray().Concat(BigEndian(16 + png.Length)).Concat("ic07"u8.ToArray()).Concat(BigEndian(8 + png.Length)).Concat(png).ToArray());
+
+        Assert.Equal("#FF143CD2", await connection.InvokeAsync<string>("GetDefaultColorFromExe", app));
+        // A bundle with no icon gets the generic image, which is grey.
+        Assert.Equal("#FF808080", await connection.InvokeAsync<string>("GetDefaultColorFromExe", GameListTests.NewApp("Other Game")));
     }
 
     [Fact]

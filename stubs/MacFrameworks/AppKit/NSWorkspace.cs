@@ -1,14 +1,15 @@
 // Stand-in for the macOS AppKit framework on Linux: NSWorkspace announces application launches
 // and exits, taking as applications the processes whose executable lies inside a "*.app"
-// bundle folder, and hands out plain icons.
+// bundle folder, and hands out the icons of bundles.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using CoreGraphics;
 using Foundation;
 
 namespace AppKit
@@ -42,17 +43,72 @@ namespace AppKit
         public NSNotificationCenter NotificationCenter { get; }
 
         /// <summary>
-        /// A 32x32 image of one opaque colour derived from the path, the same for the same path.
-        /// Like macOS, it gives an image for any path, even one that does not exist.
+        /// The icon of a bundle: the file that Contents/Info.plist's CFBundleIconFile names under
+        /// Contents/Resources (".icns" added to a name with no extension), read as it is or, from
+        /// an .icns, its largest entry of PNG data. Like macOS, it gives an image for any path:
+        /// where there is no icon that can be read, one plain generic image, the same for all.
         /// </summary>
         public NSImage IconForFile(string fullPath)
         {
-            uint hash = 2166136261;
-            foreach (byte b in Encoding.UTF8.GetBytes(fullPath ?? string.Empty))
+            try
             {
-                hash = (hash ^ b) * 16777619;
+                string name = NSBundle.FromPath(fullPath)?.InfoDictionary["CFBundleIconFile"]?.ToString();
+                if (!string.IsNullOrEmpty(name))
+                {
+                    string file = Path.Combine(fullPath, "Contents", "Resources", Path.HasExtension(name) ? name : name + ".icns");
+                    byte[] data = File.ReadAllBytes(file);
+                    byte[] image = Path.GetExtension(file).Equals(".icns", StringComparison.OrdinalIgnoreCase) ? LargestPngInIcns(data) : data;
+                    if (image != null)
+                    {
+                        return NSImage.FromData(image);
+                    }
+                }
             }
-            return NSImage.Solid(32, 32, (byte)(hash >> 16), (byte)(hash >> 8), (byte)hash);
+            catch (Exception)
+            {
+                // An icon that cannot be read gives the generic one.
+            }
+            var generic = new Bitmap(32, 32);
+            using (Graphics graphics = Graphics.FromImage(generic))
+            {
+                graphics.Clear(Color.Gray);
+            }
+            return new NSImage(generic);
+        }
+
+        /// <summary>
+        /// The PNG data of the widest ic07 to ic14 entry of an .icns file, or null. The file and
+        /// each entry start with a type and a big-endian length that counts those 8 bytes.
+        /// </summary>
+        private static byte[] LargestPngInIcns(byte[] icns)
+        {
+            byte[] pngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            if (!icns.AsSpan().StartsWith("icns"u8))
+            {
+                return null;
+            }
+            byte[] largest = null;
+            int largestWidth = 0;
+            for (int at = 8; at + 8 <= icns.Length;)
+            {
+                string type = Encoding.ASCII.GetString(icns, at, 4);
+                int length = BinaryPrimitives.ReadInt32BigEndian(icns.AsSpan(at + 4));
+                if (length < 8 || length > icns.Length - at)
+                {
+                    break;
+                }
+                byte[] data = icns.AsSpan(at + 8, length - 8).ToArray();
+                // A PNG's width is the big-endian number at byte 16, in its IHDR chunk.
+                if (type.StartsWith("ic", StringComparison.Ordinal) && int.TryParse(type.Substring(2), out int number)
+                    && number >= 7 && number <= 14 && data.Length >= 24 && data.AsSpan(0, 8).SequenceEqual(pngSignature)
+                    && BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)) > largestWidth)
+                {
+                    largest = data;
+                    largestWidth = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16));
+                }
+                at += length;
+            }
+            return largest;
         }
 
         internal void PostApplicationNotification(bool launched, AppProcess app)
