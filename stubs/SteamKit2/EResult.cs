@@ -6,9 +6,7 @@ namespace SteamKit2
     /// <summary>Result codes the stand-in reports.</summary>
     public enum EResult
     {
-        Invalid = 0,
         OK = 1,
-        Fail = 2,
         NoConnection = 3,
     }
 }

@@ -23,35 +23,12 @@ namespace SteamKit2
             Children = new List<KeyValue>();
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
         /// <summary>Null for a section; the text as written (after escapes) for a leaf.</summary>
-        public string Value { get; set; }
+        public string Value { get; }
 
         public List<KeyValue> Children { get; }
-
-        /// <summary>
-        /// First child whose name matches, ignoring case. A missing child gives a new empty
-        /// KeyValue (null Name, null Value, no children) rather than null.
-        /// </summary>
-        public KeyValue this[string key]
-        {
-            get
-            {
-                if (key != null)
-                {
-                    foreach (KeyValue child in Children)
-                    {
-                        if (string.Equals(child.Name, key, StringComparison.OrdinalIgnoreCase))
-                        {
-                            return child;
-                        }
-                    }
-                }
-
-                return new KeyValue();
-            }
-        }
 
         /// <summary>
         /// Parses Valve KeyValues (KV1) text and returns its root section. Escape sequences such
@@ -84,17 +61,15 @@ namespace SteamKit2
 
         private static KeyValue FromKVObject(KVObject source)
         {
-            KeyValue node = new KeyValue(source.Name);
-            if (source.Value != null && source.Value.ValueType == KVValueType.Collection)
+            bool section = source.Value != null && source.Value.ValueType == KVValueType.Collection;
+            KeyValue node = new KeyValue(source.Name, section || source.Value == null
+                ? null : Convert.ToString(source.Value, CultureInfo.InvariantCulture));
+            if (section)
             {
                 foreach (KVObject child in source.Children)
                 {
                     node.Children.Add(FromKVObject(child));
                 }
-            }
-            else if (source.Value != null)
-            {
-                node.Value = Convert.ToString(source.Value, CultureInfo.InvariantCulture);
             }
 
             return node;

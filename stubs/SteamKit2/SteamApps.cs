@@ -4,7 +4,6 @@
 
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using SteamKit2.Internal;
@@ -25,9 +24,8 @@ namespace SteamKit2
         /// Asks for the product info of apps (packages are accepted but none is known). The job
         /// completes in the background with one PICSProductInfoCallback, which is also queued for
         /// the client's CallbackManager. Apps holds each requested app that has a file in
-        /// AppInfoDirectory; the others are in UnknownApps. With metaDataOnly, known apps are
-        /// listed with null KeyValues. When the client is not connected and logged on, the job
-        /// ends Failed, not Complete, with no results.
+        /// AppInfoDirectory; metaDataOnly is not used. When the client is not connected and
+        /// logged on, the job ends Failed, not Complete, with no results.
         /// </summary>
         public AsyncJobMultiple<PICSProductInfoCallback> PICSGetProductInfo(
             IEnumerable<PICSRequest> apps, IEnumerable<PICSRequest> packages, bool metaDataOnly = false)
@@ -58,21 +56,16 @@ namespace SteamKit2
 
                 Dictionary<uint, PICSProductInfoCallback.PICSProductInfo> known =
                     new Dictionary<uint, PICSProductInfoCallback.PICSProductInfo>();
-                List<uint> unknown = new List<uint>();
                 foreach (uint appId in appIds)
                 {
                     KeyValue keyValues = AppInfoDirectory.Load(appId);
-                    if (keyValues == null)
+                    if (keyValues != null)
                     {
-                        unknown.Add(appId);
-                    }
-                    else
-                    {
-                        known[appId] = new PICSProductInfoCallback.PICSProductInfo(metaDataOnly ? null : keyValues);
+                        known[appId] = new PICSProductInfoCallback.PICSProductInfo(keyValues);
                     }
                 }
 
-                PICSProductInfoCallback callback = new PICSProductInfoCallback(jobId, known, unknown.AsReadOnly());
+                PICSProductInfoCallback callback = new PICSProductInfoCallback(jobId, known);
                 client.PostCallback(callback);
                 job.Finish(new[] { callback }, complete: true, failed: false);
             });
@@ -94,12 +87,10 @@ namespace SteamKit2
         /// <summary>Answer to PICSGetProductInfo.</summary>
         public sealed class PICSProductInfoCallback
         {
-            internal PICSProductInfoCallback(
-                JobID jobId, Dictionary<uint, PICSProductInfo> apps, ReadOnlyCollection<uint> unknownApps)
+            internal PICSProductInfoCallback(JobID jobId, Dictionary<uint, PICSProductInfo> apps)
             {
                 JobID = jobId;
                 Apps = apps;
-                UnknownApps = unknownApps;
             }
 
             /// <summary>Same JobID as the request that this answers.</summary>
@@ -107,9 +98,6 @@ namespace SteamKit2
 
             /// <summary>Known apps by app id.</summary>
             public Dictionary<uint, PICSProductInfo> Apps { get; }
-
-            /// <summary>Requested app ids the stand-in has no data for.</summary>
-            public ReadOnlyCollection<uint> UnknownApps { get; }
 
             /// <summary>Product info of one app.</summary>
             public sealed class PICSProductInfo

@@ -1,6 +1,6 @@
 // Stand-in for SteamKit2 (the Steam network client library), which is not available here.
 // Written from the project's call sites; it does not contact the Steam network: Connect opens
-// no socket to any address, whatever the server list holds.
+// no socket to any address.
 
 using System;
 using System.Collections.Generic;
@@ -28,20 +28,13 @@ namespace SteamKit2
 
         public SteamClient(SteamConfiguration configuration)
         {
-            Configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
+            ArgumentNullException.ThrowIfNull(configuration);
             Servers = new SmartCMServerList();
-            if (configuration.ServerListProvider != null)
-            {
-                Servers.ReplaceList(configuration.ServerListProvider.Load());
-            }
-
             handlers[typeof(SteamUser)] = new SteamUser(this);
             handlers[typeof(SteamApps)] = new SteamApps(this);
         }
 
-        internal SteamConfiguration Configuration { get; }
-
-        /// <summary>The servers this client would pick from. Only read for log messages; never contacted.</summary>
+        /// <summary>The servers this client would pick from; never contacted.</summary>
         public SmartCMServerList Servers { get; }
 
         public bool IsConnected
@@ -72,9 +65,7 @@ namespace SteamKit2
         /// </summary>
         public void Connect()
         {
-            ServerRecord[] servers = Servers.GetAllEndPoints();
-            string target = servers.Length > 0 ? servers[0].EndPoint.ToString() : "no listed server";
-            DebugLog.WriteLine("SteamClient", "Connecting (stand-in, " + target + ", no socket opened)");
+            DebugLog.WriteLine("SteamClient", "Connecting (stand-in, no socket opened)");
             lock (stateLock)
             {
                 connected = true;

@@ -7,21 +7,15 @@ using SteamKit2.Discovery;
 namespace SteamKit2
 {
     /// <summary>
-    /// Settings for a SteamClient, made with Create(b => b.WithX(...)...). The stand-in keeps
-    /// them but never opens a connection, so the timeout and directory fetch change nothing.
+    /// Settings for a SteamClient, made with Create(b => b.WithX(...)...). The stand-in never
+    /// opens a connection, so the timeout, directory fetch and server list provider change
+    /// nothing and are not kept.
     /// </summary>
     public sealed class SteamConfiguration
     {
         private SteamConfiguration()
         {
         }
-
-        internal TimeSpan ConnectionTimeout { get; private set; } = TimeSpan.FromSeconds(5);
-
-        internal bool AllowDirectoryFetch { get; private set; } = true;
-
-        /// <summary>Null when no provider was given: the client then starts with an empty server list.</summary>
-        internal FileStorageServerListProvider ServerListProvider { get; private set; }
 
         public static SteamConfiguration Create(Action<SteamConfigurationBuilder> configurator)
         {
@@ -30,14 +24,8 @@ namespace SteamKit2
                 throw new ArgumentNullException(nameof(configurator));
             }
 
-            SteamConfigurationBuilder builder = new SteamConfigurationBuilder();
-            configurator(builder);
-            return new SteamConfiguration
-            {
-                ConnectionTimeout = builder.ConnectionTimeout,
-                AllowDirectoryFetch = builder.AllowDirectoryFetch,
-                ServerListProvider = builder.ServerListProvider,
-            };
+            configurator(new SteamConfigurationBuilder());
+            return new SteamConfiguration();
         }
     }
 
@@ -48,28 +36,18 @@ namespace SteamKit2
         {
         }
 
-        internal TimeSpan ConnectionTimeout { get; private set; } = TimeSpan.FromSeconds(5);
-
-        internal bool AllowDirectoryFetch { get; private set; } = true;
-
-        internal FileStorageServerListProvider ServerListProvider { get; private set; }
-
         public SteamConfigurationBuilder WithConnectionTimeout(TimeSpan connectionTimeout)
         {
-            ConnectionTimeout = connectionTimeout;
             return this;
         }
 
-        /// <summary>Whether the server list may be fetched from Steam's directory. The stand-in never fetches.</summary>
         public SteamConfigurationBuilder WithDirectoryFetch(bool allowDirectoryFetch)
         {
-            AllowDirectoryFetch = allowDirectoryFetch;
             return this;
         }
 
         public SteamConfigurationBuilder WithServerListProvider(FileStorageServerListProvider provider)
         {
-            ServerListProvider = provider ?? throw new ArgumentNullException(nameof(provider));
             return this;
         }
     }

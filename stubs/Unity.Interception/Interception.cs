@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 
 namespace Unity.Interception.PolicyInjection.Pipeline
@@ -14,7 +13,7 @@ namespace Unity.Interception.PolicyInjection.Pipeline
     {
         int Count { get; }
 
-        object this[int index] { get; set; }
+        object this[int index] { get; }
 
         ParameterInfo GetParameterInfo(int index);
     }
@@ -53,7 +52,7 @@ namespace Unity.Interception.PolicyInjection.Pipeline
 
         public int Count => arguments.Length;
 
-        public object this[int index] { get => arguments[index]; set => arguments[index] = value; }
+        public object this[int index] => arguments[index];
 
         public ParameterInfo GetParameterInfo(int index) => parameters[index];
 

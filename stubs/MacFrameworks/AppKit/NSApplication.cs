@@ -11,7 +11,6 @@ namespace AppKit
     {
         private static readonly object gate = new object();
         private static readonly ManualResetEventSlim quitRequested = new ManualResetEventSlim(false);
-        private static NSApplication shared;
         private static PosixSignalRegistration[] signalRegistrations;
 
         private NSApplication()
@@ -21,34 +20,17 @@ namespace AppKit
         /// <summary>Whether AppKit checks that it is called on the main thread. Nothing checks it here.</summary>
         public static bool CheckForIllegalCrossThreadCalls { get; set; } = true;
 
-        public static NSApplication SharedApplication
-        {
-            get
-            {
-                lock (gate)
-                {
-                    return shared ?? (shared = new NSApplication());
-                }
-            }
-        }
-
-        /// <summary>Receives the launch and termination calls. Program code may leave it unset.</summary>
-        public NSApplicationDelegate Delegate { get; set; }
-
-        /// <summary>Sets up the shared application; calling it again does nothing.</summary>
+        /// <summary>Sets up the application; the stand-in has nothing to set up.</summary>
         public static void Init()
         {
-            _ = SharedApplication;
         }
 
         /// <summary>
-        /// Runs the application: tells the delegate it finished launching, then blocks the calling
-        /// thread until SIGINT or SIGTERM arrives, tells the delegate it will terminate, and exits
-        /// the process with code 0. Never returns.
+        /// Runs the application: blocks the calling thread until SIGINT or SIGTERM arrives, then
+        /// exits the process with code 0. Never returns.
         /// </summary>
         public static void Main(string[] args)
         {
-            Init();
             lock (gate)
             {
                 if (signalRegistrations == null)
@@ -68,25 +50,12 @@ namespace AppKit
                 }
             }
 
-            NSApplication app = SharedApplication;
-            app.Delegate?.DidFinishLaunching(new NSNotification(
-                new NSString("NSApplicationDidFinishLaunchingNotification"), app, new NSDictionary()));
-
             quitRequested.Wait();
-
-            try
-            {
-                app.Delegate?.WillTerminate(new NSNotification(
-                    new NSString("NSApplicationWillTerminateNotification"), app, new NSDictionary()));
-            }
-            finally
-            {
-                Environment.Exit(0);
-            }
+            Environment.Exit(0);
         }
     }
 
-    /// <summary>Base class of the object an application reports its life cycle to.</summary>
+    /// <summary>Base class of the object an application reports its life cycle to; the stand-in takes no delegate and calls none.</summary>
     public class NSApplicationDelegate : NSObject
     {
         public NSApplicationDelegate()

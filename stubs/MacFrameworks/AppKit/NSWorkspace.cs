@@ -4,7 +4,6 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -199,39 +198,19 @@ namespace AppKit
         private static Dictionary<int, AppProcess> Scan()
         {
             var result = new Dictionary<int, AppProcess>();
-            if (Directory.Exists("/proc/self"))
+            foreach (string dir in Directory.EnumerateDirectories("/proc"))
             {
-                foreach (string dir in Directory.EnumerateDirectories("/proc"))
+                if (!int.TryParse(Path.GetFileName(dir), out int pid))
                 {
-                    if (!int.TryParse(Path.GetFileName(dir), out int pid))
-                    {
-                        continue;
-                    }
-                    try
-                    {
-                        AddIfApp(result, pid, ExecutablePathsFromProc(dir));
-                    }
-                    catch (Exception)
-                    {
-                        // The process ended or cannot be read; it is looked at again next time.
-                    }
+                    continue;
                 }
-            }
-            else
-            {
-                foreach (Process process in Process.GetProcesses())
+                try
                 {
-                    try
-                    {
-                        AddIfApp(result, process.Id, new[] { process.MainModule?.FileName });
-                    }
-                    catch (Exception)
-                    {
-                    }
-                    finally
-                    {
-                        process.Dispose();
-                    }
+                    AddIfApp(result, pid, ExecutablePathsFromProc(dir));
+                }
+                catch (Exception)
+                {
+                    // The process ended or cannot be read; it is looked at again next time.
                 }
             }
             return result;

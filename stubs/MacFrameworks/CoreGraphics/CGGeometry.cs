@@ -15,8 +15,6 @@ namespace CoreGraphics
         public NFloat Width { get; set; }
 
         public NFloat Height { get; set; }
-
-        public override string ToString() => "{" + Width + ", " + Height + "}";
     }
 
     /// <summary>A rectangle whose origin (X, Y) is its lower-left corner, y growing upwards.</summary>
@@ -37,9 +35,5 @@ namespace CoreGraphics
         public NFloat Width { get; set; }
 
         public NFloat Height { get; set; }
-
-        public CGSize Size => new CGSize(Width, Height);
-
-        public override string ToString() => "{{" + X + ", " + Y + "}, {" + Width + ", " + Height + "}}";
     }
 }

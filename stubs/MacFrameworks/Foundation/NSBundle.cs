@@ -9,11 +9,12 @@ namespace Foundation
 {
     public class NSBundle : NSObject
     {
+        private readonly string bundlePath;
         private NSDictionary infoDictionary;
 
         private NSBundle(string path)
         {
-            BundlePath = path;
+            bundlePath = path;
         }
 
         /// <summary>The bundle at path, or null when there is no such folder.</summary>
@@ -26,8 +27,6 @@ namespace Foundation
             return new NSBundle(Path.GetFullPath(path).TrimEnd('/'));
         }
 
-        public string BundlePath { get; }
-
         /// <summary>
         /// The keys of Contents/Info.plist (of Info.plist at the top for a flat bundle); an empty
         /// dictionary when there is none or it cannot be read.
@@ -38,7 +37,7 @@ namespace Foundation
 
         private NSDictionary ReadInfoDictionary()
         {
-            foreach (string candidate in new[] { Path.Combine(BundlePath, "Contents", "Info.plist"), Path.Combine(BundlePath, "Info.plist") })
+            foreach (string candidate in new[] { Path.Combine(bundlePath, "Contents", "Info.plist"), Path.Combine(bundlePath, "Info.plist") })
             {
                 if (!File.Exists(candidate))
                 {

@@ -13,13 +13,7 @@ namespace Foundation
             this.bytes = bytes ?? throw new ArgumentNullException(nameof(bytes));
         }
 
-        public static NSData FromArray(byte[] buffer) => new NSData((byte[])buffer.Clone());
-
-        public ulong Length => (ulong)bytes.Length;
-
         public byte[] ToArray() => (byte[])bytes.Clone();
-
-        public Stream AsStream() => new MemoryStream(bytes, false);
 
         /// <summary>
         /// Writes the bytes to file. With auxiliaryFile the bytes go to a temporary file in the

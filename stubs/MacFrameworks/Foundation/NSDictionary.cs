@@ -20,8 +20,6 @@ namespace Foundation
             }
         }
 
-        public int Count => items.Count;
-
         /// <summary>The value for the key, or null when the dictionary has no such key.</summary>
         public NSObject this[NSObject key] => key != null && items.TryGetValue(key, out var v) ? v : null;
 
@@ -29,15 +27,5 @@ namespace Foundation
         public NSObject this[string key] => key == null ? null : this[new NSString(key)];
 
         public bool ContainsKey(NSObject key) => key != null && items.ContainsKey(key);
-
-        public override string ToString()
-        {
-            var parts = new List<string>();
-            foreach (var pair in items)
-            {
-                parts.Add(pair.Key + " = " + pair.Value);
-            }
-            return "{ " + string.Join("; ", parts) + " }";
-        }
     }
 }

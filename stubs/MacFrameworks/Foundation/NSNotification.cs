@@ -39,10 +39,6 @@ namespace Foundation
         private readonly List<Observer> observers = new List<Observer>();
         private readonly Action firstObserverAdded;
 
-        public NSNotificationCenter()
-        {
-        }
-
         internal NSNotificationCenter(Action firstObserverAdded)
         {
             this.firstObserverAdded = firstObserverAdded;

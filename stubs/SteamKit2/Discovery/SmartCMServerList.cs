@@ -8,8 +8,8 @@ using System.Linq;
 namespace SteamKit2.Discovery
 {
     /// <summary>
-    /// The server list of a SteamClient. It starts empty unless the configuration names a
-    /// server list provider; nothing is fetched from Steam's directory.
+    /// The server list of a SteamClient. It starts empty; nothing is fetched from Steam's
+    /// directory or read from a server list file.
     /// </summary>
     public sealed class SmartCMServerList
     {

@@ -10,8 +10,8 @@ namespace SteamKit2.Internal
     /// <summary>
     /// Where the stand-in's Steam product info comes from: a folder named by the environment
     /// variable STEAM_APPINFO_DIR, holding one Valve KeyValues text file per app, named
-    /// "&lt;appid&gt;.vdf" (or "&lt;appid&gt;.txt" when no .vdf exists). With the variable unset or
-    /// empty, no app is known. The folder is looked up on every request.
+    /// "&lt;appid&gt;.vdf". With the variable unset or empty, no app is known. The folder is
+    /// looked up on every request.
     /// </summary>
     public static class AppInfoDirectory
     {
@@ -26,36 +26,30 @@ namespace SteamKit2.Internal
                 return null;
             }
 
-            string id = appId.ToString(CultureInfo.InvariantCulture);
-            foreach (string extension in new[] { ".vdf", ".txt" })
+            string path = Path.Combine(folder, appId.ToString(CultureInfo.InvariantCulture) + ".vdf");
+            if (!File.Exists(path))
             {
-                string path = Path.Combine(folder, id + extension);
-                if (!File.Exists(path))
-                {
-                    continue;
-                }
-
-                string text;
-                try
-                {
-                    text = File.ReadAllText(path);
-                }
-                catch (Exception ex)
-                {
-                    DebugLog.WriteLine("AppInfoDirectory", "Cannot read " + path + ": " + ex.Message);
-                    return null;
-                }
-
-                KeyValue keyValues = KeyValue.LoadFromString(text);
-                if (keyValues == null)
-                {
-                    DebugLog.WriteLine("AppInfoDirectory", "Not valid KeyValues text: " + path);
-                }
-
-                return keyValues;
+                return null;
             }
 
-            return null;
+            string text;
+            try
+            {
+                text = File.ReadAllText(path);
+            }
+            catch (Exception ex)
+            {
+                DebugLog.WriteLine("AppInfoDirectory", "Cannot read " + path + ": " + ex.Message);
+                return null;
+            }
+
+            KeyValue keyValues = KeyValue.LoadFromString(text);
+            if (keyValues == null)
+            {
+                DebugLog.WriteLine("AppInfoDirectory", "Not valid KeyValues text: " + path);
+            }
+
+            return keyValues;
         }
     }
 }
