@@ -34,7 +34,7 @@ namespace Ixtelin.GameManagerServiceLib
             Icon icon = null;
             try
             {
-                using (var fs = new FileStream(file, FileMode.Open))
+                using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read))
                 {
                     // The bitmap is built while the stream is open, because a GDI+ bitmap may read
                     // from its source stream lazily.
