@@ -819,12 +819,12 @@ namespace Ixtelin.GameManagerServiceLib
         }
 
         /// <summary>
-        /// Permissions are set first; the shell command also creates the path as a directory with
-        /// mkdir -p.
+        /// Permissions are set first, on the containing folder for a file; the shell command also
+        /// creates that folder with mkdir -p.
         /// </summary>
         private void CreateDirectoryOrFile(bool isFile, string dir)
         {
-            SetDirectoryPermissions(dir);
+            SetDirectoryPermissions(isFile ? Path.GetDirectoryName(dir) : dir);
             if (isFile)
             {
                 if (!File.Exists(dir))
