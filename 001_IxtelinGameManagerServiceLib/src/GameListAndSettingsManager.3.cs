@@ -646,10 +646,9 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         foreach (var gs in allSig)
                         {
-                            // Directory.Exists, not File.Exists, decides whether LaunchExe is
-                            // still present, so an entry whose LaunchExe names an existing file
-                            // rather than a folder is removed here.
-                            if (!Directory.Exists(gs.LaunchExe))
+                            // An entry is kept when LaunchExe names an existing file or folder,
+                            // and removed here otherwise.
+                            if (!File.Exists(gs.LaunchExe) && !Directory.Exists(gs.LaunchExe))
                             {
                                 LogMessage("Game removed (no longer exists)..." + gs.DisplayName);
                                 gameSignatureList.SignatureList.Remove(gs);
