@@ -79,12 +79,13 @@ namespace Ixtelin.GameManagerServiceLib
         public void LoadGameSettingsCache(string userId)
         {
             var actualUserId = GetSafeUserId(userId);
+            string gameSettingsListPath = null;
 
             try
             {
                 storageLockGsl.EnterReadLock();
 
-                var gameSettingsListPath = GetGameSettingsListPath(actualUserId);
+                gameSettingsListPath = GetGameSettingsListPath(actualUserId);
                 GameSettingsList gameSettingsList;
 
                 if (File.Exists(gameSettingsListPath))
@@ -109,10 +110,11 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                // When the file can't be read, the user gets an empty settings list instead of an
-                // error. A later SaveGameSettingsCache will then write that empty list over the
-                // file.
-                gameSettingsListCache[actualUserId] = new GameSettingsList(actualUserId);
+                // When no settings file exists, the user gets an empty settings list instead of an
+                // error. An existing file that can't be read is not replaced by an empty list, so
+                // a later SaveGameSettingsCache does not write an empty list over it.
+                if (gameSettingsListPath == null || !File.Exists(gameSettingsListPath))
+                    gameSettingsListCache[actualUserId] = new GameSettingsList(actualUserId);
                 LogMessage($@"LoadGameSettingsCache threw an exception: {ex.Message}");
             }
             finally
