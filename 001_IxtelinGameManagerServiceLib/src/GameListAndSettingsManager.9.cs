@@ -547,7 +547,7 @@ namespace Ixtelin.GameManagerServiceLib
                 foreach (var uplayRegistryDirectory in uplayConfigurationDataReader.GetUplayGameDirectories().Where(g => !string.IsNullOrEmpty(g.RegistryKey) || !string.IsNullOrEmpty(g.DisplayName)))
                 {
                     List<UplayConfigurationData> values;
-                    if (fallbackDictionary.TryGetValue(uplayRegistryDirectory.DisplayName, out values))
+                    if (!string.IsNullOrEmpty(uplayRegistryDirectory.DisplayName) && fallbackDictionary.TryGetValue(uplayRegistryDirectory.DisplayName, out values))
                     {
                         foreach (var uplayConfigurationData in values)
                         {
@@ -809,7 +809,7 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                 }
 
-                storageLockGsl.EnterReadLock();
+                storageLockGsl.EnterWriteLock();
                 GameSettingsList gsList;
                 // A missing settings file leaves gsList null, and then nothing is written back.
                 if (File.Exists(gslFile))
@@ -857,9 +857,9 @@ namespace Ixtelin.GameManagerServiceLib
             }
             finally
             {
-                if (storageLockGsl.IsReadLockHeld)
+                if (storageLockGsl.IsWriteLockHeld)
                 {
-                    storageLockGsl.ExitReadLock();
+                    storageLockGsl.ExitWriteLock();
                 }
             }
         }
