@@ -13,8 +13,10 @@ namespace Ixtelin.GameManagerServiceLib
             string ver = fvi.FileVersion;
             string prodVer = fvi.ProductVersion;
             // Version needs "major.minor[.build[.revision]]". A ProductVersion like "1.2.3-beta",
-            // or a null one, throws here.
-            System.Version ver2 = new System.Version(prodVer);
+            // or a null one, falls back to the FileVersion.
+            System.Version ver2;
+            if (!System.Version.TryParse(prodVer, out ver2))
+                ver2 = new System.Version(ver);
             return ver2;
         }
         /// <summary>
