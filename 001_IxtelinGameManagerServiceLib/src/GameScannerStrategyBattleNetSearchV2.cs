@@ -164,7 +164,7 @@ namespace Ixtelin.GameManagerServiceLib
                     // Game with latest write time will have its log parsed last so the order of priority will be on the recent log files. 
                     agentLogs.Reverse();
 
-                    Parallel.ForEach(agentLogs, latestLog =>
+                    foreach (var latestLog in agentLogs)
                     {
                         //check if this Battle.net agent latest log file exist
                         if (!string.IsNullOrEmpty(latestLog) && File.Exists(latestLog))
@@ -197,7 +197,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 }
                             }
                         }
-                    });
+                    }
                 }
                 else
                 {
