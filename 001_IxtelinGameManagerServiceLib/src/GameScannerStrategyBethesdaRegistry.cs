@@ -113,7 +113,7 @@ namespace Ixtelin.GameManagerServiceLib
                         }
                     }
 
-                    if (string.IsNullOrEmpty(exePath))
+                    if (string.IsNullOrEmpty(exePath) && Directory.Exists(bethesdaGameData.Path))
                     {
                         // A single non-blacklisted exe at the top level is taken as the game;
                         // otherwise the whole tree is searched.
