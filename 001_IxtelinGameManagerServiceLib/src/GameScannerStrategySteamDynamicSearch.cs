@@ -102,10 +102,10 @@ namespace Ixtelin.GameManagerServiceLib
                 gameSignature.SourceEx = GameSignature.GameSourceEx.STEAM;
 
                 // Otherwise the master entry's DefaultExe is searched for in the install folder;
-                // EnumerateFiles throws if that folder is missing.
+                // the search is skipped if that folder is missing.
                 if (string.IsNullOrEmpty(gameSignature.LaunchExe) && gameListAndSettingsManager.MasterGameListDictionary.TryGetValue(EntryGuid, out GameSignature oldSource))
                 {
-                    if (!string.IsNullOrEmpty(oldSource.LaunchExe))
+                    if (!string.IsNullOrEmpty(oldSource.DefaultExe) && !string.IsNullOrEmpty(steamGameInfo.InstallLocation) && Directory.Exists(steamGameInfo.InstallLocation))
                     {
                         string exePath = Directory.EnumerateFiles(steamGameInfo.InstallLocation, oldSource.DefaultExe).FirstOrDefault();
                         if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
