@@ -186,13 +186,13 @@ namespace Ixtelin.GameManagerServiceLib
                         var cleanLaunchRegistryValue = launchRegistryValue?.Replace("\\WOW6432Node\\", "\\");
 
                         //stitch the game together
-                        if (uplayGamesRegistryGuidMappings.ContainsKey(cleanLaunchRegistryKey))
+                        if (cleanLaunchRegistryKey != null && uplayGamesRegistryGuidMappings.ContainsKey(cleanLaunchRegistryKey))
                         {
                             // Registry matches are tried before the name. The key is tried first,
                             // then the value.
                             entryId = uplayGamesRegistryGuidMappings[cleanLaunchRegistryKey];
                         }
-                        else if (uplayGamesRegistryGuidMappings.ContainsKey(cleanLaunchRegistryValue))
+                        else if (cleanLaunchRegistryValue != null && uplayGamesRegistryGuidMappings.ContainsKey(cleanLaunchRegistryValue))
                         {
                             entryId = uplayGamesRegistryGuidMappings[cleanLaunchRegistryValue];
                         }
