@@ -2035,9 +2035,14 @@ new GameSignatureWithPathEventArgs(gameSignature));
                             this.NotifyChildStartedEvent(processInfo, parentProcessNode.ProcessInfo);
                             var childPid = processInfo.ProcessId;
                             var parentPid = parentProcessNode.ProcessInfo.ProcessId;
+                            var tookWriteLock = !this.myLock.IsWriteLockHeld;
                             try
                             {
-                                this.myLock.EnterWriteLock();
+                                if (tookWriteLock)
+                                {
+                                    this.myLock.EnterWriteLock();
+                                }
+
                                 var parentGameSignature = this.startedGames[parentPid];
                                 this.childToGameSignatureMap[childPid] = parentGameSignature;
                                 this.childToParentMap[childPid] = parentPid;
@@ -2088,7 +2093,10 @@ new GameSignatureWithPathEventArgs(gameSignature));
                             }
                             finally
                             {
-                                this.myLock.ExitWriteLock();
+                                if (tookWriteLock)
+                                {
+                                    this.myLock.ExitWriteLock();
+                                }
                             }
 
                             isChild = true;
