@@ -97,6 +97,7 @@ namespace Ixtelin.GameManagerServiceLib
         public void Start()
         {
             log.Info("Trying to start process monitor.");
+            processNamesCache = new ConcurrentDictionary<int, string>();
 
             // The snapshot of running processes runs in parallel with starting the watcher, so
             // early start events may overwrite or precede snapshot entries in the cache.
@@ -449,11 +450,10 @@ namespace Ixtelin.GameManagerServiceLib
 
         private void StartProcessMonitor()
         {
-            // The cache is replaced before the watcher starts, so every start event sees an empty,
-            // non-null dictionary.
+            // The cache is replaced in Start before the snapshot and the watcher begin, so every
+            // start event sees a non-null dictionary that the snapshot also fills.
+            processEvent.EventArrived -= this.OnProcessEventArrived;
             processEvent.EventArrived += this.OnProcessEventArrived;
-
-            processNamesCache = new ConcurrentDictionary<int, string>();
 
             processEvent.Start();
         }
