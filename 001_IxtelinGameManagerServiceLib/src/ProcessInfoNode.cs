@@ -126,9 +126,8 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 foreach (ProcessInfoNode processInfoChild in ProcessInfoChildren)
                 {
-                    // Depth goes up once per sibling tried, not only per level, so wide trees
-                    // reach the limit sooner.
-                    if (processInfoChild.AddChild(info, ++depth))
+                    // Depth goes up once per level, so every sibling is tried at the same depth.
+                    if (processInfoChild.AddChild(info, depth + 1))
                     {
                         childAdded = true;
                         break;
