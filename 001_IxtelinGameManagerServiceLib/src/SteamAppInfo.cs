@@ -143,7 +143,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         /// <summary>
         /// Filters launch entries by OS and arch when given. A null entry is removed, and an entry
-        /// with no config is kept. Note that "32" also removes entries that do declare an arch.
+        /// with no config is kept. An entry with no arch counts as 32-bit.
         /// </summary>
         public List<ISteamAppInfoLaunchData> GetMatchingLaunchDatas(string os = null, string osArch = null)
         {
@@ -163,7 +163,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 foreach (var launchData in launchDatas)
                 {
-                    if (launchData == null || launchData.Config != null && (!osArch.Equals(launchData.Config.OSArch, StringComparison.CurrentCultureIgnoreCase) || osArch.Equals("32") && !string.IsNullOrEmpty(launchData.Config.OSArch)))
+                    if (launchData == null || launchData.Config != null && !(osArch.Equals(launchData.Config.OSArch, StringComparison.CurrentCultureIgnoreCase) || osArch.Equals("32") && string.IsNullOrEmpty(launchData.Config.OSArch)))
                         toRemove.Add(launchData);
                 }
             }
