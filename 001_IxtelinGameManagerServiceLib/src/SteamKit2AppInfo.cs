@@ -155,8 +155,9 @@ namespace Ixtelin.GameManagerServiceLib
                         {
                             if (os.Equals(d.Config.OSList, StringComparison.CurrentCultureIgnoreCase))
                             {
-                                if (validOsArch.Equals(d.Config.OSArch, StringComparison.CurrentCultureIgnoreCase) ||
-                                    (validOsArch.Equals("32") && string.IsNullOrEmpty(d.Config.OSArch)))
+                                if ((validOsArch.Equals(d.Config.OSArch, StringComparison.CurrentCultureIgnoreCase) ||
+                                    (validOsArch.Equals("32") && string.IsNullOrEmpty(d.Config.OSArch))) &&
+                                    (skip == null || !skip.Contains(d)))
                                 {
                                     validLaunchData = d;
                                     // The break leaves the OS and arch buckets holding only
