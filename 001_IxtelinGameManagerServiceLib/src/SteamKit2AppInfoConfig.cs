@@ -138,7 +138,7 @@ namespace Ixtelin.GameManagerServiceLib
         /// which is consistent with Equals.
         /// </summary>
         public override int GetHashCode() =>
-            (InstallDir != null ? InstallDir.GetHashCode() : 0) * 397;
+            (InstallDir != null ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(InstallDir.Length == 0 ? InstallDir : Path.GetFullPath(InstallDir.Replace('/', '\\'))) : 0) * 397;
 
 
         public List<ISteamAppInfoLaunchData> GetLaunch()
