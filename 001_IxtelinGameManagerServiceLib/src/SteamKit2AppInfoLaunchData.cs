@@ -152,13 +152,12 @@ namespace Ixtelin.GameManagerServiceLib
         }
 
         /// <summary>
-        /// Hashes are taken on raw strings, whereas Equals normalizes the executable and ignores
-        /// case.
+        /// Hashes are taken like Equals: the executable is normalized and case is ignored.
         /// </summary>
         public override int GetHashCode() =>
             ((((Config != null ? Config.GetHashCode() : 0) * 397) ^
-            (Description != null ? Description.GetHashCode() : 0)) * 397 ^
-            (Executable != null ? Executable.GetHashCode() : 0)) * 397 ^
-            (Arguments != null ? Arguments.GetHashCode() : 0);
+            (Description != null ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(Description) : 0)) * 397 ^
+            (Executable != null ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(Executable.Replace('/', '\\').Replace("\\\\", "\\")) : 0)) * 397 ^
+            (Arguments != null ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(Arguments) : 0);
     }
 }
