@@ -233,7 +233,7 @@ namespace Ixtelin.GameManagerServiceLib
                                         }
 
                                         // This is a specified node of name:value found within the localizations node
-                                        string[] nameValuePair = readCultureTag.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                                        string[] nameValuePair = readCultureTag.Split(new char[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
                                         if (nameValuePair.Length == 2)
                                         {
                                             string key = nameValuePair[0]?.Trim();
