@@ -195,7 +195,7 @@ namespace Ixtelin.GameScannerCommon
                 {
                     // HttpWebRequest reports non-success codes as WebException, so redirects and
                     // 304 usually arrive here rather than in the try block above.
-                    var response = (HttpWebResponse)ex.Response;
+                    using (var response = (HttpWebResponse)ex.Response)
                     if (response != null)
                     {
                         if (response.StatusCode == HttpStatusCode.Moved || response.StatusCode == HttpStatusCode.Found)
@@ -209,6 +209,7 @@ namespace Ixtelin.GameScannerCommon
                                     response.StatusCode, location);
 
                                 this.webRequest = this.CreateWebRequest(location, this.method, this.data, this.timeOut);
+                                response.Dispose();
                                 serviceResponse = await this.ExecuteRequestAsync();
                                 return serviceResponse;
                             }
@@ -293,10 +294,9 @@ namespace Ixtelin.GameScannerCommon
                             webResponse.StatusCode, location);
 
                         this.webRequest = this.CreateWebRequest(location, this.method, this.data, this.timeOut);
-                        // The redirected response is discarded; the value returned carries the
-                        // headers and status of the original redirect.
-                        await httpClient.GetAsync(location);
-                        serviceResponse = new ServiceResponse(this.ConvertToWebHeaders(webResponse.Headers), null, webResponse.StatusCode);
+                        // The request rebuilt from the Location header is sent through this
+                        // method again and its response is returned.
+                        serviceResponse = await this.ExecuteRequestAsync2();
                         return serviceResponse;
                     }
                 }
@@ -422,6 +422,10 @@ namespace Ixtelin.GameScannerCommon
             {
                 this.logger.ErrorFormat("Service throwing exception {0} - when making a webrequest", ex.Message);
                 serviceResponse = new ServiceResponse(null, string.Empty, HttpStatusCode.BadRequest);
+            }
+            finally
+            {
+                httpClient.Dispose();
             }
 
             return serviceResponse;
