@@ -151,8 +151,8 @@ namespace Ixtelin.GameScannerCommon
         }
 
         /// <summary>
-        /// The input string is encoded as UTF-8 and decrypted as is, with no Base64 step, so it
-        /// does not accept what the string-returning Serialize produces.
+        /// The input string is decoded from Base64 and then decrypted, so it accepts what the
+        /// string-returning Serialize produces.
         /// </summary>
         public TType DeserializeString<TType>(Aes encryptor, string data, bool htmlDecode, IEnumerable<Type> knownTypes) where TType : class
         {
@@ -160,7 +160,7 @@ namespace Ixtelin.GameScannerCommon
             try
             {
                 var decrypted = string.Empty;
-                using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(data)))
+                using (var ms = new MemoryStream(Convert.FromBase64String(data)))
                 {
                     using (var cs = new CryptoStream(ms, encryptor.CreateDecryptor(), CryptoStreamMode.Read))
                     {
@@ -251,16 +251,16 @@ namespace Ixtelin.GameScannerCommon
         }
 
         /// <summary>
-        /// Unlike the readers, this throws any error other than IOException after logging it, so
-        /// write failures reach the caller.
+        /// Unlike the readers, this throws any error other than IOException after logging it, and
+        /// an IOException once every retry has failed, so write failures reach the caller.
         /// </summary>
         public void Serialize<TType>(Aes encryptor, TType data, string path, IEnumerable<Type> knownTypes, XmlWriterSettings settings) where TType : class
         {
             var serializer = new DataContractSerializer(typeof(TType), knownTypes);
 
             var success = false;
-            // If all 10 attempts hit IOException the method returns without throwing, and the file
-            // may be missing or partly written.
+            // If all 10 attempts hit IOException the method throws, since the file may be missing
+            // or partly written.
             for (var retries = 0; retries < RetryTimes && !success; retries++)
             {
                 try
@@ -327,6 +327,11 @@ namespace Ixtelin.GameScannerCommon
 
                     throw;
                 }
+            }
+
+            if (!success)
+            {
+                throw new IOException($"Unable to write file after {RetryTimes} attempts: {path}");
             }
         }
 
