@@ -314,8 +314,8 @@ namespace Ixtelin.GameScannerCommon
             {
                 if (int.TryParse(minServerVerStr[i], out int minServerVer) && int.TryParse(serverVerStr[i], out int serverVer))
                 {
-                    isMglCompatible = serverVer <= minServerVer;
-                    if (serverVer >= minServerVer)
+                    isMglCompatible = serverVer >= minServerVer;
+                    if (serverVer == minServerVer)
                     {
                         continue;
                     }
