@@ -193,14 +193,20 @@ namespace Ixtelin.GameScannerCommon
             {
                 if (readWriteLock != null)
                 {
-                    // The result of TryEnterReadLock is not checked, so after up to 1000 ms the
-                    // call proceeds either way. The finally block releases only a lock that is
-                    // actually held.
-                    readWriteLock.TryEnterReadLock(1000);
-                    lockAquired = true;
+                    // If the read lock is not taken within 1000 ms, the call is not made and a
+                    // TimeoutException result is returned. The finally block releases only a lock
+                    // that is actually held.
+                    lockAquired = readWriteLock.TryEnterReadLock(1000);
 
-                    // Invoke the next interceptor, which could be a UserBehavior or the actual invocation if non exist.
-                    result = getNext()(input, getNext);
+                    if (lockAquired)
+                    {
+                        // Invoke the next interceptor, which could be a UserBehavior or the actual invocation if non exist.
+                        result = getNext()(input, getNext);
+                    }
+                    else
+                    {
+                        result = new VirtualMethodReturn(input, new TimeoutException("Timed out waiting for the service lock"));
+                    }
                 }
                 else
                 {
