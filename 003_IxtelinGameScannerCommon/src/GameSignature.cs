@@ -1060,18 +1060,16 @@ namespace Ixtelin.GameScannerCommon
 					return;
 				}
 
-				// Backslashes are turned into forward slashes before the trailing-separator check.
-				// The check then sees no backslash and appends one, so a set value ends in "/\".
-				// For example, "C:\Games\X\" is stored as "C:/Games/X/\".
+				// Backslashes are turned into forward slashes before the trailing-separator check,
+				// so a set value ends in a single forward slash.
+				// For example, "C:\Games\X\" is stored as "C:/Games/X/".
 				if (value.Contains(@"\"))
 				{
 					value = value.Replace(@"\", "/");
 				}
 
-				// This property does not rewrite separators, unlike DefaultFolder, so a stored
-				// value always ends with a backslash unless it is null or empty.
-				bool needToAddTrailingSlash = !string.IsNullOrEmpty(value) && !value.EndsWith(@"\");
-				this.defaultFolder = needToAddTrailingSlash ? value + @"\" : value;
+				bool needToAddTrailingSlash = !string.IsNullOrEmpty(value) && !value.EndsWith("/");
+				this.defaultFolder = needToAddTrailingSlash ? value + "/" : value;
 				this.NotifyPropertyChanged("DefaultFolder");
 			}
 		}
