@@ -27,7 +27,7 @@ namespace Ixtelin.GameScannerCommon
 
             try
             {
-                using (var file = new FileStream(filepath, FileMode.Open))
+                using (var file = new FileStream(filepath, FileMode.Open, FileAccess.Read))
                 {
                     using (var reader = new StreamReader(file))
                     {
