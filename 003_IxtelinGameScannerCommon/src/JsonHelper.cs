@@ -87,7 +87,7 @@ namespace Ixtelin.GameScannerCommon
                 {
                     // Keys go through configuration paths, so "a:b" reads the nested value b
                     // inside a.
-                    var configuration = new ConfigurationBuilder().SetBasePath(gmsInstallPath).AddJsonFile(AppsettingFile, optional: true, reloadOnChange: true).Build();
+                    var configuration = new ConfigurationBuilder().SetBasePath(gmsInstallPath).AddJsonFile(AppsettingFile, optional: true, reloadOnChange: false).Build();
                     var section = configuration.GetSection(key);
 
                     if (section != null)
