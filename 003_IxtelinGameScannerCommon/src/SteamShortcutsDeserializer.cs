@@ -35,7 +35,7 @@ namespace Ixtelin.GameScannerCommon
             var output = new List<SteamShortcut>();
             try
             {
-                using (Stream stream = new FileStream(filepath, FileMode.Open))
+                using (Stream stream = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (TextReader reader = new StreamReader(stream))
                 {
                     data = reader.ReadToEnd();
