@@ -75,7 +75,7 @@ namespace Ixtelin.GameScannerCommon
                     {
                         try
                         {
-                            using (Stream stream = new FileStream(path, FileMode.Open))
+                            using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                             using (TextReader textReader = new StreamReader(stream))
                             {
                                 readData = textReader.ReadToEnd();
