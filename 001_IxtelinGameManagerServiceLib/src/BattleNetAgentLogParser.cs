@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace Ixtelin.GameManagerServiceLib
 {
@@ -150,19 +149,15 @@ namespace Ixtelin.GameManagerServiceLib
                 gameDataList = new List<string>();
             }
 
-            // Blocks are deserialized in parallel. Add is locked because List is not thread-safe,
-            // so the order of results can vary.
-            Parallel.ForEach<string>(gameDataList, dataString =>
+            // Blocks are deserialized in the order they stand in the log.
+            foreach (var dataString in gameDataList)
             {
                 BattleNetGameDataV2 battleNetGameData = serializer.DeserializeString<BattleNetGameDataV2>(dataString);
                 if (battleNetGameData != null)
                 {
-                    lock (games)
-                    {
-                        games.Add(battleNetGameData);
-                    }
+                    games.Add(battleNetGameData);
                 }
-            });
+            }
 
             return games;
         }
