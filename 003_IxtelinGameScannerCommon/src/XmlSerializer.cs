@@ -201,7 +201,8 @@ namespace Ixtelin.GameScannerCommon
 
         /// <summary>
         /// Writes the file, then waits until it can be opened exclusively, so the caller can reopen
-        /// it. IO errors are retried; any other error is logged and rethrown.
+        /// it. IO errors are retried, and an IOException is thrown once every retry has failed;
+        /// any other error is logged and rethrown.
         /// </summary>
         public void Serialize<TType>(TType data, string path, IEnumerable<Type> knownTypes, XmlWriterSettings settings) where TType : class
         {
@@ -264,6 +265,11 @@ namespace Ixtelin.GameScannerCommon
                     }
                     throw;
                 }
+            }
+
+            if (!success)
+            {
+                throw new IOException($"Unable to write file after {RetryTimes} attempts: {path}");
             }
         }
 
