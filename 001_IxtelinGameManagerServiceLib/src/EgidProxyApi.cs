@@ -826,7 +826,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 string result;
                 using (var encryptor = CreateAes())
-                using (Stream stream = new FileStream(mglPath, FileMode.Open))
+                using (Stream stream = new FileStream(mglPath, FileMode.Open, FileAccess.Read))
                 using (var cs = new CryptoStream(stream, encryptor.CreateDecryptor(), CryptoStreamMode.Read))
                 using (TextReader textReader = new StreamReader(cs))
                 {

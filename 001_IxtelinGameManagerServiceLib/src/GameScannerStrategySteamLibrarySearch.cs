@@ -754,9 +754,9 @@ namespace Ixtelin.GameManagerServiceLib
                         string steamAppManifestJson = null;
                         try
                         {
-                            // FileMode.Open with default share opens the file read-only; if the
+                            // The file is opened for reading with the default share; if the
                             // client holds it locked, the read fails and that manifest is dropped.
-                            using (FileStream fileStreamVdf = new FileStream(manifestFile, FileMode.Open))
+                            using (FileStream fileStreamVdf = new FileStream(manifestFile, FileMode.Open, FileAccess.Read))
                             using (TextReader textReader = new StreamReader(fileStreamVdf))
                             {
                                 String fileContent = textReader.ReadToEnd();
@@ -803,7 +803,7 @@ namespace Ixtelin.GameManagerServiceLib
             String json;
             try
             {
-                using (FileStream fileStreamVdf = new FileStream(libraryFoldersFile, FileMode.Open))
+                using (FileStream fileStreamVdf = new FileStream(libraryFoldersFile, FileMode.Open, FileAccess.Read))
                 using (TextReader textReader = new StreamReader(fileStreamVdf))
                 {
                     String fileContent = textReader.ReadToEnd();

@@ -80,7 +80,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 // FileMode.Open throws if the file vanished after the Exists check; the catch
                 // below turns that, and any conversion failure, into a null string.
-                using (FileStream fs = new FileStream(libraryFolders, FileMode.Open))
+                using (FileStream fs = new FileStream(libraryFolders, FileMode.Open, FileAccess.Read))
                 using (TextReader tr = new StreamReader(fs))
                 {
                     string vdfdata = tr.ReadToEnd();

@@ -64,7 +64,7 @@ namespace Ixtelin.GameScannerCommon
             try
             {
                 var serializer = new DataContractJsonSerializer(typeof(TType), knownTypes);
-                using (var file = new FileStream(path, FileMode.Open))
+                using (var file = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     @object = serializer.ReadObject(file) as TType;
                 }

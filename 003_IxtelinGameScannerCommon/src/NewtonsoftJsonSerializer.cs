@@ -86,7 +86,7 @@ namespace Ixtelin.GameScannerCommon
 
                 // FileMode.Open throws when the file is absent, and the catch below turns that
                 // into null.
-                using (var fs = new FileStream(path, FileMode.Open))
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 using (TextReader textReader = new StreamReader(fs))
                 using (JsonReader jsonReader = new JsonTextReader(textReader))
                 {

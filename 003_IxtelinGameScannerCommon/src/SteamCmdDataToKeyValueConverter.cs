@@ -18,7 +18,7 @@ namespace Ixtelin.GameScannerCommon
             string data;
             try
             {
-                using (Stream stream = new FileStream(file, FileMode.Open))
+                using (Stream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
                 using (TextReader reader = new StreamReader(stream))
                 {
                     data = reader.ReadToEnd();
