@@ -42,7 +42,7 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     // The first entry for a display name wins, and later duplicates are ignored
                     // instead of throwing.
-                    if (!uplayRegAndDirectoryDictionary.ContainsKey(uplayReg.DisplayName))
+                    if (!string.IsNullOrEmpty(uplayReg.DisplayName) && !uplayRegAndDirectoryDictionary.ContainsKey(uplayReg.DisplayName))
                     {
                         uplayRegAndDirectoryDictionary.Add(uplayReg.DisplayName, uplayReg);
                     }
