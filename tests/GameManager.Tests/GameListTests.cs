@@ -40,9 +40,12 @@ public class GameListTests
         Assert.Equal(GameScannerErrorCode.GS_BAD_INFO, (await c.InvokeAsync<Tuple<GameScannerErrorCode, GameSignature>>(
             "AddGameToUserGameListReturnGS", new GameSignature { LaunchExe = "/none.app" })).Item1);
         Assert.Equal(Ok, await Call(c, "AddGameToUserGameList", new GameSignature { LaunchExe = other }));
+        var tool = Path.Combine(Path.GetDirectoryName(other)!, "tool");
+        File.WriteAllText(tool, "");
+        Assert.Equal(Ok, await Call(c, "AddGameToUserGameList", new GameSignature { LaunchExe = tool }));
 
         var games = await ReadAsync(c, "GetUserGameListPartial");
-        Assert.Equal(new[] { matching, other }, games.Select(g => g.LaunchExe));
+        Assert.Equal(new[] { matching, other, tool }, games.Select(g => g.LaunchExe));
         Assert.Equal(other, (await c.InvokeAsync<GameSignature>("GetGameSignature", games[1].EntryGUID)).LaunchExe);
         Assert.Equal(Ok, await Call(c, "RemoveGameInUserGameList", games[0]));
         await Task.Delay(500);
@@ -52,7 +55,7 @@ public class GameListTests
         await using var service = await ServiceProcess.StartAsync(home);
         var again = await service.ConnectUserAsync();
         Assert.Equal(Ok, await Call(again, "AddGameToUserGameList", new GameSignature { LaunchExe = matching }));
-        Assert.Equal(new[] { other, matching }, (await ReadAsync(again, "GetUserGameListPartial")).Select(g => g.LaunchExe));
+        Assert.Equal(new[] { other, tool, matching }, (await ReadAsync(again, "GetUserGameListPartial")).Select(g => g.LaunchExe));
         Assert.Equal(Ok, await Call(again, "ClearUserGameList"));
         Assert.Empty(await ReadAsync(again, "GetUserGameListPartial"));
     }
@@ -131,7 +134,8 @@ public class GameListTests
 
         Assert.Equal(8, (await c.InvokeAsync<PartialGameSignatureList>("GetMasterGameListPartialFromXmlFile", 16, xml)).SignatureList.Count);
         var fromGz = await c.InvokeAsync<PartialGameSignatureList>("GetMasterGameListPartialFromGzFile", 0, xml + ".gz");
-        Assert.Equal((24, "Sample Quest"), (fromGz.TotalSize, fromGz.SignatureList[0].DisplayName));
+        Assert.Equal((24, "Sample Quest", "/Application Support/Sample Quest/"),
+            (fromGz.TotalSize, fromGz.SignatureList[0].DisplayName, fromGz.SignatureList[0].DefaultFolder));
         Assert.Equal(0, (await c.InvokeAsync<PartialGameSignatureList>("GetMasterGameListPartialFromGzFile", 0, "/none.gz")).TotalSize);
     }
 }
