@@ -63,15 +63,15 @@ namespace Ixtelin.GameManagerServiceLib
 			}
 			// Path lookups happen only after the master list file exists, because every later step
 			// depends on it.
-			string text = ExpandPath(GetLocalGameListPath(userId));
-			string text2 = ExpandPath(GetLocalGameListRigPath(userId));
-			string text3 = ExpandPath(GetUserGameListPath(userId));
-			string text4 = ExpandPath(GetUserGameListRigPath(userId));
+			string localGameListPath = ExpandPath(GetLocalGameListPath(userId));
+			string localGameListRigPath = ExpandPath(GetLocalGameListRigPath(userId));
+			string userGameListPath = ExpandPath(GetUserGameListPath(userId));
+			string userGameListRigPath = ExpandPath(GetUserGameListRigPath(userId));
 			LogMessage("MasterGameList Path = " + ExpandPath(masterGameListPath));
-			LogMessage("LocalGameList Path = " + text);
-			LogMessage("LocalGameListRig Path = " + text2);
-			LogMessage("UserGameList Path = " + text3);
-			LogMessage("UserGameListRig Path = " + text4);
+			LogMessage("LocalGameList Path = " + localGameListPath);
+			LogMessage("LocalGameListRig Path = " + localGameListRigPath);
+			LogMessage("UserGameList Path = " + userGameListPath);
+			LogMessage("UserGameListRig Path = " + userGameListRigPath);
 			LogMessage("GameSettingsList Path = " + ExpandPath(GetGameSettingsListPath(userId)));
 			LogMessage("GameHistoryList Path = " + ExpandPath(GetGameHistoryListPath(userId)));
 			gameProcessManager.RefreshGameList();

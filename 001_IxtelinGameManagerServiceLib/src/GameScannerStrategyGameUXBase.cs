@@ -78,56 +78,56 @@ namespace Ixtelin.GameManagerServiceLib
         /// </summary>
         protected virtual List<string> GetOriginGameDirectories()
         {
-            List<string> list = new List<string>();
+            List<string> installDirectories = new List<string>();
             try
             {
                 if ( Directory.Exists( OriginManifestLocation ) )
                 {
-                    foreach ( string text in Directory.EnumerateFiles( OriginManifestLocation, "*.mfst", SearchOption.AllDirectories ).ToList() )
+                    foreach ( string manifestPath in Directory.EnumerateFiles( OriginManifestLocation, "*.mfst", SearchOption.AllDirectories ).ToList() )
                     {
                         // ReadWrite sharing lets a manifest be read while the launcher still holds
                         // it open.
-                        using ( Stream stream = new FileStream( text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
+                        using ( Stream stream = new FileStream( manifestPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
                         {
                             using ( TextReader textReader = new StreamReader( stream ) )
                             {
-                                string s = textReader.ReadToEnd();
+                                string manifestText = textReader.ReadToEnd();
                                 StringBuilder stringBuilder = new StringBuilder();
                                 using ( TextWriter writer = new StringWriter(stringBuilder) )
                                 {
                                     // The manifest text is HTML-decoded first, so an encoded
                                     // "&amp;" separator becomes the plain "&" searched for below.
-                                    WebUtility.HtmlDecode(s, writer);
+                                    WebUtility.HtmlDecode(manifestText, writer);
                                 }
-                                string text2 = stringBuilder.ToString();
-                                if ( !string.IsNullOrEmpty( text2 ) )
+                                string decodedManifest = stringBuilder.ToString();
+                                if ( !string.IsNullOrEmpty( decodedManifest ) )
                                 {
-                                    int num = text2.IndexOf( GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix );
-                                    if ( num > -1 )
+                                    int prefixIndex = decodedManifest.IndexOf( GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix );
+                                    if ( prefixIndex > -1 )
                                     {
                                         // Takes everything after the install-path marker; the path
                                         // then ends at the next "&". A manifest whose path runs to
                                         // the end, with no "&", is not recorded.
-                                        string text3 = text2.Substring( num + GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix.Length, text2.Length - num - GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix.Length );
-                                        if ( !string.IsNullOrEmpty( text3 ) )
+                                        string afterPrefix = decodedManifest.Substring( prefixIndex + GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix.Length, decodedManifest.Length - prefixIndex - GameScannerStrategyGameUXBase.OriginManifestInstallPathPrefix.Length );
+                                        if ( !string.IsNullOrEmpty( afterPrefix ) )
                                         {
-                                            int num2 = text3.IndexOf( GameScannerStrategyGameUXBase.OriginManifestInstallPathSuffix );
-                                            if ( num2 > -1 )
+                                            int suffixIndex = afterPrefix.IndexOf( GameScannerStrategyGameUXBase.OriginManifestInstallPathSuffix );
+                                            if ( suffixIndex > -1 )
                                             {
-                                                string text4 = text3.Substring( 0, num2 );
+                                                string encodedInstallPath = afterPrefix.Substring( 0, suffixIndex );
                                                 // A bad path in one manifest is logged and skipped
                                                 // so the other manifests are still read.
                                                 try
                                                 {
-                                                    if ( !string.IsNullOrEmpty( text4 ) )
+                                                    if ( !string.IsNullOrEmpty( encodedInstallPath ) )
                                                     {
                                                         // The value is URL-decoded and read as a URI so a
                                                         // "file:" form becomes a local path; GetFullPath
                                                         // normalises it before comparison.
-                                                        string text5 = Path.GetFullPath( new Uri( WebUtility.UrlDecode( text4 ) ).LocalPath ).TrimEnd( new[] { '\\' } );
-                                                        if ( !string.IsNullOrEmpty( text5 ) && !list.Contains( text5 ) )
+                                                        string installDirectory = Path.GetFullPath( new Uri( WebUtility.UrlDecode( encodedInstallPath ) ).LocalPath ).TrimEnd( new[] { '\\' } );
+                                                        if ( !string.IsNullOrEmpty( installDirectory ) && !installDirectories.Contains( installDirectory ) )
                                                         {
-                                                            list.Add( text5 );
+                                                            installDirectories.Add( installDirectory );
                                                         }
                                                     }
                                                 }
@@ -144,14 +144,14 @@ namespace Ixtelin.GameManagerServiceLib
                     }
                 }
             }
-            catch ( Exception ex2 )
+            catch ( Exception ex )
             {
                 // Any failure outside a single path discards all folders gathered so far and
                 // returns an empty list.
-                list = new List<string>();
-                this.LogMessage( "Error getting Origin Install Directories: " + ex2.Message );
+                installDirectories = new List<string>();
+                this.LogMessage( "Error getting Origin Install Directories: " + ex.Message );
             }
-            return list;
+            return installDirectories;
         }
 
         protected virtual List<Tuple<string, string>> GetUplayGameDirectories()
