@@ -576,8 +576,8 @@ namespace Ixtelin.GameManagerServiceLib
                     // kept, and the filtered list is saved back.
                     foreach (var game in elgl.SignatureList)
                     {
-                        var existingGameSignature = internalGameSignatures.TryGetValue(game.EntryGUID, out var gameSignature);
-                        if (existingGameSignature)
+                        var isInternalGame = internalGameSignatures.TryGetValue(game.EntryGUID, out var gameSignature);
+                        if (isInternalGame)
                         {
                             extractedGameSignatures.Add(game);
                         }

@@ -678,7 +678,7 @@ private string ExpandVariables(string path)
 /// </summary>
 private string ExtractBackgroundColor(string iconPath)
 {
-    string instagramColorClassic = null;
+    string backgroundColor = null;
     try
     {
         using (var originalImage = System.Drawing.Image.FromFile(iconPath))
@@ -709,7 +709,7 @@ private string ExtractBackgroundColor(string iconPath)
                     // areas do not win.
                     if (color.ToArgb() != Color.White.ToArgb() && color.ToArgb() != Color.Black.ToArgb() && color.A > 127)
                     {
-                        instagramColorClassic = $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
+                        backgroundColor = $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
                         break;
                     }
                 }
@@ -718,15 +718,15 @@ private string ExtractBackgroundColor(string iconPath)
     }
     catch (Exception)
     {
-        instagramColorClassic = DefaultGameColor;
+        backgroundColor = DefaultGameColor;
     }
 
-    if (String.IsNullOrEmpty(instagramColorClassic))
+    if (String.IsNullOrEmpty(backgroundColor))
     {
-        instagramColorClassic = DefaultGameColor;
+        backgroundColor = DefaultGameColor;
     }
 
-    return instagramColorClassic;
+    return backgroundColor;
 }
    
         #endregion Util

@@ -340,23 +340,23 @@ namespace Ixtelin.GameManagerServiceLib
                 return Guid.Empty;
             }
 
-            string GameSourceId = string.Empty;
+            string sourcePrefix = string.Empty;
             string hashKey = string.Empty;
 
             switch (gameSource)
             {
                 case GameSignature.GameSourceEx.STEAM:
-                    GameSourceId = @"steam";
+                    sourcePrefix = @"steam";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
                 case GameSignature.GameSourceEx.GOGGALAXY:
-                    GameSourceId = @"gog";
+                    sourcePrefix = @"gog";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
                 case GameSignature.GameSourceEx.UPLAY:
-                    GameSourceId = @"uplay";
+                    sourcePrefix = @"uplay";
                     hashKey = HashKeyForTypeGameTitle;
                     // Title-based sources strip marks and punctuation first, so small spelling
                     // changes such as "Game: X" and "Game X" map to the same GUID.
@@ -364,44 +364,44 @@ namespace Ixtelin.GameManagerServiceLib
                     break;
 
                 case GameSignature.GameSourceEx.ORIGIN:
-                    GameSourceId = @"origin";
+                    sourcePrefix = @"origin";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
 
                 case GameSignature.GameSourceEx.UWP:
-                    GameSourceId = @"uwp";
+                    sourcePrefix = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
                 case GameSignature.GameSourceEx.XBOX:
                     //used to be uwp
-                    GameSourceId = @"uwp";
+                    sourcePrefix = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
                 case GameSignature.GameSourceEx.EPIC:
-                    GameSourceId = @"epic";
+                    sourcePrefix = @"epic";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
                 default:
-                    GameSourceId = @"direct";
+                    sourcePrefix = @"direct";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
             }
             // use UTF-8
-            var keyBytes = Encoding.Default.GetBytes(GameSourceId + platformIdOrGameTitle);
-            var hash = Encoding.Default.GetBytes(hashKey);
+            var messageBytes = Encoding.Default.GetBytes(sourcePrefix + platformIdOrGameTitle);
+            var hmacKeyBytes = Encoding.Default.GetBytes(hashKey);
 
             // get hash value
             string hashHex = string.Empty;
-            using (var hmacmd5 = new HMACMD5(hash))
+            using (var hmacmd5 = new HMACMD5(hmacKeyBytes))
             {
-                byte[] hashValue = hmacmd5.ComputeHash(keyBytes);
+                byte[] hashValue = hmacmd5.ComputeHash(messageBytes);
                 // change hash value to hex string
                 StringBuilder sbHashValue = new StringBuilder();
                 foreach (byte bit in hashValue)
@@ -425,61 +425,61 @@ namespace Ixtelin.GameManagerServiceLib
                 return Guid.Empty;
             }
 
-            string GameSourceId = string.Empty;
+            string sourcePrefix = string.Empty;
             string hashKey = string.Empty;
 
             switch (gameSource)
             {
                 case GameSignature.GameSourceEx.STEAM:
-                    GameSourceId = @"steam";
+                    sourcePrefix = @"steam";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
                 case GameSignature.GameSourceEx.GOGGALAXY:
-                    GameSourceId = @"gog";
+                    sourcePrefix = @"gog";
                     hashKey = HashKeyForTypePlatformId;
                     break;
 
                 case GameSignature.GameSourceEx.UPLAY:
-                    GameSourceId = @"uplay";
+                    sourcePrefix = @"uplay";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
                 case GameSignature.GameSourceEx.ORIGIN:
-                    GameSourceId = @"origin";
+                    sourcePrefix = @"origin";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
 
                 case GameSignature.GameSourceEx.UWP:
-                    GameSourceId = @"uwp";
+                    sourcePrefix = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
                 case GameSignature.GameSourceEx.XBOX:
                     //used to be uwp
-                    GameSourceId = @"uwp";
+                    sourcePrefix = @"uwp";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
 
                 default:
-                    GameSourceId = @"direct";
+                    sourcePrefix = @"direct";
                     hashKey = HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle); ;
                     break;
             }
             // use UTF-8
-            var keyBytes = Encoding.Default.GetBytes(GameSourceId + platformIdOrGameTitle);
-            var hash = Encoding.Default.GetBytes(hashKey);
+            var messageBytes = Encoding.Default.GetBytes(sourcePrefix + platformIdOrGameTitle);
+            var hmacKeyBytes = Encoding.Default.GetBytes(hashKey);
 
             // get hash value
             string hashHex = string.Empty;
-            using (var hmacmd5 = new HMACMD5(hash))
+            using (var hmacmd5 = new HMACMD5(hmacKeyBytes))
             {
-                byte[] hashValue = hmacmd5.ComputeHash(keyBytes);
+                byte[] hashValue = hmacmd5.ComputeHash(messageBytes);
                 // change hash value to hex string
                 StringBuilder sbHashValue = new StringBuilder();
                 foreach (byte bit in hashValue)
