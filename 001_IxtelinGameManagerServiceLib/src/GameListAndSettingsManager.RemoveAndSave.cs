@@ -41,7 +41,7 @@ namespace Ixtelin.GameManagerServiceLib
             {
                 // A failed read is logged and treated like a missing id. Start-up then carries on
                 // with the base data folder.
-                lastUserId = JsonHelper.getGmsJasonInfo("LastUserID");
+                lastUserId = JsonHelper.getGmsJsonInfo("LastUserID");
                 logger.DebugFormat("Last user ID for GMS3 in registry: {0}", lastUserId);
             }
             catch (Exception e)

@@ -850,7 +850,7 @@ namespace Ixtelin.GameManagerServiceLib
                     if (string.IsNullOrEmpty(userId) == false)
                     {
                         lastUserId = userId;
-                        JsonHelper.SetGmsJasonInfo("LastUserID", userId);
+                        JsonHelper.SetGmsJsonInfo("LastUserID", userId);
                     }
                     else
                     {

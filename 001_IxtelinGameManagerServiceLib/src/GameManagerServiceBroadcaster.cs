@@ -807,8 +807,8 @@ namespace Ixtelin.GameManagerServiceLib
             var registryKeyList = $"{registryPath}";
             var registryKeyListDateUpdated = "LastUpdate";
 
-            JsonHelper.clearGmsJasonInfo(registryKeyList);
-            JsonHelper.clearGmsJasonInfo(registryKeyListDateUpdated);
+            JsonHelper.clearGmsJsonInfo(registryKeyList);
+            JsonHelper.clearGmsJsonInfo(registryKeyListDateUpdated);
         }
     }
 }

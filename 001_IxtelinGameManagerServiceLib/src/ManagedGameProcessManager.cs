@@ -1577,8 +1577,8 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     try
                     {
-                        JsonHelper.SetGmsJasonInfo(runningGameCount, runningGames.Count.ToString());
-                        JsonHelper.SetGmsJasonInfo(lastUpdate, lastUpdateDate);
+                        JsonHelper.SetGmsJsonInfo(runningGameCount, runningGames.Count.ToString());
+                        JsonHelper.SetGmsJsonInfo(lastUpdate, lastUpdateDate);
                     }
                     catch (Exception ex)
                     {

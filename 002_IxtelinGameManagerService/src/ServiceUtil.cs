@@ -30,7 +30,7 @@ internal static class ServiceUtil
 
     public static void WriteServerAddressToRegistry(string value)
     {
-        JsonHelper.SetGmsJasonInfo("port", value);
+        JsonHelper.SetGmsJsonInfo("port", value);
     }
 
     public static void SetCurrentWorkingDir()
@@ -40,7 +40,7 @@ internal static class ServiceUtil
 
     public static int GetServicePort()
     {
-        return GetServiceJasonPort();
+        return GetServiceJsonPort();
     }
 
     public static string GetServiceIP()
@@ -58,14 +58,14 @@ internal static class ServiceUtil
     public static void SetGmsVersion()
     {
         var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        JsonHelper.SetGmsJasonInfo("Version", version);
+        JsonHelper.SetGmsJsonInfo("Version", version);
     }
 
-    public static int GetServiceJasonPort()
+    public static int GetServiceJsonPort()
     {
         int port = 0;
         // A missing or non-numeric value gives 0.
-        if (int.TryParse(JsonHelper.getGmsJasonInfo("port"), out int result))
+        if (int.TryParse(JsonHelper.getGmsJsonInfo("port"), out int result))
         {
             return result;
         }

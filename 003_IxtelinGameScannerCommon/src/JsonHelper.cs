@@ -29,7 +29,7 @@ namespace Ixtelin.GameScannerCommon
         /// <summary>
         /// Rewrites the whole file on each call; concurrent writers can lose each other's keys.
         /// </summary>
-        public static void SetGmsJasonInfo(string key, string value)
+        public static void SetGmsJsonInfo(string key, string value)
         {
             var gmsInstallPath = getGmsInstallPath();
             if (!Directory.Exists(gmsInstallPath))
@@ -74,7 +74,7 @@ namespace Ixtelin.GameScannerCommon
         /// Returns "" for a missing file, missing key, unreadable file or any parse error; callers
         /// cannot tell these apart.
         /// </summary>
-        public static string getGmsJasonInfo(string key)
+        public static string getGmsJsonInfo(string key)
         {
             var result = "";
             var gmsInstallPath = getGmsInstallPath();
@@ -140,7 +140,7 @@ namespace Ixtelin.GameScannerCommon
             }
         }
 
-        public static void clearGmsJasonInfo(string key)
+        public static void clearGmsJsonInfo(string key)
         {
             var filePath = Path.Combine(getGmsInstallPath(), AppsettingFile);
             if (File.Exists(filePath))
@@ -151,7 +151,7 @@ namespace Ixtelin.GameScannerCommon
                 {
                     o.Remove(key);
                 }
-                // The rewrite uses indented JObject formatting, whereas SetGmsJasonInfo writes
+                // The rewrite uses indented JObject formatting, whereas SetGmsJsonInfo writes
                 // compact JSON.
                 File.WriteAllText(filePath, o.ToString());
             }
