@@ -34,7 +34,7 @@ namespace Ixtelin.GameManagerServiceLib
             }
 
             // STEAM://rungameid/<GameId>
-            if (!internetShortcut.Url.StartsWith("steam://rungameid/", StringComparison.CurrentCultureIgnoreCase))
+            if (!internetShortcut.Url.StartsWith(SteamUrlPrefix, StringComparison.CurrentCultureIgnoreCase))
             {
                 LogMessage($"AddSteamUrlToUserGameList: URL was not formatted correctly correctly - {urlFilePath} - {internetShortcut.Url}");
                 return null;
@@ -878,7 +878,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             var returnString = gameSignatureHelper.GetDefaultFolderArchIndependent(gameSignature).StartsWith("%ProgramFiles%") ? gameSignatureHelper.GetDefaultFolderArchIndependent(gameSignature).Remove(0, 14) : gameSignatureHelper.GetDefaultFolderArchIndependent(gameSignature);
 
-            if (returnString.ToLower().Contains("steamapps"))
+            if (returnString.ToLower().Contains(SteamAppsFolder))
             {
                 // The leading backslash is dropped first, so Split does not produce an empty first
                 // segment.
@@ -890,7 +890,7 @@ namespace Ixtelin.GameManagerServiceLib
                 var find = returnString.Split(Path.DirectorySeparatorChar);
                 for (var i = 0; i < find.Length; i++)
                 {
-                    if (find.Length > 1 && find[i].Equals("common", StringComparison.CurrentCultureIgnoreCase))
+                    if (find.Length > 1 && find[i].Equals(CommonInstallDir, StringComparison.CurrentCultureIgnoreCase))
                     {
                         // IndexOf finds the first occurrence of the segment name. If that text
                         // also appears earlier in the path, the trim starts at that earlier

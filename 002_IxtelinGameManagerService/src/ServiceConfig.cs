@@ -48,7 +48,7 @@ public class ServiceConfig
         {
             // AllowCredentials needs explicit origins, so an empty AllowedOrigins list admits no
             // browser origin.
-            options.AddPolicy("CorsPolicy",
+            options.AddPolicy(ServiceConstant.gms3CorsPolicyName,
                  builder => builder.WithOrigins(allowedOrigins)
                  .AllowAnyMethod()
                  .AllowAnyHeader()
@@ -58,7 +58,7 @@ public class ServiceConfig
 
     public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IHostApplicationLifetime appLifetime, ILoggerFactory loggerFactory)
     {
-        app.UseCors("CorsPolicy");
+        app.UseCors(ServiceConstant.gms3CorsPolicyName);
         app.UseRouting();
         app.UseEndpoints(configure =>
         {
