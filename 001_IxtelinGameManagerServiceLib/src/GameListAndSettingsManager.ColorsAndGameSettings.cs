@@ -288,7 +288,7 @@ namespace Ixtelin.GameManagerServiceLib
 				storageLockUserMapping.EnterReadLock();
 				// The list is copied under the read lock, so callers can enumerate it after the
 				// lock is released.
-				return connectedApps = this.connectedApps.ToList();
+				return this.connectedApps.ToList();
 			}
 			catch (Exception exception)
 			{

@@ -311,7 +311,7 @@ namespace Ixtelin.GameManagerServiceLib
                 return null;
             }
 
-            return this.gameListAndSettingsManager.GetGameSignature(entryGuid, clientInstance.Id, (string)null);
+            return this.gameListAndSettingsManager.GetGameSignature(entryGuid, clientInstance.Id, null);
         }
 
         public GameAttributeState GetHiddenState(GameInfo gameInfo)

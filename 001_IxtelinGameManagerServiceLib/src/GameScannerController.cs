@@ -638,8 +638,8 @@ namespace Ixtelin.GameManagerServiceLib
                     // found by reference, so equal copies are not affected.
                     for (int i = 1; i < gsFromKeep.Count; i++)
                     {
-                        long idx = i;
-                        this.gameListAndSettingsManager.RemoveGameSettingsFromCache(keepInfo, userId, gs => gs == gsFromKeep[(int)idx]);
+                        int idx = i;
+                        this.gameListAndSettingsManager.RemoveGameSettingsFromCache(keepInfo, userId, gs => gs == gsFromKeep[idx]);
                         gameScanner.LogMessage($"Removing duplicate GameSettings: {gsFromKeep[i].INFO_EntryGUID} - {gsFromKeep[i].INFO_DisplayName} - {gsFromKeep[i].INFO_GameID} - {gsFromKeep[i].INFO_SteamId} - {gsFromKeep[i].INFO_LaunchExe}");
                     }
                 }
