@@ -454,7 +454,7 @@ namespace Ixtelin.GameManagerServiceLib
 			}
 			string cacheKey = GetSafeUserId(userId);
 
-			GameLastPlayedInfo gameHistoryList = null;
+			GameLastPlayedInfo lastPlayedInfo = null;
 			try
 			{
 				storageLockGhl.EnterReadLock();
@@ -471,7 +471,7 @@ namespace Ixtelin.GameManagerServiceLib
 				if (readFromFile != null)
 				{
 					// Returns null when the file is missing, unreadable, or has no matching entry.
-					gameHistoryList = readFromFile.LastPlayedList.FirstOrDefault(gs => gs.IsMatch(gameInfo));
+					lastPlayedInfo = readFromFile.LastPlayedList.FirstOrDefault(gs => gs.IsMatch(gameInfo));
 				}
 			}
 			catch (Exception ex)
@@ -485,7 +485,7 @@ namespace Ixtelin.GameManagerServiceLib
 					storageLockGhl.ExitReadLock();
 				}
 			}
-			return gameHistoryList;
+			return lastPlayedInfo;
 		}
 
 		public string GetGameInfoPath(string userId)

@@ -275,13 +275,13 @@ namespace Ixtelin.GameManagerServiceLib
 
                     foreach (var launchData in steamLaunchDatas)
                     {
-                        var tentativeSignature = Path.Combine(thisLibraryFolder, steamAppInfo.InstallDir, launchData.LaunchExe);
+                        var candidateLaunchPath = Path.Combine(thisLibraryFolder, steamAppInfo.InstallDir, launchData.LaunchExe);
                         // The path is canonized before the existence check, so the path stored is
                         // the same one that was checked.
-                        tentativeSignature = tentativeSignature.CanonizePath();
-                        if (Directory.Exists(tentativeSignature))
+                        candidateLaunchPath = candidateLaunchPath.CanonizePath();
+                        if (Directory.Exists(candidateLaunchPath))
                         {
-                            signature.LaunchExe = tentativeSignature;
+                            signature.LaunchExe = candidateLaunchPath;
 
                             // An empty LaunchExe entry leaves LaunchParams unset, so arguments are
                             // kept only for a named executable.
@@ -375,12 +375,12 @@ namespace Ixtelin.GameManagerServiceLib
 
                     foreach (var launchData in steamLaunchDatas)
                     {
-                        var tentativeSignature = Path.Combine(thisLibraryFolder, appInfos.InstallDir, launchData.LaunchExe);
-                        tentativeSignature = tentativeSignature.CanonizePath();
+                        var candidateLaunchPath = Path.Combine(thisLibraryFolder, appInfos.InstallDir, launchData.LaunchExe);
+                        candidateLaunchPath = candidateLaunchPath.CanonizePath();
 
-                        if (Directory.Exists(tentativeSignature))
+                        if (Directory.Exists(candidateLaunchPath))
                         {
-                            signature.LaunchExe = tentativeSignature;
+                            signature.LaunchExe = candidateLaunchPath;
 
                             if (string.IsNullOrEmpty(launchData.LaunchExe))
                             {

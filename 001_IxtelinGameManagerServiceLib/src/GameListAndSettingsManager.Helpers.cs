@@ -841,7 +841,7 @@ namespace Ixtelin.GameManagerServiceLib
 
         private void SetDirectoryPermissions(string path)
         {
-            var p2 = new Process() {
+            var permissionsProcess = new Process() {
                 StartInfo = new ProcessStartInfo() {
                     FileName = "/bin/bash",
                     RedirectStandardOutput = true,
@@ -849,14 +849,14 @@ namespace Ixtelin.GameManagerServiceLib
                     CreateNoWindow = true
                 }
             };
-            p2.StartInfo.ArgumentList.Add("-c");
+            permissionsProcess.StartInfo.ArgumentList.Add("-c");
             // The path is passed as $1 rather than pasted into the command text, so spaces and
             // quotes in it reach mkdir and chmod unchanged; "bash" fills $0.
-            p2.StartInfo.ArgumentList.Add("mkdir -p \"$1\" && chmod -R 755 \"$1\"");
-            p2.StartInfo.ArgumentList.Add("bash");
-            p2.StartInfo.ArgumentList.Add(path ?? string.Empty);
-            p2.Start();
-            p2.WaitForExit();
+            permissionsProcess.StartInfo.ArgumentList.Add("mkdir -p \"$1\" && chmod -R 755 \"$1\"");
+            permissionsProcess.StartInfo.ArgumentList.Add("bash");
+            permissionsProcess.StartInfo.ArgumentList.Add(path ?? string.Empty);
+            permissionsProcess.Start();
+            permissionsProcess.WaitForExit();
         }
 
         /// <summary>

@@ -14,10 +14,10 @@ namespace Ixtelin.GameManagerServiceLib
             string prodVer = fvi.ProductVersion;
             // Version needs "major.minor[.build[.revision]]". A ProductVersion like "1.2.3-beta",
             // or a null one, falls back to the FileVersion.
-            System.Version ver2;
-            if (!System.Version.TryParse(prodVer, out ver2))
-                ver2 = new System.Version(ver);
-            return ver2;
+            System.Version parsedVersion;
+            if (!System.Version.TryParse(prodVer, out parsedVersion))
+                parsedVersion = new System.Version(ver);
+            return parsedVersion;
         }
         /// <summary>
         /// UserProfile is the home directory, so this yields
@@ -25,8 +25,8 @@ namespace Ixtelin.GameManagerServiceLib
         /// </summary>
         public static string GetUserApplicationSupportDirectory()
         {
-            var docs = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
-            var library = Path.Combine(docs, "Library");
+            var homeDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            var library = Path.Combine(homeDirectory, "Library");
             var userDataDir = Path.Combine(library, "Application Support");
             return userDataDir;
         }

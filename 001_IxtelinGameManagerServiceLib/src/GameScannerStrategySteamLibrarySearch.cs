@@ -221,10 +221,10 @@ namespace Ixtelin.GameManagerServiceLib
                                     // Sets LaunchExe and LaunchParams when the app info has launch
                                     // data; with none, LaunchExe stays empty and the check below
                                     // skips the game.
-                                    var rtmpLaunchedPathIsExtracted = IsLaunchExeExists(steamAppInfo, installDirectory, gameSignature);
+                                    var launchExeFound = IsLaunchExeExists(steamAppInfo, installDirectory, gameSignature);
                                     // retVal is never set true, so canContinue is always true here
                                     // unless the calls above throw.
-                                    canContinue = rtmpLaunchedPathIsExtracted || !retVal;
+                                    canContinue = launchExeFound || !retVal;
                                 }
                                 catch (Exception exc)
                                 {
