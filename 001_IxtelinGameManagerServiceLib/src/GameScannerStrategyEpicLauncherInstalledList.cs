@@ -178,10 +178,10 @@ namespace Ixtelin.GameManagerServiceLib
                         // game keeps its existing identity.
                         Guid entryGuid = CreateEntryGuid( GameSignature.GameSourceEx.EPIC, epicGameManifest.ProductId );
 
-                        GameSignature gameSignature2;
-                        if ( gameListAndSettingsManager.MasterGameListDictionary.TryGetValue( entryGuid, out gameSignature2 ) && gameSignature2.SourceEx != GameSignature.GameSourceEx.EPIC )
+                        GameSignature existingMglSignature;
+                        if ( gameListAndSettingsManager.MasterGameListDictionary.TryGetValue( entryGuid, out existingMglSignature ) && existingMglSignature.SourceEx != GameSignature.GameSourceEx.EPIC )
                         {
-                            entryGuid = CreateEntryGuid( gameSignature2.SourceEx, epicGameManifest.ProductId );
+                            entryGuid = CreateEntryGuid( existingMglSignature.SourceEx, epicGameManifest.ProductId );
                         }
 
                         init.EntryGUID = entryGuid;

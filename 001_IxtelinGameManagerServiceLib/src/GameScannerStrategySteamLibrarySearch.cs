@@ -449,7 +449,7 @@ namespace Ixtelin.GameManagerServiceLib
                     else
                     {
                         // Prep complex extractions as a task
-                        Task<GameSignature> task1 = new Task<GameSignature>(() =>
+                        Task<GameSignature> iconExtractionTask = new Task<GameSignature>(() =>
                         {
                             ExtractIconForGameSignature(gameSignature, gameListAndSettingsManager, userId);
                             if (String.IsNullOrEmpty(gameSignature.DisplayIconPath) || !File.Exists(gameSignature.DisplayIconPath))
@@ -474,7 +474,7 @@ namespace Ixtelin.GameManagerServiceLib
                             }
                             return gameSignature;
                         }, TaskCreationOptions.LongRunning);
-                        additionalTasks.Enqueue(task1);
+                        additionalTasks.Enqueue(iconExtractionTask);
                     }
                 }
             }

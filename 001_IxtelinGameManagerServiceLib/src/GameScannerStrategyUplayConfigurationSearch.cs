@@ -82,17 +82,17 @@ namespace Ixtelin.GameManagerServiceLib
                     // DirectoryRegistry otherwise.
                     if (currentGame.OfflineExecutable != null && currentGame.OfflineExecutable.Any())
                     {
-                        var exec1 = currentGame.OfflineExecutable.FirstOrDefault();
+                        var offlineExecutable = currentGame.OfflineExecutable.FirstOrDefault();
 
-                        launchPath = exec1?.GetFullPath();
+                        launchPath = offlineExecutable?.GetFullPath();
 
-                        if (!String.IsNullOrEmpty(exec1?.RelativePath) && exec1.RelativePath.Contains("HKEY"))
+                        if (!String.IsNullOrEmpty(offlineExecutable?.RelativePath) && offlineExecutable.RelativePath.Contains("HKEY"))
                         {
-                            exec1.GetRegistryKeyAndValue(exec1.RelativePath, out launchRegistryKey, out launchRegistryValue);
+                            offlineExecutable.GetRegistryKeyAndValue(offlineExecutable.RelativePath, out launchRegistryKey, out launchRegistryValue);
                         }
                         else
                         {
-                            exec1.GetRegistryKeyAndValue(exec1.DirectoryRegistry, out launchRegistryKey, out launchRegistryValue);
+                            offlineExecutable.GetRegistryKeyAndValue(offlineExecutable.DirectoryRegistry, out launchRegistryKey, out launchRegistryValue);
                         }
 
                     }
@@ -103,17 +103,17 @@ namespace Ixtelin.GameManagerServiceLib
                     {
                         if (currentGame.OnlineExecutable != null && currentGame.OnlineExecutable.Any())
                         {
-                            var exec2 = currentGame.OnlineExecutable.FirstOrDefault();
+                            var onlineExecutable = currentGame.OnlineExecutable.FirstOrDefault();
 
-                            launchPath = exec2?.GetFullPath();
+                            launchPath = onlineExecutable?.GetFullPath();
 
-                            if (!String.IsNullOrEmpty(exec2?.RelativePath) && exec2.RelativePath.Contains("HKEY"))
+                            if (!String.IsNullOrEmpty(onlineExecutable?.RelativePath) && onlineExecutable.RelativePath.Contains("HKEY"))
                             {
-                                exec2.GetRegistryKeyAndValue(exec2.RelativePath, out launchRegistryKey, out launchRegistryValue);
+                                onlineExecutable.GetRegistryKeyAndValue(onlineExecutable.RelativePath, out launchRegistryKey, out launchRegistryValue);
                             }
                             else
                             {
-                                exec2.GetRegistryKeyAndValue(exec2.DirectoryRegistry, out launchRegistryKey, out launchRegistryValue);
+                                onlineExecutable.GetRegistryKeyAndValue(onlineExecutable.DirectoryRegistry, out launchRegistryKey, out launchRegistryValue);
                             }
                         }
                     }

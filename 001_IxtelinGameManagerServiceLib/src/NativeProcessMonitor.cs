@@ -119,9 +119,9 @@ namespace Ixtelin.GameManagerServiceLib
 
                 if (cimInstance != null)
                 {
-                    List<Dictionary<string, Prop>> testCim = CimExtractorUtil.ExtractorCimProperties(xmlOutput);
+                    List<Dictionary<string, Prop>> rawInstances = CimExtractorUtil.ExtractorCimProperties(xmlOutput);
 
-                    cimInstance.CimInstanceProperties = CimExtractorUtil.RawPropsToDicProp(testCim);
+                    cimInstance.CimInstanceProperties = CimExtractorUtil.RawPropsToDicProp(rawInstances);
                     CimEventQueueData cimEventQueueData = new CimEventQueueData(cimInstance);
 
                     eventQueue.Add(cimEventQueueData);
@@ -252,27 +252,27 @@ namespace Ixtelin.GameManagerServiceLib
                     lock (eventQueueLock)
                     {
                         int count = eventQueue.Count;
-                        CimEventQueueData wmi;
+                        CimEventQueueData queueData;
 
                         // Waits up to one second for an event so that cancellation and the paused
                         // flag are checked regularly; the wait happens while eventQueueLock is
                         // held, so Pause and Unpause block until it ends.
-                        bool hasRunningEvents = eventQueue.TryTake(out wmi, 1000, cancellationToken.Token);
+                        bool hasRunningEvents = eventQueue.TryTake(out queueData, 1000, cancellationToken.Token);
                         count = eventQueue.Count;
-                        if (hasRunningEvents && wmi != null)
+                        if (hasRunningEvents && queueData != null)
                         {
-                            switch (wmi.CimInstance.CimSystemProperties.ClassName)
+                            switch (queueData.CimInstance.CimSystemProperties.ClassName)
                             {
                                 case ProcessStartClassName:
                                 {
                                     bool isIgnored;
-                                    ProcessInfo processInfo = GetProcessInfo(wmi.CimInstance.CimInstanceProperties, wmi.DateTime, true, out isIgnored);
+                                    ProcessInfo processInfo = GetProcessInfo(queueData.CimInstance.CimInstanceProperties, queueData.DateTime, true, out isIgnored);
                                     if (processInfo == null &&
                                         isIgnored == false)
                                     {
                                         // failed to call get process by id (cause process short live) / path return null , so we have to try to get process info again
                                         Thread.Sleep(3000);
-                                        processInfo = GetProcessInfo(wmi.CimInstance.CimInstanceProperties, wmi.DateTime, true, out isIgnored);
+                                        processInfo = GetProcessInfo(queueData.CimInstance.CimInstanceProperties, queueData.DateTime, true, out isIgnored);
                                     }
                                     if (processInfo != null &&
                                         !string.IsNullOrEmpty(processInfo.FilePath))
@@ -286,7 +286,7 @@ namespace Ixtelin.GameManagerServiceLib
                                 case ProcessStopClassName:
                                 {
                                     bool isIgnored;
-                                    ProcessInfo processInfo = GetProcessInfo(wmi.CimInstance.CimInstanceProperties, wmi.DateTime, false, out isIgnored);
+                                    ProcessInfo processInfo = GetProcessInfo(queueData.CimInstance.CimInstanceProperties, queueData.DateTime, false, out isIgnored);
 
                                     if (processInfo == null &&
                                         isIgnored == false)
@@ -295,7 +295,7 @@ namespace Ixtelin.GameManagerServiceLib
                                         Thread.Sleep(3000);
                                         // The retry passes null properties, so the lookup throws,
                                         // is logged, and the stop event is dropped.
-                                        processInfo = GetProcessInfo(null, wmi.DateTime, false, out isIgnored);
+                                        processInfo = GetProcessInfo(null, queueData.DateTime, false, out isIgnored);
                                     }
 
                                     if (processInfo != null &&
@@ -520,7 +520,7 @@ namespace Ixtelin.GameManagerServiceLib
                 var parentProcessId = processId;
 
                 string title =string.Empty;
-                string path2 = string.Empty;
+                string resolvedPath = string.Empty;
 
                 // If process is running, we must attempt to get path again because
                 // path may not be available during the process start event
@@ -531,12 +531,12 @@ namespace Ixtelin.GameManagerServiceLib
                         if (ProcessExists(processId))
                         {
                             Process process = Process.GetProcessById(processId);
-                            path2 = processExtractor.GetFilePath(process);
+                            resolvedPath = processExtractor.GetFilePath(process);
                             // Falls back to the bundle path from the notification when the
                             // extractor finds none, for example when module access is denied.
-                            if(path2==null)
+                            if(resolvedPath==null)
                             { 
-                                path2 = path;
+                                resolvedPath = path;
                             }
                             if (!string.IsNullOrEmpty(process.MainWindowTitle))
                                 title = process.MainWindowTitle;
@@ -547,21 +547,21 @@ namespace Ixtelin.GameManagerServiceLib
                     catch (ArgumentException ex) // No process running with ID
                     {
                         // Set it to the name we are given
-                        path2 = processName;
+                        resolvedPath = processName;
                         title = processName;
                     }
                     catch (Exception ex)
                     {
                         // There was some unexpected error but should not be attributed to the
                         // functionality of this monitor.
-                        path2 = processName;
+                        resolvedPath = processName;
                         title = processName;
-                        log.ErrorFormat("Failed to get path for \"{0}\": {1}", path2, ex.Message);
+                        log.ErrorFormat("Failed to get path for \"{0}\": {1}", resolvedPath, ex.Message);
                     }
 
-                    if (path2 != null)
+                    if (resolvedPath != null)
                     {
-                        processNamesCache.AddOrUpdate(processId, key => path2, (key, value) => path2);
+                        processNamesCache.AddOrUpdate(processId, key => resolvedPath, (key, value) => resolvedPath);
                     }
                 }
                 else
@@ -569,19 +569,19 @@ namespace Ixtelin.GameManagerServiceLib
                     string processPath;
                     if (processNamesCache.TryGetValue(processId, out processPath))
                     {
-                        path2 = processPath;
+                        resolvedPath = processPath;
                         string processNameOut;
                         processNamesCache.TryRemove(processId, out processNameOut);
                         title = processName;
                     }
                     else
                     {
-                        path2 = processName;
+                        resolvedPath = processName;
                         title = processName;
                     }
                 }
 
-                processInfo = new ProcessInfo(path2, processId, parentProcessId, timestamp, title, processName);
+                processInfo = new ProcessInfo(resolvedPath, processId, parentProcessId, timestamp, title, processName);
                 
             }
             catch (Exception ex)
