@@ -38,8 +38,8 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     // The bitmap is built while the stream is open, because a GDI+ bitmap may read
                     // from its source stream lazily.
-                    var png = new Bitmap(fs);
-                    icon = iconFromBitmap(png);
+                    var bitmap = new Bitmap(fs);
+                    icon = iconFromBitmap(bitmap);
                 }
             }
             catch (Exception)
@@ -104,9 +104,9 @@ namespace Ixtelin.GameManagerServiceLib
 
                     // The icon gets a fresh stream over a copy of the bytes, read from position 0,
                     // since ms is left positioned at 18 after the length is patched in.
-                    using (var ms2 = new MemoryStream(ms.ToArray()))
+                    using (var iconStream = new MemoryStream(ms.ToArray()))
                     {
-                        icon = new Icon(ms2);
+                        icon = new Icon(iconStream);
                     }
                 }
             }

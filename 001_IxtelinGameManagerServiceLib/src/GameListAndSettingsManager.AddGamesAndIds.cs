@@ -430,9 +430,9 @@ namespace Ixtelin.GameManagerServiceLib
                 {
                     this.UserGameList[safeUserId.ToLower()] = gameList;
                 }
-                var obj = new GameSignatureList(safeUserId, gameList);
+                var userGameListToSave = new GameSignatureList(safeUserId, gameList);
 
-                var FullFileName = this.GetUserGameListPath(safeUserId);
+                var userGameListPath = this.GetUserGameListPath(safeUserId);
                 this.GetUserGameListRigPath(safeUserId);
 
                 try
@@ -443,7 +443,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                     using (Aes aes = this.CreateAes())
                     {
-                        this.serializers.CryptoXmlSerializer.Serialize(aes, obj, FullFileName);
+                        this.serializers.CryptoXmlSerializer.Serialize(aes, userGameListToSave, userGameListPath);
                     }
 
                     this.LogMessage("AddGameToUserGameList: Game added to User's Game List..." + signature.DisplayName);
@@ -643,39 +643,39 @@ namespace Ixtelin.GameManagerServiceLib
                 return default(Guid);
             }
 
-            var prefixForCrcType = string.Empty;
+            var sourcePrefix = string.Empty;
 
             string hashKey;
 
             switch (gameSource)
             {
                 case GameSignature.GameSourceEx.STEAM:
-                    prefixForCrcType = "steam";
+                    sourcePrefix = "steam";
                     hashKey = this.HashKeyForTypePlatformId;
                     break;
                 case GameSignature.GameSourceEx.GOGGALAXY:
-                    prefixForCrcType = "gog";
+                    sourcePrefix = "gog";
                     hashKey = this.HashKeyForTypePlatformId;
                     break;
                 case GameSignature.GameSourceEx.UPLAY:
-                    prefixForCrcType = "uplay";
+                    sourcePrefix = "uplay";
                     hashKey = this.HashKeyForTypeGameTitle;
                     // Titles pass through RemoveSpecialChar before hashing, so names that differ
                     // only in those characters get the same GUID. Store ids are hashed unchanged.
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
                 case GameSignature.GameSourceEx.ORIGIN:
-                    prefixForCrcType = "origin";
+                    sourcePrefix = "origin";
                     hashKey = this.HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
                 case GameSignature.GameSourceEx.UWP:
-                    prefixForCrcType = "uwp";
+                    sourcePrefix = "uwp";
                     hashKey = this.HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
                 default:
-                    prefixForCrcType = "direct";
+                    sourcePrefix = "direct";
                     hashKey = this.HashKeyForTypeGameTitle;
                     platformIdOrGameTitle = RemoveSpecialChar(platformIdOrGameTitle);
                     break;
@@ -683,26 +683,26 @@ namespace Ixtelin.GameManagerServiceLib
 
             // The prefix keeps equal ids from different stores apart. For example, Steam id "440"
             // hashes "steam440" and a direct title "440" hashes "direct440".
-            var msg = prefixForCrcType + platformIdOrGameTitle;
+            var msg = sourcePrefix + platformIdOrGameTitle;
             // On .NET 6, Encoding.Default is UTF-8, so titles that are not ASCII still hash to a
             // fixed result.
             var bytes = Encoding.Default.GetBytes(msg);
 
-            var hashkey2 = Encoding.Default.GetBytes(hashKey);
+            var hmacKeyBytes = Encoding.Default.GetBytes(hashKey);
 
             string hash;
 
-            using (var hmacmd5 = new HMACMD5(hashkey2))
+            using (var hmacmd5 = new HMACMD5(hmacKeyBytes))
             {
                 var output = hmacmd5.ComputeHash(bytes);
 
-                StringBuilder Sb = new StringBuilder();
+                StringBuilder hexBuilder = new StringBuilder();
                 foreach (Byte b in output)
                 {
-                    Sb.Append(b.ToString("X2"));
+                    hexBuilder.Append(b.ToString("X2"));
                 }
 
-                hash = Sb.ToString();
+                hash = hexBuilder.ToString();
             }
 
             // HMAC-MD5 gives 16 bytes, which is 32 hex digits, the exact length of the Guid

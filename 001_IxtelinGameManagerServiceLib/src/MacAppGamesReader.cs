@@ -30,32 +30,32 @@ namespace Ixtelin.GameManagerServiceLib
             try
             {
                 // Create Process.
-                Process pProcess = new Process();
+                Process mdfindProcess = new Process();
 
                 // Start the file with arguments. 
                 // Note that the argument must be within double quotes("").
-                pProcess.StartInfo.FileName = "/usr/bin/mdfind";
+                mdfindProcess.StartInfo.FileName = "/usr/bin/mdfind";
                 // The query is wrapped in double quotes so mdfind receives it as one argument.
-                pProcess.StartInfo.Arguments = "-onlyin /Applications \"kMDItemAppStoreCategoryType == '*game*'||kMDItemExecutablePlatform=='*IPhoneOS*'\"";
+                mdfindProcess.StartInfo.Arguments = "-onlyin /Applications \"kMDItemAppStoreCategoryType == '*game*'||kMDItemExecutablePlatform=='*IPhoneOS*'\"";
 
                 // Set Process option and start the process.
-                pProcess.StartInfo.UseShellExecute = false;
-                pProcess.StartInfo.RedirectStandardOutput = true;
-                pProcess.Start();
+                mdfindProcess.StartInfo.UseShellExecute = false;
+                mdfindProcess.StartInfo.RedirectStandardOutput = true;
+                mdfindProcess.Start();
 
                 // Get Output
-                string output = pProcess.StandardOutput.ReadToEnd();
+                string output = mdfindProcess.StandardOutput.ReadToEnd();
 
 
-                pProcess.WaitForExit();
+                mdfindProcess.WaitForExit();
 
                 // Split append to an array
-                string[] path = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                string[] appBundlePaths = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
 
-                if (path != null)
+                if (appBundlePaths != null)
                 {
-                    foreach (var p in path)
+                    foreach (var p in appBundlePaths)
                     {
                         if (System.IO.Directory.Exists(p))
                         {
