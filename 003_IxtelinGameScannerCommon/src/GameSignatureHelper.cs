@@ -594,8 +594,8 @@ namespace Ixtelin.GameScannerCommon
                     {
                         try
                         {
-                            var defaultExeArch2 = candidate.Split(new[] {Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar}, StringSplitOptions.RemoveEmptyEntries);
-                            var intersect = launchExeSplitted.Intersect(defaultExeArch2, StringComparer.CurrentCultureIgnoreCase).ToList();
+                            var candidateParts = candidate.Split(new[] {Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar}, StringSplitOptions.RemoveEmptyEntries);
+                            var intersect = launchExeSplitted.Intersect(candidateParts, StringComparer.CurrentCultureIgnoreCase).ToList();
                             var union = launchExeSplitted.Union(intersect, StringComparer.CurrentCultureIgnoreCase).ToList();
                             // The first element is assumed to be the drive letter. Any failure,
                             // such as an empty list, only skips this candidate.
@@ -615,7 +615,7 @@ namespace Ixtelin.GameScannerCommon
                             // Union removes duplicate names, so a path with a repeated folder name
                             // such as "Game\Game" collapses. The branch below retries for that
                             // case.
-                            var fixedLaunchExe = Path.Combine(union.Union(defaultExeArch2, StringComparer.CurrentCultureIgnoreCase).ToArray());
+                            var fixedLaunchExe = Path.Combine(union.Union(candidateParts, StringComparer.CurrentCultureIgnoreCase).ToArray());
                             var fixedLaunchExePath = this.GetAdjustedVariablePath(firstDrive, fixedLaunchExe);
                             if (!string.IsNullOrEmpty(fixedLaunchExePath) && this.pathWrapper.FileExists(fixedLaunchExePath))
                             {
@@ -627,17 +627,17 @@ namespace Ixtelin.GameScannerCommon
                             // occurrence of its first segment in turn, keeping the launch folders
                             // before it. For "G\Bin\G\x.exe" the first "G" is tried first.
                             if (union.GroupBy(g => g, StringComparer.CurrentCultureIgnoreCase).Any(g => g.Count() > 1)
-                                || defaultExeArch2.GroupBy(g => g, StringComparer.CurrentCultureIgnoreCase).Any(g => g.Count() > 1))
+                                || candidateParts.GroupBy(g => g, StringComparer.CurrentCultureIgnoreCase).Any(g => g.Count() > 1))
                             {
-                                var union2 = new List<string>();
+                                var leadingParts = new List<string>();
                                 var found = false;
                                 for (var i = 0; i < union.Count; i++)
                                 {
                                     var underTest = union[i];
-                                    if (underTest.Equals(defaultExeArch2[0], StringComparison.CurrentCultureIgnoreCase))
+                                    if (underTest.Equals(candidateParts[0], StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        var appendedPath = new List<string>(union2);
-                                        appendedPath.AddRange(defaultExeArch2);
+                                        var appendedPath = new List<string>(leadingParts);
+                                        appendedPath.AddRange(candidateParts);
                                         fixedLaunchExe = Path.Combine(appendedPath.ToArray());
                                         fixedLaunchExePath = this.GetAdjustedVariablePath(firstDrive, fixedLaunchExe);
                                         if (!string.IsNullOrEmpty(fixedLaunchExePath) && this.pathWrapper.FileExists(fixedLaunchExePath))
@@ -649,7 +649,7 @@ namespace Ixtelin.GameScannerCommon
                                     }
                                     else
                                     {
-                                        union2.Add(underTest);
+                                        leadingParts.Add(underTest);
                                     }
                                 }
 
@@ -1239,10 +1239,10 @@ namespace Ixtelin.GameScannerCommon
                                 var firstDrive = union[0] + @":\";
                                 union.RemoveAt(0);
                                 var underConstruction = Path.Combine(union.Concat(postSplited).ToArray());
-                                var c = this.GetAdjustedVariablePath(firstDrive, underConstruction);
-                                if (!string.IsNullOrEmpty(c))
+                                var adjustedPath = this.GetAdjustedVariablePath(firstDrive, underConstruction);
+                                if (!string.IsNullOrEmpty(adjustedPath))
                                 {
-                                    results.Add(c);
+                                    results.Add(adjustedPath);
                                 }
 
                                 // Repeated segment names are handled as in FixLaunchExe: the
@@ -1250,24 +1250,24 @@ namespace Ixtelin.GameScannerCommon
                                 if (union.GroupBy(g => g, StringComparer.CurrentCultureIgnoreCase).Any(g => g.Count() > 1) ||
                                     postSplited.GroupBy(g => g, StringComparer.CurrentCultureIgnoreCase).Any(g => g.Count() > 1))
                                 {
-                                    var union2 = new List<string>();
+                                    var leadingParts = new List<string>();
                                     for (var i = 0; i < union.Count; i++)
                                     {
                                         var underTest = union[i];
                                         if (underTest.Equals(postSplited[0], StringComparison.CurrentCultureIgnoreCase))
                                         {
-                                            var appendedPath = new List<string>(union2);
+                                            var appendedPath = new List<string>(leadingParts);
                                             appendedPath.AddRange(postSplited);
                                             underConstruction = Path.Combine(appendedPath.ToArray());
-                                            c = this.GetAdjustedVariablePath(firstDrive, underConstruction);
-                                            if (!string.IsNullOrEmpty(c))
+                                            adjustedPath = this.GetAdjustedVariablePath(firstDrive, underConstruction);
+                                            if (!string.IsNullOrEmpty(adjustedPath))
                                             {
-                                                results.Add(c);
+                                                results.Add(adjustedPath);
                                             }
                                         }
                                         else
                                         {
-                                            union2.Add(underTest);
+                                            leadingParts.Add(underTest);
                                         }
                                     }
                                 }
