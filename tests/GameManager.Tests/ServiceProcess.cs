@@ -31,7 +31,7 @@ public sealed class ServiceProcess : IAsyncDisposable
     private ServiceProcess(string home, IDictionary<string, string> environment)
     {
         Home = home;
-        var dll = Path.Combine(RepoRoot, "002_IxtelinGameManagerService", "bin", "Debug", "net10.0", "GameManagerService.dll");
+        var dll = Path.Combine(RepoRoot, "Ixtelin.GameManagerService", "bin", "Debug", "net10.0", "GameManagerService.dll");
         var startInfo = new ProcessStartInfo("dotnet", $"\"{dll}\"")
         {
             RedirectStandardOutput = true,

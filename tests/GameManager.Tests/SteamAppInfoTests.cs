@@ -12,7 +12,7 @@ namespace GameManager.Tests;
 /// </summary>
 public class SteamAppInfoTests
 {
-    private static readonly string Database = Path.Combine(ServiceProcess.RepoRoot, "002_IxtelinGameManagerService", "bin", "Debug", "Resources", "SteamGameInfo.db");
+    private static readonly string Database = Path.Combine(ServiceProcess.RepoRoot, "Ixtelin.GameManagerService", "bin", "Debug", "Resources", "SteamGameInfo.db");
 
     private static string NewId() => Random.Shared.Next(100_000_000, 900_000_000).ToString();
 
