@@ -148,8 +148,7 @@ namespace Ixtelin.GameManagerServiceLib
         {
             var result = new List<BattleNetGameDataV2>();
             var includedInstallDir = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-            // Passed to the log parser, which may read and write it from several threads, hence
-            // the concurrent dictionary.
+            // The log parser's interface takes a concurrent dictionary.
             var concurrentHashtable = new ConcurrentDictionary<string, DateTime>(StringComparer.CurrentCultureIgnoreCase);
             try
             {
@@ -178,20 +177,11 @@ namespace Ixtelin.GameManagerServiceLib
                                     if (battleNetGameData != null && !blacklistedBattleNetGames.Contains(battleNetGameData.Product) &&
                                         battleNetGameData.Binaries != null && !string.IsNullOrEmpty(battleNetGameData.InstallDir))
                                     {
-                                        bool isNewInstallDir;
                                         // The first log to claim an install dir keeps its entry;
-                                        // later duplicates are dropped, with HashSet access
-                                        // serialised by the lock.
-                                        lock (includedInstallDir)
+                                        // later duplicates are dropped.
+                                        if (includedInstallDir.Add(battleNetGameData.InstallDir))
                                         {
-                                            isNewInstallDir = includedInstallDir.Add(battleNetGameData.InstallDir);
-                                        }
-                                        if (isNewInstallDir)
-                                        {
-                                            lock (result)
-                                            {
-                                                result.Add(battleNetGameData);
-                                            }
+                                            result.Add(battleNetGameData);
                                         }
                                     }
                                 }
