@@ -580,7 +580,8 @@ namespace Ixtelin.GameManagerServiceLib
                                 {
                                     if (gsl.Info.IsMglVersionNewer(currentMglVersion))
                                     {
-                                        await WriteLatestMglToLocalWithRetry(response);
+                                        if (!await WriteLatestMglToLocalWithRetry(response))
+                                            throw new Exception("Failed to write the latest mgl");
 
                                         logger?.InfoFormat("request for the latest mgl succeeded");
                                     }

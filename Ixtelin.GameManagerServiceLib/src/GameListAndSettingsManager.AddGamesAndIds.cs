@@ -394,9 +394,12 @@ namespace Ixtelin.GameManagerServiceLib
                 }
 
                 // This is checked again because the EntryGUID may have been replaced above and may
-                // now name an internal game.
+                // now name an internal game. The user and master locks are released first, since
+                // the extended list takes the local write lock, which comes before them in order.
                 if (this.internalGameSignatures.ContainsKey(signature.EntryGUID))
                 {
+                    this.storageLockMgl.ExitReadLock();
+                    this.storageLockUgl.ExitWriteLock();
                     this.AddInternalGameToExtendedGameList(signature, userId);
                     return new Tuple<GameScannerErrorCode, GameSignature>(GameScannerErrorCode.GS_SUCCESS, signature);
                 }
@@ -458,6 +461,7 @@ namespace Ixtelin.GameManagerServiceLib
             catch (Exception ex)
             {
                 this.LogMessage(string.Format("AddGameToUserGameList threw an exception: {0}", ex.Message));
+                gameScanReturnCode = GameScannerErrorCode.GS_FAILED;
             }
             finally
             {

@@ -478,7 +478,7 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // In stress-tests we can have thousands of entries in the game history list
                 // this is a sanity check that the GHL list is not abnormally long
-                if (gamesHistoryList != null && gamesHistoryList.LastPlayedList.Count <= 3)
+                if (gamesHistoryList != null && gamesHistoryList.LastPlayedList.Count <= 1000)
                 {
                     // Entries are grouped by entry GUID, and only groups with more than one entry
                     // are handled.

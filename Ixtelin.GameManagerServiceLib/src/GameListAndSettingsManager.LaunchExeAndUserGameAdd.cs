@@ -623,7 +623,7 @@ namespace Ixtelin.GameManagerServiceLib
                     GameSettings gms = new GameSettings(signature);
                     if (matchingSignature != null)
                     {
-                        gms.ATT_IsOverlayON = matchingSignature.OverlayEnabled == "1" && matchingSignature.OverlayDefault == OverlayDefaultSetting.FALSE;
+                        gms.ATT_IsOverlayON = matchingSignature.OverlayEnabled == "1" && matchingSignature.OverlayDefault == OverlayDefaultSetting.TRUE;
                     }
                     else
                     {
@@ -673,9 +673,12 @@ namespace Ixtelin.GameManagerServiceLib
 
                 // The EntryGUID may have been replaced above, by CreateEntryGuid or by the
                 // settings lookup. Internal and local-list membership is therefore checked again
-                // against the final GUID.
+                // against the final GUID. The user and master locks are released first, since the
+                // extended list takes the local write lock, which comes before them in order.
                 if (this.internalGameSignatures.ContainsKey(signature.EntryGUID))
                 {
+                    this.storageLockMgl.ExitReadLock();
+                    this.storageLockUgl.ExitWriteLock();
                     AddInternalGameToExtendedGameList(signature, userId);
                     return GameScannerErrorCode.GS_SUCCESS;
                 }
@@ -731,9 +734,9 @@ namespace Ixtelin.GameManagerServiceLib
             }
             catch (Exception ex)
             {
-                // Exceptions inside the locked section are logged and swallowed. errorCode stays
-                // at its last value, so the call can still return GS_SUCCESS.
+                // Exceptions inside the locked section are logged and the call returns GS_FAILED.
                 LogMessage(string.Format("AddGameToUserGameList threw an exception: {0}", ex.Message));
+                errorCode = GameScannerErrorCode.GS_FAILED;
             }
             finally
             {

@@ -42,8 +42,7 @@ namespace Ixtelin.GameManagerServiceLib
 
             foreach (var battleNetData in battleNetGameDatas)
             {
-                // If the 32-bit path is present but does not match, the continue skips the 64-bit
-                // check for this entry, so LaunchPath64 is only compared when LaunchPath is empty.
+                // If the 32-bit path is present but does not match, the 64-bit path is compared.
                 if (!String.IsNullOrEmpty(battleNetData.Resource.GameData.InstallDir) && !String.IsNullOrEmpty(battleNetData.Resource.GameData.LaunchPath))
                 {
                     // The leading slash is trimmed because Path.Combine drops InstallDir when the
@@ -53,11 +52,11 @@ namespace Ixtelin.GameManagerServiceLib
                     // relative segments so the string compare sees the same form as LaunchExe.
                     launchPath = Path.GetFullPath(new Uri(launchPath).LocalPath);
 
-                    if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
-                        continue;
-
-                    newSource = GameSignature.GameSourceEx.BATTLENET;
-                    break;
+                    if (gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        newSource = GameSignature.GameSourceEx.BATTLENET;
+                        break;
+                    }
                 }
 
                 if (!String.IsNullOrEmpty(battleNetData.Resource.GameData.InstallDir) && !String.IsNullOrEmpty(battleNetData.Resource.GameData.LaunchPath64))

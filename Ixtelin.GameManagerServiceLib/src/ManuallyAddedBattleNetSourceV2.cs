@@ -52,11 +52,11 @@ namespace Ixtelin.GameManagerServiceLib
                     var launchPath = Path.Combine(battleNetData.InstallDir, battleNetData.Binaries.Game.RelativePath.TrimStart('\\', '/'));
                     launchPath = Path.GetFullPath(new Uri(launchPath).LocalPath);
 
-                    if (!gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
-                        continue;
-
-                    newSource = GameSignature.GameSourceEx.BATTLENET;
-                    break;
+                    if (gameSignature.LaunchExe.Equals(launchPath, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        newSource = GameSignature.GameSourceEx.BATTLENET;
+                        break;
+                    }
                 }
 
                 if (!String.IsNullOrEmpty(battleNetData.InstallDir) && !String.IsNullOrEmpty(battleNetData.Binaries.Game.RelativePath64))

@@ -39,19 +39,18 @@ namespace Ixtelin.GameManagerServiceLib
 
             foreach (var installedGame in installedGames)
             {
-                // A non-matching offline executable continues to the next game, so the online
-                // executable is only compared when there is no offline one.
+                // A non-matching offline executable goes on to the online executable.
                 if (installedGame.OfflineExecutable != null && installedGame.OfflineExecutable.Any())
                 {
                     // Only the first listed executable is compared; a null result never equals a
                     // non-empty LaunchExe.
                     var launchExePath = installedGame.OfflineExecutable.FirstOrDefault()?.GetFullPath();
-                    if (!gameSignature.LaunchExe.Equals(launchExePath, StringComparison.CurrentCultureIgnoreCase))
-                        continue;
-
-                    newSource = GameSignature.GameSourceEx.UPLAY;
-                    gameSignature.DisplayName = installedGame.Name;
-                    break;
+                    if (gameSignature.LaunchExe.Equals(launchExePath, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        newSource = GameSignature.GameSourceEx.UPLAY;
+                        gameSignature.DisplayName = installedGame.Name;
+                        break;
+                    }
                 }
 
                 if (installedGame.OnlineExecutable != null && installedGame.OnlineExecutable.Any())

@@ -33,6 +33,8 @@ namespace Ixtelin.GameManagerServiceLib
         private bool isPaused;
         private IDisposable monitor;
         private bool monitorStarted;
+        private NSObject launchObserver;
+        private NSObject terminateObserver;
         private ReaderWriterLockSlim myLock;
         private ConcurrentDictionary<int, string> processNamesCache;
         private bool stopGettingProcesses;
@@ -52,7 +54,8 @@ namespace Ixtelin.GameManagerServiceLib
             eventQueue = new BlockingCollection<CimEventQueueData>(new ConcurrentQueue<CimEventQueueData>());
 
             // The workspace observers are registered in the constructor, so launch and terminate
-            // notifications arrive before Start is called and regardless of Stop or Pause.
+            // notifications arrive before Start is called and regardless of Stop or Pause, until
+            // Dispose removes them.
             SetupNsWorkSpace();
         }
 
@@ -83,6 +86,7 @@ namespace Ixtelin.GameManagerServiceLib
         public void Dispose()
         {
             DisposeCim();
+            ReleaseNSWorkspace();
         }
 
         public void OnCompleted()
@@ -185,6 +189,7 @@ namespace Ixtelin.GameManagerServiceLib
             });
 
             Task.Factory.StartNew(EventDequeueThread, cancellationToken.Token);
+            monitorStarted = true;
         }
 
         public void Stop()
@@ -599,11 +604,11 @@ namespace Ixtelin.GameManagerServiceLib
             // off the main thread.
             NSApplication.CheckForIllegalCrossThreadCalls = false;
 
-            NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(
+            launchObserver = NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(
             NSWorkspace.DidLaunchApplicationNotification,
             DidLaunchApp, null);
 
-            NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(
+            terminateObserver = NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(
             NSWorkspace.DidTerminateApplicationNotification,
             DidTerminateApp, null);
         }
@@ -650,6 +655,8 @@ namespace Ixtelin.GameManagerServiceLib
 
         private void ReleaseNSWorkspace()
         {
+            NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver(launchObserver);
+            NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver(terminateObserver);
         }
         #endregion
     }

@@ -76,7 +76,13 @@ public class GameListTests
         var app = NewApp("Store");
         var info = new UwpAppInfo { DisplayName = "Store", InstalledLocation = Path.GetDirectoryName(app), ExeFileName = "Store.app", FamilyName = "SampleStore.App_8wekyb3d8bbwe" };
         Assert.Equal(Ok, await Call(c, "AddUwpApp", info));
-        Assert.Equal(new[] { "Sample Quest: DIRECT", "Sample Store App: UWP" },
+        // The 64-bit launch path of a Battle.net game that also lists a 32-bit one.
+        var craft = Path.GetDirectoryName(NewApp("Craft"));
+        Directory.CreateDirectory(Path.Combine(craft, "Craft64.app"));
+        File.WriteAllText(Path.Combine(service.Home, "Library", "Application Support", @"Battle.net\Agent\agent.db"),
+            $"{{\"/game/craft\":{{\"resource\":{{\"GameData\":{{\"install_dir\":\"{craft}\",\"binary_launch_path\":\"Craft.app\",\"binary_launch_path64\":\"Craft64.app\"}}}}}}}}");
+        Assert.Equal(Ok, await Call(c, "AddGameToUserGameList", new GameSignature { LaunchExe = Path.Combine(craft, "Craft64.app") }));
+        Assert.Equal(new[] { "Sample Quest: DIRECT", "Sample Store App: UWP", "Craft64: BATTLENET" },
             (await ReadAsync(c, "GetUserGameListPartial")).Select(g => $"{g.DisplayName}: {g.SourceEx}"));
     }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using Ixtelin.GameScannerCommon;
 using Microsoft.AspNetCore.SignalR.Client;
+using static Ixtelin.GameScannerCommon.Common;
 
 namespace GameManager.Tests;
 
@@ -33,7 +34,7 @@ public class RemoteApiTests : IAsyncLifetime
     /// <summary>A newer master game list of one game, gzip of its plain XML, as the stand-in serves it.</summary>
     private void WriteMgl(string version)
     {
-        var game = new GameSignature { EntryGUID = Guid.NewGuid(), DisplayName = "Remote Game", GameTitle = "Remote Game" };
+        var game = new GameSignature { EntryGUID = Guid.NewGuid(), DisplayName = "Remote Game", GameTitle = "Remote Game", OverlayEnabled = "1" };
         var list = new GameSignatureList(null, new List<GameSignature> { game }) { Info = new GameListInfo { Version = version } };
         var xml = new XmlSerializer(log4net.LogManager.GetLogger("tests")).Serialize(list);
         using var gzip = new GZipStream(File.Create(mglGz), CompressionMode.Compress);
@@ -93,6 +94,8 @@ public class RemoteApiTests : IAsyncLifetime
         var connection = await StartServiceAsync(polling: false);
         var updated = new TaskCompletionSource();
         connection.On<GameListPathEventArgs>("OnMasterGameListXmlUpdateEvent", _ => updated.TrySetResult());
+        var rescanned = new TaskCompletionSource();
+        connection.On<PartialGameSignatureList, bool>("OnGameScanFinishedEvent", (_, _) => rescanned.TrySetResult());
         WriteMgl("2.0.0");
 
         Assert.Equal(EgidDownloadStatus.DownloadSucceeded,
@@ -100,6 +103,28 @@ public class RemoteApiTests : IAsyncLifetime
         await updated.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("2.0.0", await connection.InvokeAsync<string>("GetMasterGameListVersion"));
         Assert.Equal(EgidDownloadStatus.UpdateNotAvailable,
+            await First(connection.StreamAsync<EgidDownloadStatus>("DownloadLatestMasterGameList")));
+
+        // A user game that matches the new list's entry, whose overlay is enabled and on by default, starts with it on.
+        await rescanned.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await WaitForAsync(async () => !await connection.InvokeAsync<bool>("IsScanning"));
+        Assert.Equal(GameScannerErrorCode.GS_SUCCESS, await GameListTests.Call(connection, "AddGameToUserGameList",
+            new GameSignature { LaunchExe = GameListTests.NewApp("Remote"), DisplayName = "Remote Game" }));
+        var game = new GameInfo(Assert.Single(await GameListTests.ReadAsync(connection, "GetUserGameListPartial")));
+        Assert.Equal(GameAttributeState.TRUE, await connection.InvokeAsync<GameAttributeState>("GetOverlayState", game));
+    }
+
+    [Fact]
+    public async Task DownloadedListThatCannotBeSavedFails()
+    {
+        var connection = await StartServiceAsync(polling: false);
+        WriteMgl("2.0.0");
+        var mgl = Path.Combine(service.DataFolder, "MasterGameList.xml");
+        File.Delete(mgl);
+        Directory.CreateDirectory(mgl);
+
+        // Each of the five writes waits a minute before the next.
+        Assert.Equal(EgidDownloadStatus.DownloadFailed,
             await First(connection.StreamAsync<EgidDownloadStatus>("DownloadLatestMasterGameList")));
     }
 

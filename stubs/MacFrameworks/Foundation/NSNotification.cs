@@ -68,6 +68,17 @@ namespace Foundation
             return observer;
         }
 
+        /// <summary>
+        /// Stops the notifications to the observer whose token AddObserver returned.
+        /// </summary>
+        public void RemoveObserver(NSObject observer)
+        {
+            lock (gate)
+            {
+                observers.Remove(observer as Observer);
+            }
+        }
+
         internal void Post(NSNotification notification)
         {
             Observer[] targets;
